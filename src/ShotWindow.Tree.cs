@@ -84,7 +84,7 @@ public partial class ShotWindow
     {
         if (_scan is null || _state is null)
             return (new List<FolderNode>(), 0);
-        var nodes = FolderRows.FoldChain(_scan.Tree, _state, node => files.GetValueOrDefault(node.Relative, FolderRows.Empty), TreeLook);
+        var nodes = FolderRows.FoldChain(_scan.Tree, _state, node => files.GetValueOrDefault(node.FullPath, FolderRows.Empty), TreeLook);
         var count = ExplorerLook.OpenPrefix(nodes, node => _state.IsOpen(node.Relative));
         var opened = nodes.Take(count).Select(node => node.Relative)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);

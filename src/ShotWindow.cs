@@ -518,7 +518,7 @@ public partial class ShotWindow : Window
             var base_ = parent?.FullPath ?? SaveFolder;
             Directory.CreateDirectory(base_);
             var path = LibraryFiles.MakeFolder(base_, "새 폴더");
-            RecordCreated("새 폴더", path);
+            RecordCreated("새 폴더", [path]);
             if (parent is { IsRoot: false }) _state?.SetOpen(parent.Relative, true);
             _renameNext = _state?.RelativeOf(path);
             Reload();

@@ -14,7 +14,7 @@ namespace EVRARO;
 /// axi's app shell. It owns the image windows, the settings window, the tray, the quit or
 /// update decision, and the show sequence.
 /// </summary>
-public static class ShotHost
+public static partial class ShotHost
 {
 	static CommonSettings? _common;
 	static ShotSettings? _shot;

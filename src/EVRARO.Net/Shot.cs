@@ -111,7 +111,7 @@ namespace EVRARO
             _editor?.CommitText();
             if (_board is { Dirty: true } previous && !ReferenceEquals(previous, board)) ShotBoards.SaveAsync(previous);
             _board = board;
-            if (!ReferenceEquals(_session, board)) AttachSession(board);
+            if (!ReferenceEquals(_session, board)) AttachSession(board, ShotPainter.DecodePng(board.BasePng));
             try { ShotHost.Shot.SetShotBoard(board.Path); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
             FollowBoardFolder(board);

@@ -13,5 +13,4 @@ public partial class ShotWindow : Window
     public enum ColorTarget { Stroke, Fill, StepRing, StepInk }
 
     private enum ClashChoice { Replace, KeepBoth, Skip }
-    private enum DropKind { Into, Above, Below }
 }

@@ -211,7 +211,7 @@ public partial class ShotWindow : Window {
 		var row = LayerRows(s.Scene).FirstOrDefault(r => r.Members.Any(m => m.Id == id));
 		var members = row.Members ?? [element];
 		// Typing the default name stores no name, so the layer keeps following its number.
-		var keep = name?.Trim() == DefaultLayerName(row.First ?? element, LayerNumbers(s.Scene))
+		var keep = name?.Trim() == DefaultLayerName(row.Head ?? element, LayerNumbers(s.Scene))
 			? null : name;
 		// Only the members that would come out different are written (WithLayerName returns
 		// the same element when the name would not change), so an unchanged member is not
@@ -225,12 +225,12 @@ public partial class ShotWindow : Window {
 	private void BeginLayerRename(string id) {
 		if (_session is not { } s || s.Scene.Find(id) is not { ContainerId: null } element) return;
 		var row = LayerRows(s.Scene).FirstOrDefault(r => r.Members.Any(m => m.Id == id));
-		if (row.First is null) return;
+		if (row.Head is null) return;
 		// The layer's whole row is selected, unless an area is being drawn.
 		var group = RowMembers(s.Scene, [id]);
 		if (_editor is not { HasArea: true } && !s.Selection.SetEquals(group)) s.Select(group);
-		_layerRenamingId = row.First.Id;
-		_layerRenameText = RowName(row.First, row.Members, LayerNumbers(s.Scene));
+		_layerRenamingId = row.Head.Id;
+		_layerRenameText = RowName(row.Head, row.Members, LayerNumbers(s.Scene));
 		_layerRenameFresh = true;
 		BuildLayersNow();
 	}
@@ -285,7 +285,7 @@ public partial class ShotWindow : Window {
 	private static string? OnlyLayer(ShotSession s) {
 		if (s.Selection.IsEmpty) return null;
 		var rows = LayerRows(s.Scene).Where(r => r.Members.Any(m => s.Selection.Contains(m.Id))).ToList();
-		return rows.Count == 1 ? rows[0].First.Id : null;
+		return rows.Count == 1 ? rows[0].Head.Id : null;
 	}
 
 	/// The keys the layers panel answers to: F2 opens the selected layer's name box, Ctrl+E

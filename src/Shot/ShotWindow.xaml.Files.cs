@@ -160,8 +160,6 @@ public partial class ShotWindow
         return true;
     }
 
-    enum ClashChoice { Replace, Both, Cancel }
-
     /// <summary>이동할 것들 가운데 목적지에 같은 이름이 있으면 — 어떻게 할지를 한 번에 묻는다.</summary>
     private ClashChoice? AskClash(IReadOnlyList<string> paths, string folder, out List<string> replaced, out string? problem)
     {
@@ -177,7 +175,7 @@ public partial class ShotWindow
             "바꾸면 있던 파일은 휴지통으로 · 둘 다 두면 새 것은 \"이름 (2)\" 입니다.",
             "바꾸기", "둘 다 두기", "건너뛰기", detail: clash.Count > 1
                 ? string.Join("\n", clash.Select(Path.GetFileName)) : null);
-        if (ans != AxAnswer.First) return ans == AxAnswer.Second ? ClashChoice.Both : ClashChoice.Cancel;
+        if (ans != AxAnswer.First) return ans == AxAnswer.Second ? ClashChoice.KeepBoth : ClashChoice.Skip;
         var files = clash.Where(File.Exists).ToList();            // 디렉터리가 남은 것은 MoveInto가 실패로 잡는다
         var sent = new Recycler(this);
         foreach (var c in files)
@@ -274,8 +272,8 @@ public partial class ShotWindow
             else if (Gallery.Items.Count > 0)                // 다음 이름이 없을 때만 첫 칸
             {
                 var first = Gallery.Items[0];
-                if (ShowFolder(_shownFolder))
-                    Pick(first, false);
+                ShowFolder(_shownFolder ?? "");
+                Pick(first, false);
             }
             // 남은 파일이 없으면 선택을 비운다
             else ClearSelection();

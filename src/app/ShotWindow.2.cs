@@ -16,12 +16,6 @@ public partial class ShotWindow : Window
     sealed record FileOp(string Label, IReadOnlyList<(string From, string To)> Moves,
         IReadOnlyList<string> Created, IReadOnlyList<string>? Trashed = null);
 
-    sealed record TreeDeletePlan(List<string> Files, List<string> Folders);
-
-    sealed record TreeDrop(FolderRowItem Row, DropKind Kind, FolderNode Dir, string Anchor);
-
-    internal readonly record struct MergeShot(Box Frame, BitmapSource Picture, double Detail);
-
     sealed record ThumbEntry(object Source, object? Extra, Box Frame, ImageSource Picture);
 
     sealed class DocTab

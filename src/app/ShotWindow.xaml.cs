@@ -104,7 +104,7 @@ public partial class ShotWindow : Window
         }
 
         var rows = LayerRows(s.Scene);
-        var i = rows.FindIndex(r => r.Row.Id == id);
+        var i = rows.FindIndex(r => r.Head.Id == id);
         return i < 0 || i + 1 >= rows.Count ||
             !Mergeable(rows[i].Members) || !Mergeable(rows[i + 1].Members)
             ? null

@@ -345,7 +345,7 @@ namespace EVRARO
             if (image != null && !image.IsFrozen && image.CanFreeze) image.Freeze();
             var session = new ShotSession(ShotScene.Empty(image.PixelWidth, image.PixelHeight), png, taken.Path);
             ShotWorkspace.Keep(session);
-            ShowDoc(session, new DocLoad(image), () => { if (_session == session) StatusText.Text = taken.Note + " · Ctrl+S 하면 캡처 폴더에 저장"; });
+            ShowDoc(session, new DocLoad(image, null, png, null, []), () => { if (_session == session) StatusText.Text = taken.Note + " · Ctrl+S 하면 캡처 폴더에 저장"; });
         }
 
         /// <summary>찍은 것이 갤러리에 보이도록 따라가며 연다 — 다 되면 알림을 상태 줄에 다시 적는다.</summary>
@@ -362,7 +362,7 @@ namespace EVRARO
                 RevealInTree(taken.Path);
                 StatusText.Text = note;
                 Dispatcher.BeginInvoke(() => { if (IsShowing(taken.Path)) RevealInTree(taken.Path); }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
-            }, preloaded: taken.Png);
+            }, png: taken.Png);
         }
 
         private void AddTaken(params string[] paths)

@@ -78,7 +78,7 @@ public partial class ShotWindow : System.Windows.Window
             var write = axis.Write;
             bar.Moved += (_, v) => SetAdjust(WithBalance(st.Value, tone, b => write(b, (int)System.Math.Round(v))));
             var read = axis.Read;
-            st.Syncs.Add(() => bar.Set(0, read(st.Value.Balance[tone])));
+            st.Syncs.Add(() => bar.Show(0, read(st.Value.Balance[tone])));
             System.Windows.Controls.Grid.SetColumn(bar, 1);
             System.Windows.Controls.Grid.SetColumn(plus, 2);
             row.Children.Add(minus);

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using Velopack;
 using AX.Shot;
@@ -127,7 +128,7 @@ public partial class ShotApp
         ShotHost.StartHotkeys();                         /* the process owns this */
         if (!StartupSmoke.Active)
         {
-            ShotTray.Start(() => ShotHost.CaptureAsync(secret: false));
+            ShotTray.Start(() => ShotHost.CaptureAsync(last: false));
         }
         if (ShotTray.Active) { ShotHost.ReadTrayUpdate(); }
         if (!StartupSmoke.Active) { ShotSnipper.Prewarm(); }

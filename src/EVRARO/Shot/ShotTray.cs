@@ -77,7 +77,7 @@ public static class ShotTray
 
     static void Open()
     {
-        System.Windows.Application.Current?.Dispatcher.BeginInvoke(() => ShotHost.Show());
+        System.Windows.Application.Current?.Dispatcher.BeginInvoke(() => ShotHost.Show(null));
     }
     static void Quit() => System.Windows.Application.Current?.Dispatcher.BeginInvoke(() => ShotHost.QuitAsync());
 

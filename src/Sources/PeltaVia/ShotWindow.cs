@@ -366,7 +366,7 @@ public partial class ShotWindow
 		image.Items.Add(new Separator());
 		// 수치 조정 창이 열려 있는 동안 레이어 구조는 막는다.
 		var layer = _menu.Group(image, "Layer", Editing);
-		_menu.Add(layer, "New Layer", () => EditLayer(_session.NewLayer), Editing, key: "Ctrl+Shift+N");
+		_menu.Add(layer, "New Layer", () => EditLayer(_editor.NewLayer), Editing, key: "Ctrl+Shift+N");
 		_menu.Add(layer, "Duplicate Layer", () => EditLayer(_session.DuplicateLayer), () => ElementSelected, key: "Ctrl+D");
 		_menu.Add(layer, "Delete Layer", () => EditLayer(_session.RemoveLayer), () => ElementSelected, key: "Del");
 		layer.Items.Add(new Separator());

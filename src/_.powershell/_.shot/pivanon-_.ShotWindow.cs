@@ -332,7 +332,7 @@ public partial class ShotWindow
       {
          var v = _adjust!.Value;
          if (ch == 0) v = v with { InBlack = (int)Math.Round(input.Handles[0].Value), InWhite = (int)Math.Round(input.Handles[2].Value) };
-         v = v.WithInGray(ch, Math.Clamp((input.Handles[1].Value - v.InBlack) / (v.InWhite - v.InBlack), 0.01, 9.99));
+         v = v.WithInGray(ch, Math.Clamp(Math.Log(Math.Clamp((input.Handles[1].Value - v.InBlack) / (v.InWhite - v.InBlack), 0.001, 0.999)) / Math.Log(0.5), 0.01, 9.99));
          SetAdjust(v);
       };
       AdjustBody.Children.Add(input);
@@ -343,7 +343,7 @@ public partial class ShotWindow
       st.Syncs.Add(() =>
       {
          input.Handles[0].Value = st.Value.InBlack;
-         input.Handles[1].Value = st.Value.InBlack + st.Value.InGamma(ch) * (st.Value.InWhite - st.Value.InBlack);
+         input.Handles[1].Value = st.Value.InBlack + Math.Pow(0.5, st.Value.InGamma(ch)) * (st.Value.InWhite - st.Value.InBlack);
          input.Handles[2].Value = st.Value.InWhite;
       });
 

@@ -36,7 +36,7 @@ public partial class ShotWindow
         if (Editor.Visibility != Visibility.Visible || ShortcutKey.IsTextTab(e) || (_editor?.IsTyping ?? false))
             return false;
         ShortcutKey key = default;
-        if (!ShortcutKey.TryParse(ShotHost.Common.ShortcutFor("inspector.panel"), ref key) || !key.Matches(e))
+        if (!ShortcutKey.TryParse(ShotHost.Common.ShortcutFor("inspector.panel"), out key) || !key.Matches(e))
             return false;
         OnInspectorToggleClick(this, e);
         return true;
@@ -67,7 +67,7 @@ public partial class ShotWindow
     internal static Dictionary<string, int> LayerNumbers(ShotScene scene)
     {
         var numbers = new Dictionary<string, int>();
-        foreach (var row in LayerRows(scene).Reverse().Where(r => r.Members.Count != 1 || r.Head.Kind != ShotKind.Text || r.Head.Text.Trim().Length == 0)
+        foreach (var row in LayerRows(scene).AsEnumerable().Reverse().Where(r => r.Members.Count != 1 || r.Head.Kind != ShotKind.Text || r.Head.Text.Trim().Length == 0)
             .OrderBy(r => CreationOrder(r.Name)))
             numbers[row.Head.Id] = numbers.Count + 1;
         return numbers;

@@ -118,7 +118,7 @@ public partial class ShotWindow
          {
             if (SamePath(e.OldFullPath, root))
             {
-               Dispatcher.BeginInvoke(() => { FollowRoot(root, e.FullPath, moved: true); });
+               Dispatcher.BeginInvoke(() => { FollowRoot(root, e.FullPath, renamedOutside: true); });
             }
          };
          watcher.Deleted += (_, e) =>

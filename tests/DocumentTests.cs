@@ -1,0 +1,191 @@
+using System.Collections.Immutable;
+
+namespace Axi.Tests;
+
+public sealed class DocumentTests : IDisposable
+{
+    readonly string _dir = Directory.CreateTempSubdirectory("axi-doc-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    static ShotScene WithRect(ShotScene scene, string? layer = null)
+    {
+        var (next, id) = scene.TakeId();
+        return next with { Elements = next.Elements.Add(new ShotElement { Id = id, Kind = ShotKind.Rectangle, X = 1, Y = 2, Width = 30, Height = 20, Layer = layer }) };
+    }
+
+    static string Json(ShotScene scene) => System.Text.Encoding.UTF8.GetString(ShotJson.Scene(scene));
+
+    [Fact]
+    public void UndoAndRedoAnEdit()
+    {
+        var session = new ShotSession(ShotScene.Empty(10, 10), null, null);
+        var start = session.Scene;
+        session.Do(s => WithRect(s));
+        var edited = session.Scene;
+
+        session.Undo();
+        Assert.Same(start, session.Scene);
+        Assert.False(session.Dirty);
+        Assert.True(session.CanRedo);
+
+        session.Redo();
+        Assert.Same(edited, session.Scene);
+        Assert.True(session.Dirty);
+    }
+
+    [Fact]
+    public void LiveEditsBecomeOneStepOnCommit()
+    {
+        var session = new ShotSession(ShotScene.Empty(10, 10), null, null);
+        var start = session.Scene;
+        session.Do(s => WithRect(s), ShotCapture.Live);
+        session.Do(s => WithRect(s), ShotCapture.Live);
+        session.Commit();
+
+        session.Undo();
+        Assert.Same(start, session.Scene);
+        Assert.False(session.CanUndo);
+    }
+
+    [Fact]
+    public void GroupThenUngroupLayers()
+    {
+        var session = new ShotSession(WithRect(WithRect(WithRect(ShotScene.Empty(10, 10)))), null, null);
+        session.Select(["e1", "e2"]);
+        session.GroupLayers();
+        Assert.Equal(["g1", "g1"], session.Scene.Elements.Take(2).Select(e => e.GroupIds.Single()));
+        Assert.True(session.Scene.Elements[2].GroupIds.IsEmpty);
+
+        session.Select(["e1"]);
+        session.UngroupLayers();
+        Assert.All(session.Scene.Elements, e => Assert.True(e.GroupIds.IsEmpty));
+    }
+
+    [Fact]
+    public void MergeDownJoinsTheLayerBelowAndKeepsPaintOrder()
+    {
+        var scene = WithRect(WithRect(WithRect(ShotScene.Empty(10, 10)), layer: "e1"));
+        Assert.Equal(["e3", "e1"], ShotLayers.List(scene).Select(l => l.Name));
+
+        var merged = ShotLayers.Merge(scene, ["e3"], "e1");
+        Assert.Equal(["e1"], ShotLayers.List(merged).Select(l => l.Name));
+        Assert.Equal(["e1", "e2", "e3"], merged.Elements.Select(e => e.Id));
+    }
+
+    [Fact]
+    public void EmbedThenExtractGivesTheSceneAndBaseBack()
+    {
+        var basePng = PngChunks.Blank(4, 3);
+        var (scene, _) = ShotEdits.AddImage(WithRect(ShotScene.Empty(4, 3)), ShotImageFile.Create(PngChunks.Blank(2, 2), "image/png", 2, 2), new(0, 0, 2, 2));
+        using var stream = new MemoryStream();
+        ShotFile.EmbedTo(stream, PngChunks.Blank(4, 3), scene, basePng);
+
+        var back = ShotFile.Extract(stream.ToArray())!;
+        Assert.Empty(back.Problems);
+        Assert.Equal(basePng, back.BasePng);
+        Assert.Equal(Json(scene), Json(back.Scene!));
+        Assert.Equal(scene.Files.Keys, back.Scene!.Files.Keys);
+    }
+
+    [Fact]
+    public void DamagedChunkIsReportedAndStillOurs()
+    {
+        using var stream = new MemoryStream();
+        ShotFile.EmbedTo(stream, PngChunks.Blank(4, 3), WithRect(ShotScene.Empty(4, 3)), PngChunks.Blank(4, 3));
+        var bytes = stream.ToArray();
+        var at = System.Text.Encoding.ASCII.GetString(bytes).IndexOf("axSc", StringComparison.Ordinal);
+        bytes[at + 6] ^= 0xFF;
+
+        var back = ShotFile.Extract(bytes)!;
+        Assert.NotEmpty(back.Problems);
+        Assert.Empty(back.Scene!.Elements);
+        Assert.True(ShotFile.HasOurChunks(bytes));
+        Assert.False(ShotFile.HasOurChunks(PngChunks.Blank(4, 3)));
+    }
+
+    [Fact]
+    public void BoardSavesLoadsBackAndIsToldFromPng()
+    {
+        var board = ShotBoards.Create(_dir);
+        board.Do(s => WithRect(s));
+        Assert.True(ShotBoards.Save(board, out var problem), problem);
+        Assert.False(board.Dirty);
+
+        var (read, error) = ShotBoards.Load(board.Path!);
+        Assert.Null(error);
+        Assert.True(read!.Scene.IsBoard);
+        Assert.Single(read.Scene.Elements);
+
+        var png = Path.Combine(_dir, "그림.png");
+        File.WriteAllBytes(png, PngChunks.Blank(2, 2));
+        Assert.True(ShotBoards.IsBoardFile(board.Path));
+        Assert.False(ShotBoards.IsBoardFile(png));
+        ShotBoards.Forget(board.Path!);
+    }
+
+    [Fact]
+    public void BoardChangedOnDiskIsSavedAsACopy()
+    {
+        var board = ShotBoards.Create(_dir);
+        board.Do(s => WithRect(s));
+        ShotBoards.Save(board, out _);
+        var original = board.Path!;
+        File.WriteAllText(original, "{\"format\":\"axb\",\"version\":1,\"scene\":{}}  ");
+
+        board.Do(s => WithRect(s));
+        Assert.True(ShotBoards.Save(board, out _));
+        Assert.NotEqual(original, board.Path);
+        Assert.StartsWith("{\"format\":\"axb\",\"version\":1,\"scene\":{}}", File.ReadAllText(original));
+        ShotBoards.Forget(board.Path!);
+    }
+
+    [Fact]
+    public void WriteAtomicWithoutReplaceRefusesAnExistingFile()
+    {
+        var target = Path.Combine(_dir, "a.png");
+        File.WriteAllBytes(target, [1]);
+        Assert.Throws<IOException>(() => ShotFile.WriteAtomic(target, [2], replace: false));
+        Assert.Equal([1], File.ReadAllBytes(target));
+        Assert.Single(Directory.GetFiles(_dir));
+    }
+
+    [Fact]
+    public void RecoveryIsWrittenAndFoundByPending()
+    {
+        var recovery = new ShotRecovery(Path.Combine(_dir, "recovery"));
+        var image = Path.Combine(_dir, "shot.png");
+        var session = new ShotSession(ShotScene.Empty(4, 3), PngChunks.Blank(4, 3), image);
+        session.Do(s => WithRect(s));
+        recovery.Schedule(session);
+        Assert.True(recovery.TryFlushAll());
+
+        var entry = Assert.Single(recovery.Pending());
+        Assert.Equal(image, entry.ImagePath);
+        Assert.True(File.Exists(entry.BasePath));
+        Assert.Contains("Rectangle", File.ReadAllText(entry.ScenePath));
+    }
+
+    [Fact]
+    public void CropPathIsANewFileBesideTheOriginal()
+    {
+        var original = Path.Combine(_dir, "shot.png");
+        File.WriteAllBytes(original, [1]);
+        File.WriteAllBytes(Path.Combine(_dir, "shot 자름.png"), [2]);
+        Assert.Equal(Path.Combine(_dir, "shot 자름 (2).png"), ShotFile.CropPath(original));
+    }
+
+    [Fact]
+    public void SessionsFollowAMovedFolder()
+    {
+        var from = Path.Combine(_dir, "old");
+        var session = new ShotSession(ShotScene.Empty(1, 1), null, Path.Combine(from, "a.png"));
+        ShotWorkspace.Keep(session);
+        ShotWorkspace.Moved(from, Path.Combine(_dir, "new"));
+
+        Assert.Equal(Path.Combine(_dir, "new", "a.png"), session.Path);
+        Assert.Same(session, ShotWorkspace.Find(session.Path));
+        Assert.Null(ShotWorkspace.Find(Path.Combine(from, "a.png")));
+        ShotWorkspace.Forget(session.Path!);
+    }
+}
