@@ -6,7 +6,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Path = System.Windows.Shapes.Path;
-using Path2 = System.IO.Path;
 
 namespace EVRARO;
 
@@ -72,9 +71,13 @@ public partial class ShotWindow
         if (s.Scene.FileOf(now) is not { } file) return null;
         if (_adjustDecoded.FileId != file.Id)
         {
-            var decoded = BitmapFrame.Create(new MemoryStream(file.Bytes), BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-            decoded.Freeze();
-            _adjustDecoded = (file.Id, decoded);
+            try
+            {
+                var decoded = BitmapFrame.Create(new MemoryStream(file.Bytes), BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+                decoded.Freeze();
+                _adjustDecoded = (file.Id, decoded);
+            }
+            catch (Exception ex) when (ex is NotSupportedException or FileFormatException or IOException) { return null; }
         }
         return new(now.Adjustments, _adjustDecoded.Image!);
     }
@@ -336,7 +339,7 @@ public partial class ShotWindow
     /// <summary>트리 줄에 붙이기 — 파일 줄이면 그 파일이 든 폴더로.</summary>
     private Task DbxPasteInto(string path)
     {
-        PasteInto(Directory.Exists(path) ? path : Path2.GetDirectoryName(path) ?? SaveFolder);
+        PasteInto(Directory.Exists(path) ? path : System.IO.Path.GetDirectoryName(path) ?? SaveFolder);
         return Task.CompletedTask;
     }
 }

@@ -57,7 +57,8 @@ public partial class ShotEditor
     {
         if (Session is not { } s) return;
         CommitText();
-        var picture = ShotPainter.Render(s.Scene, s.Scene.IsBoard ? null : _canvas.BaseImage);
+        var scene = s.Scene.IsBoard && ShotPick.BoundsOf(s.Scene.Elements.Where(e => !e.Hidden)) is { } all ? s.Scene with { Crop = all.Inflate(16) } : s.Scene;
+        var picture = ShotPainter.Render(scene, s.Scene.IsBoard ? null : _canvas.BaseImage);
         if (ToClipboard(picture, null)) Notice?.Invoke($"클립보드에 복사 · {picture.PixelWidth}×{picture.PixelHeight}");
     }
 
@@ -72,7 +73,7 @@ public partial class ShotEditor
             return;
         }
         var picked = Expanded(s);
-        if (picked.Count == 0) { Notice?.Invoke("복사할 것을 먼저 고르세요"); return; }
+        if (picked.Count == 0) { CopyImage(); return; }
         var files = picked.Select(s.Scene.FileOf).OfType<ShotImageFile>().DistinctBy(f => f.Id).ToArray();
         var scene = s.Scene with { Elements = [.. picked], Crop = ShotPick.BoundsOf(picked)!.Value.Inflate(4), Background = null, BaseWidth = 0, BaseHeight = 0 };
         var json = JsonSerializer.Serialize(new Clip([.. picked], files), ShotJson.Options);
@@ -119,7 +120,7 @@ public partial class ShotEditor
         if (Session is not { } s) return;
         var picked = Expanded(s);
         if (picked.Count == 0) return;
-        PasteElements(new Clip([.. picked], []), s.Scene.IsBoard ? 16 / Zoom : 0);
+        PasteElements(new Clip([.. picked], []), 16 / Zoom);
     }
 
     public void DeleteSelection()
@@ -567,8 +568,9 @@ public partial class ShotEditor
     }
 
     /// <summary>고른 것과 그 안에 담긴 것 · 장면 차례대로</summary>
-    static List<ShotElement> Expanded(ShotSession s)
-        => [.. s.Scene.Elements.Where(e => s.Selection.Contains(e.Id) || e.ContainerId is { } c && s.Selection.Contains(c))];
+    static List<ShotElement> Expanded(ShotSession s) => [.. s.Scene.Elements.Where(e => Picked(s, e))];
+
+    static bool Picked(ShotSession s, ShotElement e) => s.Selection.Contains(e.Id) || e.ContainerId is { } c && s.Selection.Contains(c);
 
     Vec2 ViewCenter => _canvas.ToScene(new Point(_canvas.ActualWidth / 2, _canvas.ActualHeight / 2));
 

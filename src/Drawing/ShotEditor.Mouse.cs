@@ -14,7 +14,7 @@ public partial class ShotEditor
     static readonly Brush Accent = ShotPainter.Frozen(Color.FromRgb(0x3B, 0x82, 0xF6));
     static readonly Brush Shade = ShotPainter.Frozen(Color.FromArgb(0x88, 0, 0, 0));
     Drag _drag;
-    Vec2 _start, _last;
+    Vec2 _start;
     Point _startScreen;
     int _handle;
     ShotScene? _dragBase;
@@ -31,7 +31,7 @@ public partial class ShotEditor
         _canvas.Focus();
         var screen = e.GetPosition(_canvas);
         var p = _canvas.ToScene(screen);
-        _start = _last = p;
+        _start = p;
         _startScreen = screen;
         if (_typing != null)
         {
@@ -67,7 +67,7 @@ public partial class ShotEditor
                     return;
                 }
                 if (!s.Selection.Contains(hit.Id)) Select(group);
-                if (Keyboard.Modifiers == ModifierKeys.Alt) DuplicateSelection();
+                if (Keyboard.Modifiers == ModifierKeys.Alt) PasteElements(new Clip([.. Expanded(s)], []), 0);
                 if (SelectedElements.Any(x => x.Locked)) { Notice?.Invoke("잠긴 도형은 옮기지 않습니다 · Ctrl+Shift+L 로 풀기"); return; }
                 _dragBase = s.Scene;
                 Begin(Drag.Move);
@@ -89,7 +89,7 @@ public partial class ShotEditor
             case ShotTool.Image: PlaceImageFile(p); return;
             case ShotTool.Web: PlaceWeb(p); return;
             case ShotTool.Bucket: Bucket(p); return;
-            case ShotTool.Eraser: _dragBase = s.Scene; Begin(Drag.Erase); Erase(p); return;
+            case ShotTool.Eraser: Begin(Drag.Erase); Erase(p); return;
             case ShotTool.Crop: Begin(Drag.Crop); return;
             case ShotTool.Frame: Begin(Drag.Frame); return;
             case ShotTool.Marquee or ShotTool.Lasso:
@@ -121,16 +121,16 @@ public partial class ShotEditor
                 _areaDraft = Lasso(_ink);
                 break;
             case Drag.Move:
-                var delta = SnapMove(ShotPick.BoundsOf(_dragBase!.Elements.Where(x => s.Selection.Contains(x.Id)))!.Value, p - _start);
-                s.Do(_ => ShotEdits.Replace(_dragBase, _dragBase.Elements.Where(x => s.Selection.Contains(x.Id)).Select(x => Moved(x, delta.X, delta.Y))), ShotCapture.Live);
+                var moving = _dragBase!.Elements.Where(x => Picked(s, x)).ToList();
+                var delta = SnapMove(ShotPick.BoundsOf(moving)!.Value, p - _start);
+                s.Do(_ => ShotEdits.Replace(_dragBase, moving.Select(x => Moved(x, delta.X, delta.Y).Touched())), ShotCapture.Live);
                 return;
             case Drag.Resize:
                 var to = Resized(_dragBox, _handle, Snap(p), shift);
-                s.Do(_ => ShotEdits.Replace(_dragBase!, _dragBase!.Elements.Where(x => s.Selection.Contains(x.Id)).Select(x => Scaled(x, _dragBox, to))), ShotCapture.Live);
+                s.Do(_ => ShotEdits.Replace(_dragBase!, _dragBase!.Elements.Where(x => Picked(s, x)).Select(x => Scaled(x, _dragBox, to).Touched())), ShotCapture.Live);
                 return;
             case Drag.Erase: Erase(p); return;
         }
-        _last = p;
         _band = BoxOf(_start, shift && _drag == Drag.Draw ? Square(_start, p) : p);
         if (_drag == Drag.Draw) _canvas.Draft = Drafted(_start, Snap(p), shift);
         if (_drag == Drag.Area && Tool == ShotTool.Marquee) _areaDraft = new RectangleGeometry(ShotPainter.ToRect(_band.Value));

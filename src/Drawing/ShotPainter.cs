@@ -113,7 +113,7 @@ public static partial class ShotPainter
     }
 
     /// <summary>도형의 모양 · 선 위치(안·가운데·밖)를 입힌 자리로</summary>
-    public static Geometry ShapeGeometry(ShotElement e, double inset = 0)
+    static Geometry ShapeGeometry(ShotElement e, double inset)
     {
         var r = ToRect(new Box(e.X, e.Y, e.Width, e.Height));
         r = new Rect(r.X + inset, r.Y + inset, Math.Max(0, r.Width - inset * 2), Math.Max(0, r.Height - inset * 2));
@@ -210,7 +210,7 @@ public static partial class ShotPainter
     }
 
     /// <summary>손으로 그은 점들 · 부드럽게면 점 사이 가운데를 지나는 곡선</summary>
-    public static Geometry InkGeometry(IReadOnlyList<Vec2> points, bool smooth)
+    static Geometry InkGeometry(IReadOnlyList<Vec2> points, bool smooth)
     {
         var figure = new PathFigure { StartPoint = ToPoint(points[0]) };
         if (!smooth || points.Count < 3) figure.Segments.Add(new PolyLineSegment(points.Skip(1).Select(ToPoint), true));

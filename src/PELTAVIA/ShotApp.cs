@@ -327,6 +327,7 @@ public partial class ShotWindow : Window
 			if (start.HasValue) Editor.UpdateLayout();
 			Board.Attach(session, image, start);
 			_editor.Attached();
+			AddTab(session);
 			session.Changed += OnSessionChanged;
 			// 보드는 기억한 보기로 · 아직 크기가 없으면 레이아웃 뒤에 맞춘다.
 			if (board && EVRARO.Shot.ShotBoards.ViewOf(session) is { } view)

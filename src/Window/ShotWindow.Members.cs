@@ -371,10 +371,5 @@ public partial class ShotWindow
     private void ClearSelection() => Gallery.UnselectAll();
     private ShotItem? FileOn(string path) => _items.FirstOrDefault(i => SamePath(i.Path, path));
 
-    // ---- 받은 그림 (issue 8)
-    private void AddImage(string? path)
-        => throw new NotImplementedException("Start, single instance, tool messages, updates and diagnostics");
-    private void EditorChanged(string note)
-        => throw new NotImplementedException("Start, single instance, tool messages, updates and diagnostics");
 
 }

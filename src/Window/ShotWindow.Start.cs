@@ -1,3 +1,5 @@
+using System.Windows.Interop;
+
 namespace EVRARO;
 
 /// <summary>ShotWindow 조각 · 창을 만들고 각 부분을 창에 잇는다</summary>
@@ -22,6 +24,8 @@ public partial class ShotWindow
         CaptureBar.SizeChanged += (_, _) => FitEditorBar();
         Editor.IsVisibleChanged += (_, _) => FitEditorBar();
         DpiChanged += (_, _) => UpdateThumbScale();
+        SourceInitialized += (_, _) => HwndSource.FromHwnd(new WindowInteropHelper(this).Handle)?.AddHook(
+            (nint _, int msg, nint wParam, nint _, ref bool _) => { NoteSystemClose(msg, wParam); return 0; });
         Loaded += (_, _) =>
         {
             AlignRightEdge();

@@ -79,8 +79,9 @@ public static class FolderRows
     /// names 를 dir 의 손 순서에서 anchor 앞(after 면 뒤)에 놓는다 — anchor 가 비었거나 없으면 끝에.
     /// 순서가 아직 없으면 children(지금 파일들)의 보이는 순서로 시작한다.
     /// </summary>
-    public static void Place(FolderNode dir, LibraryState state, IReadOnlyList<string> names, string? anchor, bool after, List<FileInfo>? children)
+    public static void Place(FolderNode dir, LibraryState state, IReadOnlyList<string?> names, string? anchor, bool after, List<FileInfo>? children)
     {
+        var placed = names.OfType<string>().ToList();
         var order = state.OrderOf(dir.Relative)?.ToList() ?? [];
         if (children is not null)
         {
@@ -88,9 +89,9 @@ public static class FolderRows
             sorted.Sort(HandOrder(dir, state));
             order.AddRange(sorted.Select(f => f.Name).Where(n => !order.Contains(n, StringComparer.OrdinalIgnoreCase)));
         }
-        order.RemoveAll(n => names.Contains(n, StringComparer.OrdinalIgnoreCase));
+        order.RemoveAll(n => placed.Contains(n, StringComparer.OrdinalIgnoreCase));
         var at = string.IsNullOrEmpty(anchor) ? -1 : order.FindIndex(n => n.Equals(anchor, StringComparison.OrdinalIgnoreCase));
-        order.InsertRange(at < 0 ? order.Count : after ? at + 1 : at, names);
+        order.InsertRange(at < 0 ? order.Count : after ? at + 1 : at, placed);
         state.SetOrder(dir.Relative, order);
     }
 }

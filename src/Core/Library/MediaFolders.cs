@@ -6,7 +6,7 @@ namespace AX.Shot;
 public static class MediaFolders
 {
     /// <summary>목록에 드는 영상 확장자.</summary>
-    public static IReadOnlySet<string> VideoExtensions { get; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+    private static readonly HashSet<string> VideoExtensions = new(StringComparer.OrdinalIgnoreCase)
         { ".mp4", ".webm", ".mkv", ".mov", ".avi", ".wmv", ".m4v" };
 
     private static readonly string[] Companions = [".srt", ".vtt", ".ass"];

@@ -20,7 +20,7 @@ public sealed record ShotViewOptions
     /// <summary>종류 이름 — 그림, 영상, 캔버스.</summary>
     public static IReadOnlyList<string> KindNames { get; } = ["image", "video", "canvas"];
     /// <summary>설명 줄에 넣을 수 있는 것 — 해상도(재생 시간), 용량, 형식.</summary>
-    public static IReadOnlyList<string> FieldNames { get; } = ["size", "bytes", "format"];
+    private static readonly string[] FieldNames = ["size", "bytes", "format"];
     public static ShotViewOptions Defaults { get; } = new();
 
     public const double TileMin = 96, TileMax = 360, RowMin = 28, RowMax = 128;
