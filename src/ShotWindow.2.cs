@@ -352,7 +352,7 @@ public partial class ShotWindow : Window
     private void PickPlaying()
     {
         HashSet<ShotItem> want = new();
-        bool eligible = _view.Mode == ShotViewMode.List && _view.Play != ShotPlayMode.Off
+        bool eligible = _view.Mode == ShotViewMode.Tiles && _view.Play != ShotPlayMode.Off
             && Editor.Visibility != Visibility.Visible
             && WindowState != WindowState.Minimized
             && IsVisible;

@@ -151,6 +151,14 @@ public sealed class DocumentTests : IDisposable
     }
 
     [Fact]
+    public void WriteAtomicMakesAMissingFolder()
+    {
+        var target = Path.Combine(_dir, "2026-12-10", "a.png");
+        ShotFile.WriteAtomic(target, [1], replace: true);
+        Assert.Equal([1], File.ReadAllBytes(target));
+    }
+
+    [Fact]
     public void RecoveryIsWrittenAndFoundByPending()
     {
         var recovery = new ShotRecovery(Path.Combine(_dir, "recovery"));

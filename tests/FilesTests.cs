@@ -150,6 +150,6 @@ public sealed class FilesTests : IDisposable
         var path = await drop.SaveImageAsync(_dir, CancellationToken.None);
         Assert.EndsWith(".png", path);
         Assert.Equal(5, new FileInfo(path).Length);
-        await Assert.ThrowsAsync<InvalidDataException>(() => EVRARO.WebDrop.Parse("data:image/png;base64,AAAA", null)!.SaveImageAsync(_dir, CancellationToken.None));
+        await Assert.ThrowsAsync<IOException>(() => EVRARO.WebDrop.Parse("data:image/png;base64,AAAA", null)!.SaveImageAsync(_dir, CancellationToken.None));
     }
 }

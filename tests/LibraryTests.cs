@@ -137,6 +137,15 @@ public sealed class LibraryTests : IDisposable
     }
 
     [Fact]
+    public void HiddenColumnsGetNoWidth()
+    {
+        var look = new ShotLook();
+        look.Apply(ShotViewOptions.Defaults with { Hidden = new HashSet<string> { "date" } });
+        Assert.Equal(0, look.Columns["date"]);
+        Assert.Equal(70, look.Columns["kind"]);
+    }
+
+    [Fact]
     public void ScrubSettingRidesOnTheViewText()
     {
         Assert.False(ScrubSetting.Read(ScrubSetting.With("mode=list", false)));

@@ -334,7 +334,7 @@ public partial class ShotWindow
 
     private void DbxCopyPaths() => CopyPaths(FolderTree.SelectedItems.OfType<FolderRowItem>().Select(r => r.FullPath));
 
-    private void DbxNewFolderAt(string path) => NewFolder(_scan?.Find(path));
+    private void DbxNewFolderAt(string path) => NewFolder(_scan?.Find(_state?.RelativeOf(path)));
 
     /// <summary>트리 줄에 붙이기 — 파일 줄이면 그 파일이 든 폴더로.</summary>
     private Task DbxPasteInto(string path)

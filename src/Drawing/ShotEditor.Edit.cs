@@ -13,6 +13,8 @@ public partial class ShotEditor
     const string ClipFormat = "AXI.Shot.Elements";
     const int MaxSide = 16384;
     Box? _crop;
+    /// <summary>보드에서 자르는 그림 요소 · null 이면 문서 자르기</summary>
+    string? _cropImage;
 
     public bool HasArea => _area != null;
     /// <summary>마지막으로 잘라 낸 자리 · ApplyCrop 이 보기를 옮길 때 쓴다</summary>
@@ -125,6 +127,7 @@ public partial class ShotEditor
 
     public void DeleteSelection()
     {
+        if (HasArea) { DeleteArea(); return; }
         if (Session is not { Selection.Count: > 0 } s) return;
         var picked = Expanded(s).Where(e => !e.Locked).Select(e => e.Id).ToList();
         if (picked.Count == 0) { Notice?.Invoke("잠긴 도형은 지우지 않습니다"); return; }
@@ -287,6 +290,7 @@ public partial class ShotEditor
     public void EndImageCrop()
     {
         _crop = null;
+        _cropImage = null;
         if (Session is { } s) s.Image = ImageCrop.State.None;
         _canvas.InvalidateVisual();
     }
@@ -330,15 +334,40 @@ public partial class ShotEditor
     void SetCrop(Box box)
     {
         if (Session is not { } s) return;
-        var limit = s.Scene.Frame;
+        var limit = s.Scene.Find(_cropImage) is { } image ? ShotGeometry.Bounds(image) : s.Scene.Frame;
         var x0 = Math.Max(limit.X, box.X);
         var y0 = Math.Max(limit.Y, box.Y);
         var cut = RoundBox(new Rect(x0, y0, Math.Max(0, Math.Min(limit.Right, box.Right) - x0), Math.Max(0, Math.Min(limit.Bottom, box.Bottom) - y0)));
         _crop = cut.Width >= 1 && cut.Height >= 1 ? cut : null;
         s.Image = _crop is null ? ImageCrop.State.None : ImageCrop.State.Proposed;
-        if (_crop is { } c) Notice?.Invoke($"자르기 · {c.Width:0} × {c.Height:0} · Enter 로 새 파일");
+        if (_crop is { } c) Notice?.Invoke($"자르기 · {c.Width:0} × {c.Height:0} · Enter 로 " + (_cropImage is null ? "새 파일" : "그림 자르기"));
         _canvas.InvalidateVisual();
         SelectionChanged?.Invoke();
+    }
+
+    /// <summary>보드의 그림 하나를 자르기 시작한다(두 번 누르기) · 끌어서 자리를 정하고 Enter</summary>
+    void CropImage(ShotElement image)
+    {
+        PickTool(ShotTool.Crop);
+        _cropImage = image.Id;
+        SetCrop(ShotGeometry.Bounds(image));
+    }
+
+    /// <summary>자를 자리만 남긴 새 그림으로 그림 요소를 바꾼다</summary>
+    void ApplyImageCrop()
+    {
+        if (Session is { } s && s.Scene.Find(_cropImage) is { Width: > 0, Height: > 0 } e && s.Scene.FileOf(e) is { } file && _crop is { } c)
+        {
+            var bitmap = ShotPainter.DecodePng(file.Bytes);
+            double sx = bitmap.PixelWidth / e.Width, sy = bitmap.PixelHeight / e.Height;
+            int x = Math.Clamp((int)Math.Round((c.X - e.X) * sx), 0, bitmap.PixelWidth - 1), y = Math.Clamp((int)Math.Round((c.Y - e.Y) * sy), 0, bitmap.PixelHeight - 1);
+            var cut = new CroppedBitmap(bitmap, new Int32Rect(x, y, Math.Clamp((int)Math.Round(c.Width * sx), 1, bitmap.PixelWidth - x), Math.Clamp((int)Math.Round(c.Height * sy), 1, bitmap.PixelHeight - y)));
+            var made = ShotImageFile.Create(ShotPainter.EncodePng(cut), "image/png", cut.PixelWidth, cut.PixelHeight);
+            s.Do(scene => Pruned(ShotEdits.Replace(scene with { Files = scene.Files.SetItem(made.Id, made) },
+                [e.Touched() with { FileId = made.Id, X = c.X, Y = c.Y, Width = c.Width, Height = c.Height }])));
+        }
+        EndImageCrop();
+        PickTool(ShotTool.Move);
     }
 
     /// <summary>틀 도구 · 그림은 저장 틀을 그 자리로, 보드는 틀 요소를 놓는다</summary>
@@ -519,6 +548,19 @@ public partial class ShotEditor
         });
         Select(made);
         if (ShotSession.AutoFrame && clip.Elements.Any(e => e.Kind == ShotKind.Image)) FitFrameToImages();
+    }
+
+    /// <summary>끌어다 놓은 그림 파일(없으면 그림 데이터)을 놓은 자리에 그림 레이어로</summary>
+    void OnDrop(object sender, DragEventArgs e)
+    {
+        var at = _canvas.ToScene(e.GetPosition(_canvas));
+        try
+        {
+            var files = e.Data.GetData(DataFormats.FileDrop) as string[];
+            foreach (var png in files?.Select(File.ReadAllBytes) ?? ImagesIn(e.Data)) PlaceImage(png, at);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Notice?.Invoke("그림을 읽지 못했습니다 · " + ex.Message); }
+        e.Handled = true;
     }
 
     void PlaceImageFile(Vec2 at)

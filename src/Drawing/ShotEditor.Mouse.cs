@@ -54,6 +54,7 @@ public partial class ShotEditor
                 }
                 var hit = ShotPick.At(s.Scene, p, slack, s.Selection);
                 if (hit is { Kind: ShotKind.Text } && e.ClickCount == 2) { EditText(hit); return; }
+                if (hit is { Kind: ShotKind.Image, Rotation: 0, Locked: false } && e.ClickCount == 2 && s.Scene.IsBoard) { CropImage(hit); return; }
                 if (hit == null)
                 {
                     if (Keyboard.Modifiers != ModifierKeys.Shift) Select([]);

@@ -26,6 +26,9 @@ public partial class ShotEditor
         canvas.MouseLeftButtonUp += OnUp;
         canvas.LostMouseCapture += (_, _) => EndDrag();
         canvas.ViewChanged += PlaceTextBox;
+        canvas.AllowDrop = true;
+        canvas.DragOver += (_, e) => { e.Effects = DragDropEffects.Copy; e.Handled = true; };
+        canvas.Drop += OnDrop;
         PickTool(ShotTool.Move);
     }
 
@@ -96,8 +99,15 @@ public partial class ShotEditor
         _crop = null;
         CropSource = null;
         CurrentLayers = null;
+        if (Session is { } s) s.Changed += OnSceneChanged;
         _canvas.InvalidateVisual();
         SelectionChanged?.Invoke();
+    }
+
+    /// <summary>세션이 밖(레이어 칸·메뉴)에서 바뀌어도 속성·레이어 칸이 따라가게 · 끄는 중에는 끝날 때 한 번</summary>
+    void OnSceneChanged(ShotChange change)
+    {
+        if (_drag == Drag.None) SelectionChanged?.Invoke();
     }
 
     /// <summary>세션이 떨어지기 전 · 쓰던 글자를 넣고 자르기를 끝낸다</summary>
@@ -105,6 +115,7 @@ public partial class ShotEditor
     {
         CommitText();
         EndDrag();
+        if (Session is { } s) s.Changed -= OnSceneChanged;
         EndImageCrop();
         _area = null;
         CurrentLayers = null;
@@ -206,6 +217,7 @@ public partial class ShotEditor
                 case Key.D: ResetColors(); return true;
                 case Key.X: SwapColors(); return true;
                 case Key.Delete or Key.Back: if (HasArea) DeleteArea(); else DeleteSelection(); return true;
+                case Key.Enter when _cropImage != null: ApplyImageCrop(); return true;
                 case Key.Enter when CanApplyCrop: CropApplyRequested?.Invoke(); return true;
                 case Key.Escape: Escape(); return true;
                 case Key.OemOpenBrackets or Key.OemCloseBrackets: BrushStep(key == Key.OemCloseBrackets ? 1 : -1); return true;
@@ -220,6 +232,7 @@ public partial class ShotEditor
         }
         if (shift && ToolKey(key, true) is { } shifted) { PickTool(shifted); return true; }
         if (shift && key is Key.S or Key.G) { ColorPopupRequested?.Invoke(key == Key.S); return true; }
+        if (shift && key == Key.D1) { _canvas.FitLayer(); return true; }
         if (shift && key == Key.H) { FlipSelection(KeyMemory.Flip.Horizontal); return true; }
         if (shift && key == Key.V) { FlipSelection(KeyMemory.Flip.Vertical); return true; }
         if (mods == (ModifierKeys.Shift | ModifierKeys.Alt) && key == Key.C) { CopyImage(); return true; }
@@ -231,6 +244,7 @@ public partial class ShotEditor
             Key.Z => Undo, Key.Y => Redo, Key.C => CopySelection, Key.X => CutSelection, Key.V => PasteClipboard,
             Key.A => SelectAll, Key.D => HasArea ? SelectNone : DuplicateSelection, Key.G => Group, Key.J => LayerViaCopy,
             Key.S => () => SaveRequested?.Invoke(), Key.OemOpenBrackets => SendBackward, Key.OemCloseBrackets => BringForward,
+            Key.OemPlus or Key.Add => () => ZoomBy(2), Key.OemMinus or Key.Subtract => () => ZoomBy(0.5), Key.D0 or Key.NumPad0 => _canvas.ActualSize,
             _ => null,
         } : ctrlShift ? key switch
         {

@@ -28,10 +28,10 @@ public static partial class ShotPainter
 
     public static Color ToColor(ShotColor c) => Color.FromArgb((byte)(c.Argb >> 24), (byte)(c.Argb >> 16), (byte)(c.Argb >> 8), (byte)c.Argb);
 
-    /// <summary>PNG 바이트를 굳힌 그림으로 푼다</summary>
-    public static BitmapSource DecodePng(byte[] png)
+    /// <summary>PNG 바이트를 굳힌 그림으로 푼다 · 바탕 없는 보드(null)는 1×1 빈 그림</summary>
+    public static BitmapSource DecodePng(byte[]? png)
     {
-        using var stream = new MemoryStream(png);
+        using var stream = new MemoryStream(png ?? PngChunks.Blank(1, 1));
         var frame = BitmapDecoder.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad).Frames[0];
         BitmapSource image = frame.DpiX is > 95 and < 97 ? frame : Rescale96(frame);
         image.Freeze();

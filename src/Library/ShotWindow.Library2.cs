@@ -11,8 +11,8 @@ public partial class ShotWindow
     private ShotPlace? CurrentPlace => _chosenPlace ?? Places.SelectedItem as ShotPlace
         ?? (_scan is { } scan ? PlaceFor(_shownFolder is { } shown ? scan.Find(shown) ?? scan.Tree : scan.Tree) : null);
 
-    /// <summary>갤러리 칸이 되는 파일 — 그림과 영상.</summary>
-    private static bool IsImagePath(string? path) => Extensions.Contains(Path.GetExtension(path ?? "").ToLowerInvariant()) || IsVideoPath(path ?? "");
+    /// <summary>갤러리 칸이 되는 파일 — 그림, 영상, 캔버스.</summary>
+    private static bool IsImagePath(string? path) => Extensions.Contains(Path.GetExtension(path ?? "").ToLowerInvariant()) || IsVideoPath(path ?? "") || ShotBoards.IsBoardFile(path);
 
     /// <summary>라이브러리에 드는 파일 — 그림, 영상, 캔버스.</summary>
     private bool IsListed(string path) => IsImagePath(path) || ShotBoards.IsBoardFile(path);
@@ -29,6 +29,7 @@ public partial class ShotWindow
         _scanCancel?.Cancel();
         var cancel = _scanCancel = new CancellationTokenSource();
         _scanPending = true;
+        var said = StatusText.Text;
         LibraryScan scan;
         try
         {
@@ -38,6 +39,7 @@ public partial class ShotWindow
         catch (OperationCanceledException) { return; }
         if (generation != _reloadGeneration) return;
         _scanPending = false;
+        var note = status ?? (StatusText.Text != said ? StatusText.Text : null); // 훑는 사이 적힌 알림은 칸 수로 덮지 않는다
         _scan = scan;
         _files = scan.Files.Where(f => IsImagePath(f.FullName)).ToList();
         _boardFiles = ShotBoards.Boards(scan.Files.Where(f => ShotBoards.IsBoardFile(f.FullName))).ToList();
@@ -45,14 +47,14 @@ public partial class ShotWindow
         BuildPlaces();
         ShowPlace(select);
         ProbeUnknown();
-        if (!Directory.Exists(root)) OfferMissingRoot();
-        else if (status is not null) StatusText.Text = status;
         if (_touchedWhileScanning.Count > 0)
         {
             var touched = _touchedWhileScanning.ToList();
             _touchedWhileScanning.Clear();
             Refresh(touched.Where(IsListed).ToList());
         }
+        if (!Directory.Exists(root)) OfferMissingRoot();
+        else if (note is not null) StatusText.Text = note;
         ScanFinished();
     }
 
@@ -65,7 +67,7 @@ public partial class ShotWindow
         Gallery.ItemsSource ??= _items;
         var place = CurrentPlace;
         var selected = Gallery.SelectedItems.OfType<ShotItem>().Select(i => i.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var items = _files.Concat(_boardFiles)
+        var items = _files
             .Where(f => (place is null || place.Filter(f)) && Passes(f))
             .Select(f => _byKey.TryGetValue(KeyOf(f), out var known) ? known : NewItem(f))
             .ToList();

@@ -109,7 +109,7 @@ public sealed class ThumbLoader : IDisposable
             {
                 (int Width, int Height) size;
                 picture = ShotBoards.IsBoardFile(path) ? Board(path, width, out size) : Decode(path, width, out size);
-                if (meta is null)
+                if (meta is not { Width: > 0 })
                 {
                     meta = new ThumbCache.Meta(size.Width, size.Height, path.EndsWith(".png", StringComparison.OrdinalIgnoreCase) && ShotFile.ProbePng(path).Edited);
                     _cache.Note(key, meta.Value);

@@ -34,6 +34,7 @@ public static class ShotSnipper
         var window = Build();
         _pick = new();
         _from = null;
+        _area = default;
         _shot.Source = screen;
         _veil.Data = Veil(Rect.Empty);
         _frame.Visibility = _size.Visibility = Visibility.Collapsed;

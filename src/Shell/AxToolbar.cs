@@ -14,9 +14,9 @@ public static class AxToolbar
         var item = new MenuItem { Header = header, InputGestureText = shortcut ?? "", IsChecked = check == true };
         if (icon is not null)
         {
-            var glyph = new Glyph { Width = 14, Height = 14, Stretch = Stretch.Uniform };
+            var glyph = new Glyph { Width = 14, Height = 14 };
             glyph.SetResourceReference(Glyph.DataProperty, icon);
-            glyph.SetResourceReference(Shape.FillProperty, "EdIcon");
+            glyph.SetResourceReference(System.Windows.FrameworkElement.StyleProperty, "Icon");
             item.Icon = glyph;
         }
         item.Click += (_, e) => { if (ReferenceEquals(e.OriginalSource, item)) run(); };

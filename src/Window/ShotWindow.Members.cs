@@ -63,7 +63,7 @@ public partial class ShotWindow
     private ThumbPanel? _panel;
     private TreeFlowPanel? _treePanel;
     private ItemsPanelTemplate? _tilesPanel;
-    private readonly ItemsPanelTemplate _rowsPanel = new(new FrameworkElementFactory(typeof(VirtualizingStackPanel)));
+    private readonly ItemsPanelTemplate _rowsPanel = RowsPanel();
     private readonly ObservableCollection<FolderRowItem> _treeRows = [];
     private readonly ObservableCollection<ShotItem> _items = [];
     private readonly Dictionary<string, ShotItem> _byKey = new(StringComparer.OrdinalIgnoreCase);
@@ -262,7 +262,7 @@ public partial class ShotWindow
         brush.Freeze();
         return brush;
     }
-    private static readonly Brush LockOnBrush = Paint(0xF2, 0xA9, 0x3B);
+    private static readonly Brush LockOnBrush = MakeLockBrush();
     private static readonly Brush AdjText = Paint(0xE6, 0xE6, 0xE3);
     private static readonly Brush AdjLabel = Paint(0x9A, 0x9A, 0x96);
     private static readonly Brush AdjDim = Paint(0x6E, 0x6E, 0x6B);
@@ -339,11 +339,12 @@ public partial class ShotWindow
     private IInputElement ImageView => Board;
     private bool AdjustOpen => _adjust != null;
     private bool ElementSelected => Editing() && _session!.Selected.Count > 0;
-    private bool CopyingImage => !Editing() || (_session!.Selected.Count == 0 && _session.Selection == null);
+    private bool CopyingImage => !Editing() || (_session!.Selected.Count == 0 && _editor?.HasArea != true);
     private bool CanFitBoard => _session != null && Editor.Visibility == Visibility.Visible;
     private bool CanMergeSelection => _session is { } s && SelectedMergeable(s) is not null;
     private bool CanMergeVisible => _session is { } s && VisibleMergeable(s.Scene) is { Count: >= 2 };
-    private const string LockKeyText = "Ctrl+Shift+L";
+    /// <summary>창 잠금 키 · Ctrl+Shift+L 은 레이어 잠금이 쓴다</summary>
+    private const string LockKeyText = "Ctrl+Alt+L";
     private static readonly ShotViewOptions TreeDefaults = ShotViewOptions.Defaults with { Mode = ShotViewMode.List, RowSize = LayerRowHeight };
     /// <summary>그림으로 여는 파일의 확장자.</summary>
     private static readonly HashSet<string> Extensions = [".png", ".jpg", ".jpeg", ".bmp", ".gif", ".webp", ".tif", ".tiff"];

@@ -19,7 +19,16 @@ public partial class ShotWindow
         HookFrame();
         HookSend();
         RestoreInspectorSize();
+        if (ShotHost.Shot.ShotSideWidth is double side) SideColumn.Width = new(Math.Clamp(side, SideColumn.MinWidth, SideColumn.MaxWidth));
+        ShowSidePanel(ShotHost.Shot.ShotSideOpen ?? true);
+        ShowInspector(ShotHost.Shot.ShotInspectorOpen ?? true);
         ShowCaptureToggles();
+        // 갤러리 칸을 두 번 누르면 연다 — 별점 칸은 빼고(칸의 풍선 도움말이 약속한다)
+        Gallery.MouseDoubleClick += (_, e) =>
+        {
+            if (e.ChangedButton == System.Windows.Input.MouseButton.Left && e.OriginalSource is System.Windows.DependencyObject d && FindAncestor<StarRating>(d) is null && ItemAt(d) is { } item)
+                OpenEditor(item.Path);
+        };
         LockButton.Click += (_, _) => OnLockToggled();
         CaptureBar.SizeChanged += (_, _) => FitEditorBar();
         Editor.IsVisibleChanged += (_, _) => FitEditorBar();

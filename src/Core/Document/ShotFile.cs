@@ -221,6 +221,7 @@ public static class ShotFile
     {
         var full = Path.GetFullPath(target);
         if (!replace && File.Exists(full)) throw new IOException("같은 이름의 파일이 이미 있습니다: " + Path.GetFileName(full));
+        Directory.CreateDirectory(Path.GetDirectoryName(full)!);   // 저장 끄기로 찍은 날은 날짜 폴더가 아직 없다
         var temp = Path.Combine(Path.GetDirectoryName(full)!, "." + Path.GetFileName(full) + "." + Guid.NewGuid().ToString("N")[..8] + ".tmp");
         try
         {

@@ -45,7 +45,7 @@ public sealed partial class WebDrop(IReadOnlyList<string> images, string? page)
     {
         var source = Images.FirstOrDefault() ?? throw new IOException("받을 그림이 없습니다");
         var (bytes, name) = await Fetch(source, token);
-        var ext = Extension(bytes) ?? throw new InvalidDataException("그림 파일이 아닙니다");
+        var ext = Extension(bytes) ?? throw new IOException("그림 파일이 아닙니다");
         var stem = new string(Path.GetFileNameWithoutExtension(name ?? "").Where(c => !Path.GetInvalidFileNameChars().Contains(c)).ToArray()).Trim();
         if (stem.Length == 0) stem = $"웹 그림 {DateTime.Now:yyyy-MM-dd HHmmss}";
         Directory.CreateDirectory(folder);
@@ -59,7 +59,7 @@ public sealed partial class WebDrop(IReadOnlyList<string> images, string? page)
         if (source.StartsWith("data:", StringComparison.OrdinalIgnoreCase))
         {
             var comma = source.IndexOf(',');
-            if (comma < 0) throw new InvalidDataException("data: 주소가 올바르지 않습니다");
+            if (comma < 0) throw new IOException("data: 주소가 올바르지 않습니다");
             var body = source[(comma + 1)..];
             return (source[..comma].EndsWith(";base64", StringComparison.OrdinalIgnoreCase)
                 ? Convert.FromBase64String(body) : Encoding.UTF8.GetBytes(Uri.UnescapeDataString(body)), null);

@@ -12,6 +12,8 @@ public sealed class ShotLook : INotifyPropertyChanged
     public double ListThumbWidth => RowHeight * 1.5;
     /// <summary>칸 아래 설명 줄을 보인다 — 썸네일만이면 거짓.</summary>
     public bool ShowsInfo { get; private set; } = true;
+    /// <summary>칼럼 보기의 열 폭 — 숨긴 열은 0.</summary>
+    public IReadOnlyDictionary<string, double> Columns { get; private set; } = ColumnWidths(new HashSet<string>());
 
     public event PropertyChangedEventHandler? PropertyChanged;
 
@@ -22,7 +24,13 @@ public sealed class ShotLook : INotifyPropertyChanged
         if (TileWidth != view.TileSize) { TileWidth = view.TileSize; Changed(nameof(TileWidth)); }
         if (RowHeight != rows) { RowHeight = rows; Changed(nameof(RowHeight)); Changed(nameof(ListThumbWidth)); }
         if (ShowsInfo != (view.Info != "none")) { ShowsInfo = !ShowsInfo; Changed(nameof(ShowsInfo)); }
+        var columns = ColumnWidths(view.Hidden);
+        if (!columns.SequenceEqual(Columns)) { Columns = columns; Changed(nameof(Columns)); }
     }
+
+    private static Dictionary<string, double> ColumnWidths(IReadOnlySet<string> hidden)
+        => new[] { ("date", 130d), ("kind", 70d), ("bytes", 80d), ("pixels", 100d), ("rating", 80d) }
+            .ToDictionary(c => c.Item1, c => hidden.Contains(c.Item1) ? 0 : c.Item2);
 
     private void Changed(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 }

@@ -69,6 +69,9 @@ public sealed partial class ShotSettings
     public bool ShotMaximized => _state.ShotMaximized;
     public string? ShotView => _state.ShotView;
     public string? ShotTreeView => _state.ShotTreeView;
+    public bool? ShotSideOpen => _state.ShotSideOpen;
+    public double? ShotSideWidth => _state.ShotSideWidth;
+    public bool? ShotInspectorOpen => _state.ShotInspectorOpen;
     public double? ShotInspectorWidth => _state.ShotInspectorWidth;
     public double? ShotLayersHeight => _state.ShotLayersHeight;
     public bool ShotColorDockClosed => _state.ShotColorDockClosed;

@@ -279,7 +279,7 @@ public partial class ShotWindow
          _relayout.Tick += (_, _) =>
          {
             _relayout.Stop();
-            _panel?.InvalidateArrange();
+            (_panel ??= FindPanel(Gallery))?.InvalidateArrange();
          };
       }
       if (!_relayout.IsEnabled)
