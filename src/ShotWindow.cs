@@ -299,7 +299,7 @@ public partial class ShotWindow : Window
     /// <summary>The view one folder row stands for.</summary>
     private ShotPlace PlaceFor(FolderNode node)
     {
-        var deep = node.IsRoot || _view.Deep || node.Children.Count > 0;
+        var deep = node.IsRoot || _view.Deep || node.Count == 0; // 제 파일이 없는 폴더만 늘 아래까지
         var full = node.FullPath;
         return new ShotPlace(
             "dir:" + node.Relative,

@@ -179,8 +179,8 @@ public sealed class DocumentTests : IDisposable
     {
         var original = Path.Combine(_dir, "shot.png");
         File.WriteAllBytes(original, [1]);
-        File.WriteAllBytes(Path.Combine(_dir, "shot 자름.png"), [2]);
-        Assert.Equal(Path.Combine(_dir, "shot 자름 (2).png"), ShotFile.CropPath(original));
+        File.WriteAllBytes(Path.Combine(_dir, "shot_crop.png"), [2]);
+        Assert.Equal(Path.Combine(_dir, "shot_crop (2).png"), ShotFile.CropPath(original));
     }
 
     [Fact]

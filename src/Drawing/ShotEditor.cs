@@ -27,7 +27,11 @@ public partial class ShotEditor
         canvas.LostMouseCapture += (_, _) => EndDrag();
         canvas.ViewChanged += PlaceTextBox;
         canvas.AllowDrop = true;
-        canvas.DragOver += (_, e) => { e.Effects = DragDropEffects.Copy; e.Handled = true; };
+        canvas.DragOver += (_, e) =>
+        {
+            e.Effects = new[] { DataFormats.FileDrop, "PNG", DataFormats.Bitmap }.Any(e.Data.GetDataPresent) ? DragDropEffects.Copy : DragDropEffects.None;
+            e.Handled = true;
+        };
         canvas.Drop += OnDrop;
         PickTool(ShotTool.Move);
     }

@@ -39,7 +39,7 @@ public partial class ShotWindow
         catch (OperationCanceledException) { return; }
         if (generation != _reloadGeneration) return;
         _scanPending = false;
-        var note = status ?? (StatusText.Text != said ? StatusText.Text : null); // 훑는 사이 적힌 알림은 칸 수로 덮지 않는다
+        var note = status ?? (StatusText.Text != said && StatusText.Text != _counted ? StatusText.Text : null); // 훑는 사이 적힌 알림은 칸 수로 덮지 않는다
         _scan = scan;
         _files = scan.Files.Where(f => IsImagePath(f.FullName)).ToList();
         _boardFiles = ShotBoards.Boards(scan.Files.Where(f => ShotBoards.IsBoardFile(f.FullName))).ToList();
@@ -53,7 +53,7 @@ public partial class ShotWindow
             _touchedWhileScanning.Clear();
             Refresh(touched.Where(IsListed).ToList());
         }
-        if (!Directory.Exists(root)) OfferMissingRoot();
+        if (!Directory.Exists(root)) { if (!ShotHost.Shot.FirstRun) OfferMissingRoot(); } // 처음 켠 날은 아직 폴더가 없을 뿐이다
         else if (note is not null) StatusText.Text = note;
         ScanFinished();
     }
@@ -112,7 +112,9 @@ public partial class ShotWindow
 
     /// <summary>상태 줄에 지금 자리와 칸 수를 적는다.</summary>
     private void ShowCount()
-        => StatusText.Text = (CurrentPlace?.Label is { Length: > 0 } label ? label + " · " : "") + $"{_items.Count}장";
+        => StatusText.Text = _counted = (CurrentPlace?.Label is { Length: > 0 } label ? label + " · " : "") + $"{_items.Count}장";
+
+    private string? _counted;
 
     /// <summary>여럿 골랐으면 고른 수를, 아니면 칸 수를 적는다.</summary>
     private void ShowSelectionCount()

@@ -39,7 +39,8 @@ public sealed class ThumbPanel : VirtualScrollPanel
     protected override void Plan(IReadOnlyList<object> items, double width)
     {
         _ratios = Ratios(items);
-        Layout = MasonryLayout.For(_ratios, width, ShotItem.View.TileSize, Gap, ShotItem.View.Info == "none" ? 0 : Caption);
+        Layout = MasonryLayout.For(ShotItem.View.Grid ? [.. _ratios.Select(_ => 0d)] : _ratios, width, // 모눈이면 모두 16:9
+            ShotItem.View.TileSize, Gap, ShotItem.View.Info == "none" ? 0 : Caption);
     }
 
     /// <summary>칸의 비가 알려져 배치가 낡았으면 다시 잰다.</summary>

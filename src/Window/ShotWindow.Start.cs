@@ -23,6 +23,8 @@ public partial class ShotWindow
         ShowSidePanel(ShotHost.Shot.ShotSideOpen ?? true);
         ShowInspector(ShotHost.Shot.ShotInspectorOpen ?? true);
         ShowCaptureToggles();
+        // 설정 창이나 다른 도구가 저장 폴더를 바꾸면 보이는 창도 새 폴더를 훑는다
+        ShotHost.Common.Changed += () => Dispatcher.BeginInvoke(() => { if (IsVisible && !_scanPending && _scan != null && !SamePath(_scan.Root, SaveFolder)) { _shownFolder = null; Reload(); OpenStartView(); } });
         // 갤러리 칸을 두 번 누르면 연다 — 별점 칸은 빼고(칸의 풍선 도움말이 약속한다)
         Gallery.MouseDoubleClick += (_, e) =>
         {

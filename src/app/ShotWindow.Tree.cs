@@ -231,7 +231,7 @@ public partial class ShotWindow
     /// <summary>보기 설정을 바꾸고 바뀐 것에 따라 항목과 목록을 고친다.</summary>
     private void SetView(ShotViewOptions next)
     {
-        if (next == _view) return;
+        if (next == _view) { ApplyView(save: false, remode: false); return; } // 눌러 꺼진 단추를 설정대로 되돌린다
 
         var infoChanged = next.Info != _view.Info || !next.InfoFields.SetEquals(_view.InfoFields);
         var orderChanged = next.Sort != _view.Sort || next.Descending != _view.Descending

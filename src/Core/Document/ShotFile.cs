@@ -200,8 +200,8 @@ public static class ShotFile
         return !File.Exists(png) || ProbePng(png).Edited ? png : FreeName(png, "");
     }
 
-    /// <summary>잘라 낸 그림의 새 파일 이름 — 원본 옆, 원본은 그대로.</summary>
-    public static string CropPath(string path) => FreeName(Path.ChangeExtension(path, ".png"), " 자름");
+    /// <summary>잘라 낸 그림의 새 파일 이름(이름_crop.png) — 원본 옆, 원본은 그대로.</summary>
+    public static string CropPath(string path) => FreeName(Path.ChangeExtension(path, ".png"), "_crop");
 
     /// <summary>path 옆에서 이름 뒤에 suffix 를 붙인, 아직 없는 파일 이름(있으면 (2), (3) …).</summary>
     public static string FreeName(string path, string suffix)

@@ -1,7 +1,7 @@
 namespace EVRARO.Shot;
 
-/// <summary>도형의 종류 · Rect·Speech·Mosaic 은 Rectangle·SpeechBubble·Redact 의 다른 이름.</summary>
-public enum ShotKind { Rectangle, Rect = Rectangle, RoundRect, Ellipse, Diamond, Triangle, Line, Arrow, Pencil, Highlighter, Draw, Text, SpeechBubble, Speech = SpeechBubble, Step, Redact, Mosaic = Redact, Image, Web, Frame }
+/// <summary>도형의 종류 · Rect·Mosaic 은 Rectangle·Redact 의 다른 이름.</summary>
+public enum ShotKind { Rectangle, Rect = Rectangle, RoundRect, Ellipse, Diamond, Triangle, Line, Arrow, Pencil, Highlighter, Draw, Text, Speech, SpeechBubble, Step, Redact, Mosaic = Redact, Image, Web, Frame }
 
 public enum ShotArrowhead { None, Arrow, Triangle, Circle, Bar }
 public enum ShotArrowType { Straight, Curved }

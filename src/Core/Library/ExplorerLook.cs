@@ -15,7 +15,7 @@ public static class ExplorerLook
         return count;
     }
 
-    /// <summary>펼치기 단추가 다음에 열어 둘 깊이 — 사슬이 다 열렸고 딴 폴더가 없으면 0(모두 접기), 아니면 사슬 전체.</summary>
+    /// <summary>펼치기 단추가 다음에 열어 둘 깊이 — 사슬이 다 열렸고 딴 폴더가 없으면 0(모두 접기), 아니면 한 단계 더.</summary>
     public static int NextFoldDepth(int total, int open, bool deeperExtra)
-        => open >= total && !deeperExtra ? 0 : total;
+        => open >= total && !deeperExtra ? 0 : Math.Min(open + 1, total);
 }
