@@ -115,7 +115,7 @@ public partial class ShotWindow : Window
         slider.ValueChanged += (_, e) =>
         {
             if (!slider.IsMouseCaptured && !slider.IsMouseOver) Show("");
-            if (editor == null || !slider.IsMouseCaptured) return;
+            if (editor == null || !slider.IsMouseCaptureWithin) return; // 끄는 것은 손잡이(Thumb)가 쥔다
             editor.ApplyStyle(s => restyle(s, slider.Value));
         };
         double last = value;
@@ -148,6 +148,7 @@ public partial class ShotWindow : Window
                 { RoutedEvent = UIElement.MouseLeftButtonDownEvent, Source = thumb });
                 show();
             }), handledEventsToo: true);
+        slider.LostMouseCapture += (_, _) => _sliding = false; // 손을 떼면 미뤄 둔 다시 세우기가 돈다
     }
 
     static void SaveStroke(double width, bool highlighter)
@@ -190,7 +191,7 @@ public partial class ShotWindow : Window
         slider.ValueChanged += (_, e) =>
         {
             if (!slider.IsMouseCaptured && !slider.IsMouseOver) Show("");
-            if (editor == null || !slider.IsMouseCaptured) return;
+            if (editor == null || !slider.IsMouseCaptureWithin) return;
             editor.StepSize = slider.Value;
         };
         double last = slider.Value;

@@ -76,7 +76,7 @@ public partial class ShotWindow
     private readonly List<string> _takenDuringScan = [];
     private readonly List<string> _takenWhileHidden = [];
     private readonly HashSet<string> _missingAsked = new(StringComparer.OrdinalIgnoreCase);
-    private readonly List<ShotItem> _live = [];
+    private readonly HashSet<ShotItem> _live = []; // 재생 중인 칸 — 같은 칸을 두 번 넣지 않는다
     private readonly Stack<FileOp> _fileUndo = new();
     private readonly List<CancellationTokenSource> _works = [];
     private CancellationTokenSource? _probe;
