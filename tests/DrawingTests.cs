@@ -51,6 +51,13 @@ public sealed class DrawingTests
     }
 
     [Fact]
+    public void AFrameOnTopLetsTheShapeInsideBePicked()
+    {
+        var frame = Rect("f", 0, 0, 150, 150) with { Kind = ShotKind.Frame };
+        Assert.Equal("a", ShotPick.At(Scene(Rect("a", 20, 20, 40, 40, true), frame), new Vec2(30, 30), 2, new HashSet<string>())!.Id);
+    }
+
+    [Fact]
     public void AContainedElementPicksItsContainer()
     {
         var text = new ShotElement { Id = "t", Kind = ShotKind.Text, X = 10, Y = 10, Width = 40, Height = 20, ContainerId = "a" };

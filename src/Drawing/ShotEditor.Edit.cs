@@ -339,7 +339,7 @@ public partial class ShotEditor
         var y0 = Math.Max(limit.Y, box.Y);
         var cut = RoundBox(new Rect(x0, y0, Math.Max(0, Math.Min(limit.Right, box.Right) - x0), Math.Max(0, Math.Min(limit.Bottom, box.Bottom) - y0)));
         _crop = cut.Width >= 1 && cut.Height >= 1 ? cut : null;
-        s.Image = _crop is null ? ImageCrop.State.None : ImageCrop.State.Proposed;
+        s.Image = _crop is null || _cropImage != null ? ImageCrop.State.None : ImageCrop.State.Proposed;   // 메뉴의 Apply Crop 은 문서 자르기(새 파일)만 · 보드 그림은 Enter
         if (_crop is { } c) Notice?.Invoke($"자르기 · {c.Width:0} × {c.Height:0} · Enter 로 " + (_cropImage is null ? "새 파일" : "그림 자르기"));
         _canvas.InvalidateVisual();
         SelectionChanged?.Invoke();

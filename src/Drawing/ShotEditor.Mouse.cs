@@ -194,7 +194,9 @@ public partial class ShotEditor
             ShotTool.Arrow => new ShotElement
             {
                 Id = "", Kind = ShotKind.Arrow, Points = [a, shift ? ShotPick.Snap45(a, b) : b],
-                Style = line.StartHead == ShotArrowhead.None && line.EndHead == ShotArrowhead.None ? line with { EndHead = ShotArrowhead.Arrow } : line,
+                // 도구 칸의 모양(직선·곡선)은 선 칸이 Edges 로 고른다(ShotWindow.Targets 가 화살표 도구를 선으로 본다)
+                Style = (line.StartHead == ShotArrowhead.None && line.EndHead == ShotArrowhead.None ? line with { EndHead = ShotArrowhead.Arrow } : line)
+                    with { ArrowType = line.Edges == ShotEdges.Round ? ShotArrowType.Curved : line.ArrowType },
             },
             ShotTool.Elbow => new ShotElement { Id = "", Kind = ShotKind.Line, Points = [.. ShotPick.Elbow(a, b)], Style = line with { Edges = ShotEdges.Sharp } },
             ShotTool.Mosaic => new ShotElement { Id = "", Kind = ShotKind.Redact, X = box.X, Y = box.Y, Width = box.Width, Height = box.Height, Style = Defaults },

@@ -104,7 +104,7 @@ public static partial class ShotPainter
             case ShotKind.Text: DrawText(dc, e, context.Zoom); break;
             case ShotKind.Step: DrawStep(dc, e, context.Steps.GetValueOrDefault(e.Id, 1), context.Zoom); break;
             case ShotKind.Image: DrawImage(dc, e, context); break;
-            case ShotKind.Redact or ShotKind.Mosaic: DrawRedact(dc, e, context.Base); break;
+            case ShotKind.Redact or ShotKind.Mosaic: DrawRedact(dc, e, context); break;
             case ShotKind.Web: DrawWeb(dc, e, context.Zoom); break;
             case ShotKind.Frame: DrawFrame(dc, e, context.Zoom); break;
             default: DrawShape(dc, e); break;
@@ -279,24 +279,16 @@ public static partial class ShotPainter
             dc.DrawRectangle(null, StrokePen(e.Style, e.Style.StrokeWidth), r);
     }
 
-    /// <summary>가리기 · 바탕의 그 자리를 모자이크나 흐림으로 덮는다 · 바탕이 없으면 회색 칸</summary>
-    static void DrawRedact(DrawingContext dc, ShotElement e, BitmapSource? under)
+    /// <summary>가리기 · 그 밑에 그려진 것(바탕과 아래 요소)의 그 자리를 모자이크나 흐림으로 덮는다</summary>
+    static void DrawRedact(DrawingContext dc, ShotElement e, PaintContext context)
     {
         var box = ShotGeometry.Bounds(e);
         var r = ToRect(box);
-        var source = new Int32Rect((int)Math.Max(0, Math.Floor(box.X)), (int)Math.Max(0, Math.Floor(box.Y)), 0, 0);
-        if (under != null)
-        {
-            source.Width = (int)Math.Min(under.PixelWidth - source.X, Math.Ceiling(box.Right) - source.X);
-            source.Height = (int)Math.Min(under.PixelHeight - source.Y, Math.Ceiling(box.Bottom) - source.Y);
-        }
-        if (under == null || source.Width <= 0 || source.Height <= 0)
-        {
-            DrawBlock(dc, e, Frozen(Color.FromRgb(0x80, 0x80, 0x80)));
-            return;
-        }
+        var source = new Int32Rect((int)Math.Floor(box.X), (int)Math.Floor(box.Y), (int)(Math.Ceiling(box.Right) - Math.Floor(box.X)), (int)(Math.Ceiling(box.Bottom) - Math.Floor(box.Y)));
+        if (source.Width <= 0 || source.Height <= 0) return;
+        var below = context.Scene with { Elements = [.. context.Scene.Elements.TakeWhile(x => x.Id != e.Id)] };
+        var part = Bake(below, below.IsBoard ? null : context.Base, new Box(source.X, source.Y, source.Width, source.Height), 1, context.Images);
         var strength = Math.Clamp(e.Style.EffectStrength <= 0 ? 12 : e.Style.EffectStrength, 2, 80);
-        var part = new CroppedBitmap(under, source);
         var small = new TransformedBitmap(part, new ScaleTransform(Math.Max(1, source.Width / strength) / source.Width, Math.Max(1, source.Height / strength) / source.Height));
         var blur = e.Style.Effect == ShotEffect.Blur;
         var group = new DrawingGroup();
@@ -320,7 +312,7 @@ public static partial class ShotPainter
     {
         var r = ToRect(new Box(e.X, e.Y, e.Width, e.Height));
         var fill = FillBrush(e.Style);
-        dc.DrawRectangle(fill ?? Brushes.White, new Pen(Frozen(Color.FromRgb(0xB0, 0xB0, 0xB0)), 1 / Math.Max(0.01, zoom)), r);
+        dc.DrawRectangle(fill, new Pen(Frozen(Color.FromRgb(0xB0, 0xB0, 0xB0)), 1 / Math.Max(0.01, zoom)), r);
         if (string.IsNullOrEmpty(e.Text)) return;
         var title = new FormattedText(e.Text, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight, Face, 12 / Math.Max(0.01, zoom),
             Frozen(Color.FromRgb(0x90, 0x90, 0x90)), Math.Max(1, zoom));
@@ -339,14 +331,14 @@ public static partial class ShotPainter
     }
 
     /// <summary>장면의 area 자리를 scale 배 그림으로 굳힌다</summary>
-    static BitmapSource Bake(ShotScene scene, BitmapSource? baseImage, Box area, double scale)
+    static BitmapSource Bake(ShotScene scene, BitmapSource? baseImage, Box area, double scale, Dictionary<string, BitmapSource>? images = null)
     {
         scale = Math.Min(scale, Math.Sqrt(MaxPixels / Math.Max(1, area.Width * area.Height)));
         var w = Math.Max(1, (int)Math.Ceiling(area.Width * scale));
         var h = Math.Max(1, (int)Math.Ceiling(area.Height * scale));
         var visual = new DrawingVisual();
         RenderOptions.SetBitmapScalingMode(visual, BitmapScalingMode.HighQuality);
-        var context = new PaintContext(baseImage, scene) { Zoom = scale };
+        var context = new PaintContext(baseImage, scene) { Zoom = scale, Images = images ?? [] };
         using (var dc = visual.RenderOpen())
         {
             dc.PushTransform(new ScaleTransform(scale, scale));
@@ -404,22 +396,29 @@ public static partial class ShotPainter
         return brush;
     }
 
-    /// <summary>손그림 · 거칠기만큼 윤곽의 점을 요소마다 같은 무늬로 흔든다</summary>
+    /// <summary>손그림 · 윤곽을 16px 남짓마다 점으로 고르고 거칠기만큼 흔든다 · 요소 id 로 씨앗을 삼아 늘 같은 무늬</summary>
     static Geometry Rough(Geometry g, int roughness, string seed, double width)
     {
         if (roughness <= 0) return g;
-        var random = new Random(seed.GetHashCode(StringComparison.Ordinal));
-        var amount = roughness * Math.Max(1, width * 0.4);
+        var random = new Random(seed.Aggregate(17, (h, c) => h * 31 + c));   // string.GetHashCode 는 실행마다 바뀐다
+        var amount = roughness * Math.Max(2, width * 0.5);
+        Point Shake(Point p) => new(p.X + (random.NextDouble() - 0.5) * amount, p.Y + (random.NextDouble() - 0.5) * amount);
         var result = new PathGeometry();
         foreach (var figure in g.GetFlattenedPathGeometry(0.5, ToleranceType.Absolute).Figures)
         {
-            var points = figure.Segments.OfType<PolyLineSegment>().SelectMany(p => p.Points)
-                .Concat(figure.Segments.OfType<LineSegment>().Select(l => l.Point)).ToList();
-            var step = Math.Max(1, points.Count / 24);
-            var shaken = points.Where((_, i) => i % step == 0 || i == points.Count - 1)
-                .Select(p => new Point(p.X + (random.NextDouble() - 0.5) * amount, p.Y + (random.NextDouble() - 0.5) * amount)).ToList();
-            result.Figures.Add(new PathFigure(new Point(figure.StartPoint.X + (random.NextDouble() - 0.5) * amount, figure.StartPoint.Y),
-                [new PolyLineSegment(shaken, true)], figure.IsClosed));
+            List<Point> all = [.. figure.Segments.SelectMany(IEnumerable<Point> (s) => s switch { PolyLineSegment line => line.Points, LineSegment one => [one.Point], _ => [] })];
+            if (figure.IsClosed) all.Add(figure.StartPoint);
+            List<Point> shaken = [];
+            var from = figure.StartPoint;
+            for (var i = 0; i < all.Count; i++)
+            {
+                var d = all[i] - from;
+                if (d.Length < 16 && i < all.Count - 1) continue;
+                var n = Math.Max(1, (int)(d.Length / 16));
+                for (var k = 1; k <= n; k++) shaken.Add(Shake(from + d * k / n));
+                from = all[i];
+            }
+            result.Figures.Add(new PathFigure(Shake(figure.StartPoint), [new PolyLineSegment(shaken, true)], figure.IsClosed));
         }
         result.Freeze();
         return result;

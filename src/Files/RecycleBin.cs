@@ -72,6 +72,7 @@ public static partial class RecycleBin
     {
         if (path is null) return false;
         var full = Path.GetFullPath(path);
+        if (full.StartsWith(@"\\")) return false; // 네트워크 자리에는 휴지통이 없다(DriveInfo 도 받지 않는다)
         var drive = new DriveInfo(Path.GetPathRoot(full)!);
         if (drive.DriveType != DriveType.Fixed) return false;
         long size = File.Exists(full) ? new FileInfo(full).Length

@@ -40,6 +40,7 @@ public partial class ShotWindow
         Loaded += (_, _) =>
         {
             AlignRightEdge();
+            AskRecovery();   // 지난번 꺼질 때 남은 비상 저장본
             if (_scan != null || _scanPending) return;
             Reload();
             if (_session == null) OpenStartView();

@@ -88,7 +88,7 @@ public static class ShotGeometry
         var box = Bounds(e);
         if (!box.Inflate(reach).Contains(at)) return false;
         var solid = selected || e.Style.Filled || e.Kind is ShotKind.Image or ShotKind.Text or ShotKind.Speech or ShotKind.SpeechBubble
-            or ShotKind.Step or ShotKind.Redact or ShotKind.Mosaic or ShotKind.Web or ShotKind.Frame;
+            or ShotKind.Step or ShotKind.Redact or ShotKind.Mosaic or ShotKind.Web;
         return solid || !box.Inflate(-reach).Contains(at);
     }
 
