@@ -46,6 +46,7 @@ public partial class ShotWindow
         BuildTree();
         BuildPlaces();
         ShowPlace(select);
+        if (_startView) { _startView = false; if (_session == null && _opensWaiting == 0) OpenStartView(); }
         ProbeUnknown();
         if (_touchedWhileScanning.Count > 0)
         {

@@ -5,6 +5,9 @@ namespace EVRARO;
 /// <summary>ShotWindow 조각 · 창을 만들고 각 부분을 창에 잇는다</summary>
 public partial class ShotWindow
 {
+    /// <summary>켤 때의 첫 자리(보드나 오늘 폴더)를 아직 열지 않았다.</summary>
+    private bool _startView;
+
     public ShotWindow()
     {
         InitializeComponent();
@@ -40,10 +43,11 @@ public partial class ShotWindow
         Loaded += (_, _) =>
         {
             AlignRightEdge();
-            AskRecovery();   // 지난번 꺼질 때 남은 비상 저장본
             if (_scan != null || _scanPending) return;
+            _startView = true;   // 오늘 폴더는 훑은 목록에서 찾으므로 첫 훑기가 끝난 뒤 연다(Reload) · 보드는 기다리지 않는다
             Reload();
-            if (_session == null) OpenStartView();
+            if (_startView && ShotHost.Shot.ShotStartBoard && _session == null) { _startView = false; OpenStartView(); }
+            AskRecovery();   // 지난번 꺼질 때 남은 비상 저장본 · 훑기를 건 뒤에 적어야 훑기가 끝나도 알림이 남는다
         };
     }
 }
