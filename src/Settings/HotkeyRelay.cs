@@ -72,7 +72,7 @@ public sealed class HotkeyRelay(string app, Func<IReadOnlyDictionary<string, str
 
     IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
     {
-        var index = wParam.ToInt32() - 1;
+        var index = msg == WmHotkey ? (int)wParam - 1 : -1; // 다른 메시지의 wParam 은 32비트를 넘을 수 있다
         if (msg == WmHotkey && index >= 0 && index < _keys.Count)
         {
             handled = true;
