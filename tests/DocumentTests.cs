@@ -74,6 +74,18 @@ public sealed class DocumentTests : IDisposable
     }
 
     [Fact]
+    public void BaseToLayerTakesTheBaseAdjustmentsAlong()
+    {
+        ShotAdjustLayer[] stack = [new(new(ShotAdjustKind.Invert))];
+        var scene = WithRect(ShotScene.Empty(4, 3)) with { BaseAdjustments = stack };
+        var (moved, id) = ShotEdits.BaseToLayer(scene, PngChunks.Blank(4, 3), PngChunks.Blank(4, 3));
+
+        Assert.Equal(id, moved.Elements[0].Id);
+        Assert.Same(stack, moved.Elements[0].Adjustments);
+        Assert.Empty(moved.BaseAdjustments);
+    }
+
+    [Fact]
     public void EmbedThenExtractGivesTheSceneAndBaseBack()
     {
         var basePng = PngChunks.Blank(4, 3);
@@ -125,6 +137,16 @@ public sealed class DocumentTests : IDisposable
     }
 
     [Fact]
+    public void TwoNewBoardsBeforeAnySaveGetTwoNames()
+    {
+        var first = ShotBoards.Create(_dir);
+        var second = ShotBoards.Create(_dir);
+        Assert.NotEqual(first.Path, second.Path);
+        ShotBoards.Forget(first.Path!);
+        ShotBoards.Forget(second.Path!);
+    }
+
+    [Fact]
     public void BoardChangedOnDiskIsSavedAsACopy()
     {
         var board = ShotBoards.Create(_dir);
@@ -172,6 +194,16 @@ public sealed class DocumentTests : IDisposable
         Assert.Equal(image, entry.ImagePath);
         Assert.True(File.Exists(entry.BasePath));
         Assert.Contains("Rectangle", File.ReadAllText(entry.ScenePath));
+    }
+
+    [Fact]
+    public void DiscardBeforeAnyRecoveryReportsNoFailure()
+    {
+        var recovery = new ShotRecovery(Path.Combine(_dir, "none"));
+        List<Exception> failed = [];
+        recovery.Failed += failed.Add;
+        recovery.Discard(Path.Combine(_dir, "shot.png"));
+        Assert.Empty(failed);
     }
 
     [Fact]

@@ -151,5 +151,6 @@ public sealed class FilesTests : IDisposable
         Assert.EndsWith(".png", path);
         Assert.Equal(5, new FileInfo(path).Length);
         await Assert.ThrowsAsync<IOException>(() => EVRARO.WebDrop.Parse("data:image/png;base64,AAAA", null)!.SaveImageAsync(_dir, CancellationToken.None));
+        await Assert.ThrowsAsync<IOException>(() => EVRARO.WebDrop.Parse("data:image/png;base64,***", null)!.SaveImageAsync(_dir, CancellationToken.None));
     }
 }

@@ -93,6 +93,21 @@ public sealed class LibraryTests : IDisposable
     }
 
     [Fact]
+    public void MovesThatTouchNothingLeaveStateCleanAndCaseRenamesKeepRatings()
+    {
+        var picture = Touch("shot.png");
+        var state = new LibraryState(_dir);
+        state.SetRating(picture, 2);
+        state.Save();
+        var file = Path.Combine(_dir, LibraryState.FileName);
+        state.Moved([(file + ".tmp", file)]);
+        Assert.False(state.Dirty);
+
+        state.Moved([(picture, Path.Combine(_dir, "SHOT.png"))]);
+        Assert.Equal(2, state.Rating(picture));
+    }
+
+    [Fact]
     public void RelativePathsUseSlashesAndStayInsideTheRoot()
     {
         var state = new LibraryState(_dir);

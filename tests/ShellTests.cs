@@ -95,6 +95,8 @@ public sealed class ShellTests : IDisposable
         new LayoutStore("other", Path.Combine(_root, "x")).Export(file, "Foreign", Panels(1));
 
         Assert.Throws<InvalidDataException>(() => Store("a").Import(file, _ => true));
+        File.WriteAllText(file, "{\"product\": 1, \"panels\": {}}");
+        Assert.Throws<InvalidDataException>(() => Store("a").Import(file, _ => true));
     }
 
     [Fact]

@@ -132,7 +132,7 @@ public partial class ShotWindow
         if (st.Kind == ShotAdjustKind.Levels) { UpdateShades(); RefreshOutputRange(); }
         if (_adjustQueued) return;
         _adjustQueued = true;
-        Dispatcher.BeginInvoke(() => { _adjustQueued = false; if (_adjust == st) RenderAdjust(st); }, DispatcherPriority.Background);
+        Dispatcher.BeginInvoke(() => { _adjustQueued = false; if (_adjust is { } now) RenderAdjust(now); }, DispatcherPriority.Background);
     }
 
     private void RenderAdjust(AdjustState st)

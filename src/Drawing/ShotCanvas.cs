@@ -196,7 +196,7 @@ public partial class ShotCanvas : FrameworkElement
         if (e.ChangedButton != MouseButton.Middle || Session == null) return;
         _panFrom = e.GetPosition(this);
         CaptureMouse();
-        Cursor = Cursors.ScrollAll;
+        Mouse.OverrideCursor = Cursors.ScrollAll;   // 도구 커서(Cursor)는 편집기의 것이라 건드리지 않는다
         e.Handled = true;
     }
 
@@ -213,8 +213,16 @@ public partial class ShotCanvas : FrameworkElement
         if (e.ChangedButton != MouseButton.Middle || _panFrom == null) return;
         _panFrom = null;
         ReleaseMouseCapture();
-        ClearValue(CursorProperty);
+        Mouse.OverrideCursor = null;
         e.Handled = true;
+    }
+
+    /// <summary>떼기 전에 잡기를 잃으면(창 바꾸기 따위) 밀기를 그친다</summary>
+    protected override void OnLostMouseCapture(MouseEventArgs e)
+    {
+        if (_panFrom == null) return;
+        _panFrom = null;
+        Mouse.OverrideCursor = null;
     }
 
     static Brush MakeChecker()

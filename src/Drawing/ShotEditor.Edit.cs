@@ -59,7 +59,7 @@ public partial class ShotEditor
     {
         if (Session is not { } s) return;
         CommitText();
-        var scene = s.Scene.IsBoard && ShotPick.BoundsOf(s.Scene.Elements.Where(e => !e.Hidden)) is { } all ? s.Scene with { Crop = all.Inflate(16) } : s.Scene;
+        var scene = s.Scene.IsBoard && s.Scene.Elements.Where(e => !e.Hidden).Select(ShotGeometry.PaintBounds).Aggregate((Box?)null, (a, b) => a?.Union(b) ?? b) is { } all ? s.Scene with { Crop = all.Inflate(16) } : s.Scene;
         var picture = ShotPainter.Render(scene, s.Scene.IsBoard ? null : _canvas.BaseImage);
         if (ToClipboard(picture, null)) Notice?.Invoke($"클립보드에 복사 · {picture.PixelWidth}×{picture.PixelHeight}");
     }
@@ -77,7 +77,7 @@ public partial class ShotEditor
         var picked = Expanded(s);
         if (picked.Count == 0) { CopyImage(); return; }
         var files = picked.Select(s.Scene.FileOf).OfType<ShotImageFile>().DistinctBy(f => f.Id).ToArray();
-        var scene = s.Scene with { Elements = [.. picked], Crop = ShotPick.BoundsOf(picked)!.Value.Inflate(4), Background = null, BaseWidth = 0, BaseHeight = 0 };
+        var scene = s.Scene with { Elements = [.. picked], Crop = picked.Select(ShotGeometry.PaintBounds).Aggregate((a, b) => a.Union(b)).Inflate(4), Background = null, BaseWidth = 0, BaseHeight = 0 };
         var json = JsonSerializer.Serialize(new Clip([.. picked], files), ShotJson.Options);
         if (ToClipboard(ShotPainter.Render(scene), json)) Notice?.Invoke($"복사 · {picked.Count}개");
     }
@@ -178,14 +178,14 @@ public partial class ShotEditor
         SelectionChanged?.Invoke();
     }
 
-    public void SendToBack() => Reorder(s => s.Scene.Elements.FirstOrDefault(e => !s.Selection.Contains(e.Id))?.Id);
+    public void SendToBack() => Reorder(s => s.Scene.Elements.FirstOrDefault(e => !Picked(s, e))?.Id);
     public void BringToFront() => Reorder(_ => null);
 
     public void SendBackward() => Reorder(s =>
     {
         var list = s.Scene.Elements;
         var first = list.IndexOf(list.First(e => s.Selection.Contains(e.Id)));
-        return list.Take(first).LastOrDefault(e => e.ContainerId is null)?.Id ?? list.FirstOrDefault(e => !s.Selection.Contains(e.Id))?.Id;
+        return list.Take(first).LastOrDefault(e => e.ContainerId is null)?.Id ?? list.FirstOrDefault(e => !Picked(s, e))?.Id;
     });
 
     public void BringForward() => Reorder(s =>
@@ -193,7 +193,7 @@ public partial class ShotEditor
         var rest = s.Scene.Elements.Where(e => !s.Selection.Contains(e.Id)).ToList();
         var last = s.Scene.Elements.IndexOf(s.Scene.Elements.Last(e => s.Selection.Contains(e.Id)));
         var above = s.Scene.Elements.Skip(last + 1).FirstOrDefault(e => e.ContainerId is null);
-        return above is null ? null : rest.SkipWhile(e => e.Id != above.Id).Skip(1).FirstOrDefault()?.Id;
+        return above is null ? null : rest.SkipWhile(e => e.Id != above.Id).Skip(1).FirstOrDefault(e => e.ContainerId != above.Id)?.Id;
     });
 
     /// <summary>고른 것을 뒤집는다 · 고른 것들의 테두리 가운데를 축으로</summary>

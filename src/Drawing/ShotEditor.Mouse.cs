@@ -156,7 +156,8 @@ public partial class ShotEditor
             case Drag.Band when band is { } b && !clicked:
                 Select(s.Selection.Union(ShotPick.Inside(s.Scene, b).SelectMany(x => ShotPick.GroupOf(s.Scene, x))));
                 break;
-            case Drag.Area: SetArea(clicked ? null : areaDraft); break;
+            // 올가미는 보통 시작점 가까이에서 놓아 닫는다 · 누름인지는 그린 자리의 크기로 가린다
+            case Drag.Area: SetArea(areaDraft?.Bounds is { } r && r.Width * Zoom >= 3 && r.Height * Zoom >= 3 ? areaDraft : null); break;
             case Drag.Crop when band is { } b && !clicked: SetCrop(b); break;
             case Drag.Frame when band is { } b && !clicked: SetFrame(b); break;
             case Drag.Move when ShotSession.AutoFrame && SelectedElements.Any(x => x.Kind == ShotKind.Image): FitFrameToImages(); break;

@@ -147,8 +147,9 @@ public partial class ShotEditor
         var fore = ForegroundColor;
         if (Session is { Selection.Count: > 0 } s)
         {
-            s.Do(scene => ShotEdits.Restyle(scene, s.Selection, change, null),
-                Mouse.LeftButton == MouseButtonState.Pressed ? ShotCapture.Live : ShotCapture.Step);
+            // 끄는 중이면 모아 두고, 아니면 앞서 모인 미리 보기(색 판·스포이드)와 함께 한 걸음으로 굳힌다
+            s.Do(scene => ShotEdits.Restyle(scene, s.Selection, change, null), ShotCapture.Live);
+            if (Mouse.LeftButton != MouseButtonState.Pressed) s.Commit();
             return;
         }
         if (Tool is ShotTool.Line or ShotTool.Arrow or ShotTool.Elbow)
@@ -209,6 +210,8 @@ public partial class ShotEditor
             if (key == Key.Escape || key == Key.Enter && mods == ModifierKeys.Control) { CommitText(); return true; }
             return false;
         }
+        // 한글 입력 상태면 글쇠가 ImeProcessed 로 온다 · 도구 키(R·O·T…)가 그대로 먹게 원래 키를 본다
+        if (key == Key.ImeProcessed) key = e.ImeProcessedKey;
         if (Session is not { } s) return false;
         bool ctrl = mods == ModifierKeys.Control, shift = mods == ModifierKeys.Shift, ctrlShift = mods == (ModifierKeys.Control | ModifierKeys.Shift);
         if (mods == ModifierKeys.None)

@@ -10,7 +10,7 @@ namespace EVRARO.Shot;
 public sealed record PaintContext(BitmapSource? Base, ShotScene Scene)
 {
     public double Zoom { get; init; } = 1;
-    /// <summary>그림 파일을 풀었을 때 (파일 id, 단계, 그림)</summary>
+    /// <summary>그림 파일을 풀었을 때 (파일 id, 단계, 그림) · 여기서는 그 자리에서 풀어 바로 그리므로 부르지 않는다(부르면 축소판이 끝없이 다시 구워진다)</summary>
     public Action<string, int, BitmapSource>? Decoded { get; init; }
     /// <summary>파일 id 로 풀어 둔 그림</summary>
     public Dictionary<string, BitmapSource> Images { get; init; } = [];
@@ -271,7 +271,6 @@ public static partial class ShotPainter
             try { bitmap = DecodePng(file.Bytes); }
             catch (Exception ex) when (ex is IOException or NotSupportedException or FileFormatException or ArgumentException) { return; }
             context.Images[id] = bitmap;
-            context.Decoded?.Invoke(id, 0, bitmap);
         }
         var r = ToRect(new Box(e.X, e.Y, e.Width, e.Height));
         dc.DrawImage(Adjusted(bitmap, e.Adjustments), r);

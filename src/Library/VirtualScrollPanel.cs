@@ -94,6 +94,7 @@ public abstract class VirtualScrollPanel : VirtualizingPanel, IScrollInfo
 
     protected override void BringIndexIntoView(int index)
     {
+        if (!IsMeasureValid) UpdateLayout(); // 칸이 막 바뀌었으면 새 배치로 — 옛 자리로 굴리지 않는다
         if (index < 0 || index >= LayoutCount) return;
         var slot = SlotOf(index);
         if (slot.Top < _offset) SetVerticalOffset(slot.Top);

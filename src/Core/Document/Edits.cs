@@ -29,7 +29,8 @@ public static class ShotEdits
         var file = ShotImageFile.Create(png, "image/png", scene.BaseWidth, scene.BaseHeight);
         var (next, id) = AddImage(scene, file, new(0, 0, scene.BaseWidth, scene.BaseHeight));
         next = MoveBefore(next, [id], scene.Elements.FirstOrDefault(e => e.ContainerId is null)?.Id);
-        return (next with { BaseOverride = ShotImageFile.Create(blank, "image/png", scene.BaseWidth, scene.BaseHeight), BaseCleared = true, BaseMask = null }, id);
+        next = Replace(next, [next.Find(id)! with { Adjustments = scene.BaseAdjustments }]);   // 바탕의 조정 레이어도 그림을 따라갑니다
+        return (next with { BaseOverride = ShotImageFile.Create(blank, "image/png", scene.BaseWidth, scene.BaseHeight), BaseCleared = true, BaseMask = null, BaseAdjustments = [] }, id);
     }
 
     /// <summary>요소와 그 안에 든 요소를 지웁니다. 아무도 쓰지 않게 된 그림 파일도 뺍니다.</summary>

@@ -21,6 +21,7 @@ public static partial class ShotBoards
     static readonly Dictionary<string, Task> _writes = new(StringComparer.OrdinalIgnoreCase);
     static Dictionary<string, BoardView>? _views;
     static SynchronizationContext? _ui;
+    static Timer? _viewsTimer;
 
     /// <summary>보드 보기 자리를 적어 두는 파일.</summary>
     public static string ViewsFile { get; set; } = Path.Combine(
@@ -73,7 +74,10 @@ public static partial class ShotBoards
     /// <summary>폴더에 새 보드를 만듭니다(파일은 처음 저장할 때 씁니다).</summary>
     public static ShotSession Create(string folder)
     {
-        var path = ShotFile.FreeName(Path.Combine(folder, $"보드 {DateTime.Now:yyyy-MM-dd HHmm}.axb"), "");
+        var name = Path.Combine(folder, $"보드 {DateTime.Now:yyyy-MM-dd HHmm}.axb");
+        var path = ShotFile.FreeName(name, "");
+        // 아직 쓰지 않은 새 보드도 그 이름을 쥐고 있습니다.
+        for (var n = 2; Opened(path) is not null; n++) path = ShotFile.FreeName(name, $" ({n})");
         var board = new ShotSession(ShotScene.Board(), null, path);
         Track(board);
         return board;
@@ -226,6 +230,7 @@ public static partial class ShotBoards
         List<ShotSession> dirty;
         lock (_gate) dirty = [.. _boards.Where(b => b.Dirty)];
         foreach (var board in dirty) Save(board, out _);
+        WriteViews();
     }
 
     /// <summary>보드를 보던 자리.</summary>
@@ -239,14 +244,25 @@ public static partial class ShotBoards
     public static void RememberView(ShotSession? board, BoardView view)
     {
         if (board?.Path is not { } path) return;
+        lock (_gate)
+        {
+            Views()[Path.GetFullPath(path)] = view;
+            // 옮기고 키울 때마다 불리므로 파일에는 잠시 뒤 한 번 씁니다(FlushAll 은 바로).
+            (_viewsTimer ??= new Timer(_ => WriteViews())).Change(1000, Timeout.Infinite);
+        }
+    }
+
+    static void WriteViews()
+    {
         try
         {
             lock (_gate)
             {
-                var views = Views();
-                views[Path.GetFullPath(path)] = view;
+                if (_viewsTimer is null) return;
+                _viewsTimer.Dispose();
+                _viewsTimer = null;
                 Directory.CreateDirectory(Path.GetDirectoryName(ViewsFile)!);
-                ShotFile.WriteAtomic(ViewsFile, JsonSerializer.SerializeToUtf8Bytes(views), replace: true);
+                ShotFile.WriteAtomic(ViewsFile, JsonSerializer.SerializeToUtf8Bytes(Views()), replace: true);
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }

@@ -168,6 +168,7 @@ public sealed class ShotRecovery(string folder)
     /// <summary>경로의 비상 저장본을 지웁니다.</summary>
     public void Discard(string imagePath)
     {
+        if (!Directory.Exists(Folder)) return;   // 폴더가 없으면 File.Delete 가 DirectoryNotFoundException 을 낸다
         var key = KeyOf(imagePath);
         foreach (var ext in new[] { ".scene.json", ".base.png", ".files.json" })
         {

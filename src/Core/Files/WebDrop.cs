@@ -61,8 +61,12 @@ public sealed partial class WebDrop(IReadOnlyList<string> images, string? page)
             var comma = source.IndexOf(',');
             if (comma < 0) throw new IOException("data: 주소가 올바르지 않습니다");
             var body = source[(comma + 1)..];
-            return (source[..comma].EndsWith(";base64", StringComparison.OrdinalIgnoreCase)
-                ? Convert.FromBase64String(body) : Encoding.UTF8.GetBytes(Uri.UnescapeDataString(body)), null);
+            try
+            {
+                return (source[..comma].EndsWith(";base64", StringComparison.OrdinalIgnoreCase)
+                    ? Convert.FromBase64String(body) : Encoding.UTF8.GetBytes(Uri.UnescapeDataString(body)), null);
+            }
+            catch (FormatException) { throw new IOException("data: 주소가 올바르지 않습니다"); }
         }
         var uri = new Uri(source);
         if (uri.IsFile) return (await File.ReadAllBytesAsync(uri.LocalPath, token), uri.LocalPath);

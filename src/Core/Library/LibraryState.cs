@@ -137,23 +137,23 @@ public sealed class LibraryState(string root)
             if (RelativeOf(from) is not { Length: > 0 } was) continue;
             var now = RelativeOf(to);
             string Moved(string key) => now + key[was.Length..];
+            // 지운 뒤 넣는다 — 대소문자만 바뀐 이름도 남는다. 바뀐 것이 있을 때만 Dirty(상태 파일 자신의 바꿔 끼우기가 다시 저장을 부르지 않게)
             foreach (var key in Under(_ratings.Keys, was))
             {
-                if (now is not null) _ratings[Moved(key)] = _ratings[key];
-                _ratings.Remove(key);
+                if (_ratings.Remove(key, out var stars) && now is not null) _ratings[Moved(key)] = stars;
+                Dirty = true;
             }
-            foreach (var key in Under(_open, was)) { _open.Remove(key); if (now is { Length: > 0 }) _open.Add(Moved(key)); }
+            foreach (var key in Under(_open, was)) { _open.Remove(key); if (now is { Length: > 0 }) _open.Add(Moved(key)); Dirty = true; }
             foreach (var key in Under(_order.Keys, was))
             {
-                if (now is not null) _order[Moved(key)] = _order[key];
-                _order.Remove(key);
+                if (_order.Remove(key, out var order) && now is not null) _order[Moved(key)] = order;
+                Dirty = true;
             }
             if (now is not null && ParentOf(was).Equals(ParentOf(now), StringComparison.OrdinalIgnoreCase) && _order.TryGetValue(ParentOf(was), out var names))
             {
                 var at = names.FindIndex(n => n.Equals(Name(was), StringComparison.OrdinalIgnoreCase));
-                if (at >= 0) names[at] = Name(now);
+                if (at >= 0) { names[at] = Name(now); Dirty = true; }
             }
-            Dirty = true;
         }
     }
 
