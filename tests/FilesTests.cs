@@ -87,6 +87,15 @@ public sealed class FilesTests : IDisposable
     }
 
     [Fact]
+    public void FailedFolderCopyLeavesNoHalfCopy()
+    {
+        Touch(Path.Combine("src", "a.png"));
+        File.CreateSymbolicLink(Path.Combine(_dir, "src", "gone.png"), Path.Combine(_dir, "nowhere.png"));
+        Assert.NotNull(LibraryFiles.CopyInto([Path.Combine(_dir, "src")], Path.Combine(_dir, "dst"), null, CancellationToken.None).Single().Error);
+        Assert.False(Directory.Exists(Path.Combine(_dir, "dst", "src")));
+    }
+
+    [Fact]
     public void MoveToUndoesAMove()
     {
         var from = Touch("m.png");
@@ -130,6 +139,7 @@ public sealed class FilesTests : IDisposable
         byte[] info = [.. BitConverter.GetBytes(2L), .. BitConverter.GetBytes(10L), .. BitConverter.GetBytes(new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc).ToFileTimeUtc()), .. BitConverter.GetBytes(name.Length / 2), .. name];
         Assert.Equal((path, new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc)), RecycleBin.ReadInfo(info));
         Assert.Null(RecycleBin.ReadInfo([1, 2, 3]));
+        Assert.Null(RecycleBin.ReadInfo([.. info[..24], .. BitConverter.GetBytes(-1), .. name]));
     }
 
     [Fact]

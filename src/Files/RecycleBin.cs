@@ -38,7 +38,7 @@ public static partial class RecycleBin
         var op = new ShFileOp { Owner = owner, Func = Delete, From = full + "\0\0", Flags = AllowUndo | NoConfirmation | Silent | NoErrorUi };
         var code = SHFileOperation(ref op);
         if (op.Aborted) throw new OperationCanceledException();
-        if (code != 0) throw new IOException($"휴지통으로 보내지 못했습니다 · {Path.GetFileName(full)} (0x{code:X})", code);
+        if (code != 0) throw new IOException($"휴지통으로 보내지 못했습니다 · {Path.GetFileName(full)} (0x{code:X})", code switch { 0x78 => 5, 0xB7 => 206, _ => code }); // DE_ACCESSDENIEDSRC·DE_ERROR_MAX(경로가 김)는 Win32 번호와 겹치거나 다르다
     }
 
     /// <summary>여럿을 한 번에 — 보낸 것, 못 보낸 것(경로, 까닭), 휴지통에 안 들어가 아주 지운 것(모두 전체 경로).</summary>

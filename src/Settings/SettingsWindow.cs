@@ -125,7 +125,7 @@ public sealed class SettingsWindow : Window
         box.PreviewKeyDown += (_, e) =>
         {
             e.Handled = true;
-            var key = e.Key == Key.System ? e.SystemKey : e.Key;
+            var key = e.Key == Key.System ? e.SystemKey : e.Key == Key.ImeProcessed ? e.ImeProcessedKey : e.Key; // 한글 입력 상태의 글쇠
             if (key is Key.LeftCtrl or Key.RightCtrl or Key.LeftShift or Key.RightShift or Key.LeftAlt or Key.RightAlt or Key.LWin or Key.RWin)
                 return;
             var mods = Keyboard.Modifiers;

@@ -15,7 +15,7 @@ public readonly partial record struct ShortcutKey
 
     /// <summary>눌린 키가 이 조합인지.</summary>
     public bool Matches(KeyEventArgs e) => WpfKey != WKey.None
-        && (e.Key == WKey.System ? e.SystemKey : e.Key) == WpfKey && Keyboard.Modifiers == Modifiers;
+        && (e.Key == WKey.System ? e.SystemKey : e.Key == WKey.ImeProcessed ? e.ImeProcessedKey : e.Key) == WpfKey && Keyboard.Modifiers == Modifiers;
 
     /// <summary>글자 칸 안의 탭 — 단축키가 가로채지 않습니다.</summary>
     public static bool IsTextTab(KeyEventArgs e) => e.Key == WKey.Tab && Keyboard.FocusedElement is TextBoxBase or PasswordBox;

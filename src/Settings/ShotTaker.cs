@@ -89,11 +89,11 @@ public static partial class ShotTaker
         return stream.ToArray();
     }
 
-    /// <summary>폴더 안에서 겹치지 않는 이름.</summary>
+    /// <summary>폴더 안에서 겹치지 않는 이름 — 아직 저장하지 않은 캡처가 쥔 이름도 피합니다.</summary>
     static string FreeName(string folder, string stem)
     {
         var path = Path.Combine(folder, stem + ".png");
-        for (var n = 2; File.Exists(path); n++) path = Path.Combine(folder, $"{stem} ({n}).png");
+        for (var n = 2; File.Exists(path) || ShotWorkspace.Find(path) is not null; n++) path = Path.Combine(folder, $"{stem} ({n}).png");
         return path;
     }
 

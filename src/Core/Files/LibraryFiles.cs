@@ -42,6 +42,7 @@ public static class LibraryFiles
             Directory.Move(from, to);
             return;
         }
+        if (File.Exists(to) || Directory.Exists(to)) throw new IOException("같은 이름이 이미 있습니다 · " + Path.GetFileName(to)); // 있는 폴더에 섞지 않는다
         CopyFolder(from, to);
         Directory.Delete(from, true);
     }
@@ -55,7 +56,7 @@ public static class LibraryFiles
             var to = Path.Combine(folder, name);
             if (File.Exists(to) || Directory.Exists(to))
             {
-                if (!keepResults) throw new IOException("같은 이름이 이미 있습니다 · " + name);
+                if (!keepResults) throw new IOException("같은 이름이 이미 있습니다"); // 이름은 Each 가 앞에 붙인다
                 to = FreePath(folder, name, isFolder);
             }
             MoveTo(from, to);
@@ -83,7 +84,7 @@ public static class LibraryFiles
             var isFolder = Directory.Exists(from);
             try
             {
-                if (isFolder && Inside(from, folder)) throw new IOException("폴더를 제 안으로 넣을 수 없습니다 · " + name);
+                if (isFolder && Inside(from, folder)) throw new IOException("폴더를 제 안으로 넣을 수 없습니다");
                 if (act(from, name, isFolder) is { } to) outcomes.Add(new(from, to, null));
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -98,8 +99,16 @@ public static class LibraryFiles
     private static void CopyFolder(string from, string to)
     {
         Directory.CreateDirectory(to);
-        foreach (var file in Directory.EnumerateFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
-        foreach (var dir in Directory.EnumerateDirectories(from)) CopyFolder(dir, Path.Combine(to, Path.GetFileName(dir)));
+        try
+        {
+            foreach (var file in Directory.EnumerateFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            foreach (var dir in Directory.EnumerateDirectories(from)) CopyFolder(dir, Path.Combine(to, Path.GetFileName(dir)));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            try { Directory.Delete(to, true); } catch (Exception gone) when (gone is IOException or UnauthorizedAccessException) { } // 반쯤 복사한 폴더는 남기지 않는다
+            throw;
+        }
     }
 
     /// <summary>같은 폴더 안에서 이름을 바꾸고 새 경로를 돌려준다. 파일은 확장자를 그대로 둔다.</summary>

@@ -16,7 +16,7 @@ public static partial class RecycleBin
             2 => (28, BitConverter.ToInt32(data, 24)),
             _ => (0, 0),
         };
-        if (start == 0 || start + chars * 2 > data.Length) return null;
+        if (start == 0 || chars < 0 || start + (long)chars * 2 > data.Length) return null; // 망가진 $I 하나가 되살리기 전체를 막지 않게
         return (Encoding.Unicode.GetString(data, start, chars * 2).TrimEnd('\0'), deleted);
     }
 }

@@ -71,7 +71,8 @@ public sealed partial class WebDrop(IReadOnlyList<string> images, string? page)
         var uri = new Uri(source);
         if (uri.IsFile) return (await File.ReadAllBytesAsync(uri.LocalPath, token), uri.LocalPath);
         try { return (await Http.GetByteArrayAsync(uri, token), Uri.UnescapeDataString(Path.GetFileName(uri.AbsolutePath))); }
-        catch (HttpRequestException ex) { throw new IOException("그림을 받지 못했습니다 · " + ex.Message, ex); }
+        catch (HttpRequestException ex) { throw new IOException(ex.Message, ex); } // 앞말("그림을 받지 못했습니다")은 상태 줄이 붙인다
+        catch (TaskCanceledException ex) when (!token.IsCancellationRequested) { throw new IOException("응답이 없습니다", ex); } // 사람이 그만둔 것이 아니다(시간 초과)
     }
 
     /// <summary>앞 바이트로 가려낸 그림 확장자 — 그림이 아니면 null.</summary>
@@ -89,8 +90,8 @@ public sealed partial class WebDrop(IReadOnlyList<string> images, string? page)
     public static async Task<string> FetchVideoAsync(string page, string folder, IProgress<double>? progress, CancellationToken token)
     {
         var exe = YtDlp() ?? throw new IOException("영상을 받으려면 yt-dlp 가 있어야 합니다");
-        var start = new ProcessStartInfo(exe) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true, StandardOutputEncoding = Encoding.UTF8 };
-        foreach (var arg in new[] { "--newline", "--progress", "--no-playlist", "-P", folder, "-o", "%(title).80s.%(ext)s", "--print", "after_move:filepath", page })
+        var start = new ProcessStartInfo(exe) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8 };
+        foreach (var arg in new[] { "--encoding", "utf-8", "--newline", "--progress", "--no-playlist", "-P", folder, "-o", "%(title).80s.%(ext)s", "--print", "after_move:filepath", page })
             start.ArgumentList.Add(arg);
         using var process = Process.Start(start) ?? throw new IOException("yt-dlp 를 띄우지 못했습니다");
         using var stop = token.Register(() => { try { process.Kill(true); } catch (InvalidOperationException) { } });
@@ -105,7 +106,7 @@ public sealed partial class WebDrop(IReadOnlyList<string> images, string? page)
         await process.WaitForExitAsync(CancellationToken.None);
         token.ThrowIfCancellationRequested();
         if (process.ExitCode != 0 || path is null)
-            throw new IOException("영상을 받지 못했습니다 · " + (await errors).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).LastOrDefault());
+            throw new IOException((await errors).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).LastOrDefault() ?? $"yt-dlp 종료 코드 {process.ExitCode}");
         return path;
     }
 
