@@ -76,6 +76,8 @@ public sealed class FolderRowItem : INotifyPropertyChanged, IThumbTarget
     public string DateText => _row.File?.LastWriteTime.ToString("yyyy-MM-dd HH:mm") ?? "";
     public string BytesText => _row.File is { } f ? ShotWindow.Megabytes(f.Length) : "";
     public int Rating => IsFile ? ShotHost.Window?.LibraryRating(FullPath) ?? 0 : 0;
+    /// <summary>갤러리에서 별점을 바꾸면 트리의 별도 따라 그린다.</summary>
+    internal void Rerate() => Changed(nameof(Rating));
 
     /// <summary>캡처가 저장되는 폴더.</summary>
     public bool IsCapture { get => _isCapture; set => Set(ref _isCapture, value); }

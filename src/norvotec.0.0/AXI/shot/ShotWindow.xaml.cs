@@ -242,6 +242,7 @@ public partial class ShotWindow
    private void OnRated(ShotItem item, int stars)
    {
       _state?.SetRating(item.Path, stars);
+      _treeRows.FirstOrDefault(r => SamePath(r.FullPath, item.Path))?.Rerate();
       SaveStateSoon();
    }
 
