@@ -148,7 +148,7 @@ public partial class ShotWindow : Window
                 { RoutedEvent = UIElement.MouseLeftButtonDownEvent, Source = thumb });
                 show();
             }), handledEventsToo: true);
-        slider.LostMouseCapture += (_, _) => _sliding = false; // 손을 떼면 미뤄 둔 다시 세우기가 돈다
+        slider.LostMouseCapture += (_, _) => { _sliding = false; if (_refreshAfterSlide) { _refreshAfterSlide = false; RefreshProperties(); } }; // 손을 떼면 미뤄 둔 다시 세우기가 돈다
     }
 
     static void SaveStroke(double width, bool highlighter)

@@ -227,8 +227,7 @@ public partial class ShotEditor
 
     void AddInk()
     {
-        var points = Tool == ShotTool.Highlighter ? _ink : ShotPick.Smooth(_ink, Smoothing);
-        Add(InkElement(points), false);
+        Add(InkElement(_ink), false);
         _ink.Clear();
     }
 

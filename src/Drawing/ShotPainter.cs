@@ -205,7 +205,7 @@ public static partial class ShotPainter
         pen.Freeze();
         if (highlight) dc.PushOpacity(0.45);
         if (e.Points.Length == 1) dc.DrawEllipse(pen.Brush, null, ToPoint(e.Points[0]), s.StrokeWidth / 2, s.StrokeWidth / 2);
-        else dc.DrawGeometry(null, pen, InkGeometry(e.Points, true));
+        else dc.DrawGeometry(null, pen, InkGeometry(ShotPick.Drawn(e), true));
         if (highlight) dc.Pop();
     }
 

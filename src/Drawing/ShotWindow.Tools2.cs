@@ -18,7 +18,7 @@ public partial class ShotWindow
         (ShotTool.Line, "Icon.Line", "선 · 끌어서 긋기 · Shift 로 45° 단위", "L"),
         (ShotTool.Elbow, "Icon.Elbow", "꺾은 선 · 끌어서 긋기", "Shift+A"),
         (ShotTool.Pencil, "Icon.Pencil", "연필 · 손으로 긋기", "P"),
-        (ShotTool.Brush, "Icon.Brush", "붓 · 부드러운 굵은 선", "B"),
+        (ShotTool.Brush, "Icon.Brush", "붓 · 손으로 긋기 · 연필과 같은 선", "B"),
         (ShotTool.Highlighter, "Icon.Highlighter", "형광펜 · 반투명 굵은 선", "H"),
         (ShotTool.Text, "Icon.Text", "글자 · 눌러서 쓰기 · Ctrl+Enter 로 마치기", "T"),
         (ShotTool.Step, "Icon.Step", "번호 딱지 · 누를 때마다 다음 번호", "N"),

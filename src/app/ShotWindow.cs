@@ -44,7 +44,7 @@ public partial class ShotWindow : Window
     internal void ShowAdjustStack()
     {
         AdjustState? state = _adjust;
-        ShotAdjustLayer[] stack;
+        ShotAdjustLayer[]? stack;
         if (state != null)
         {
             stack = state.IsNew ? [.. state.Stack, state.Entry] : state.Stack;
@@ -52,14 +52,15 @@ public partial class ShotWindow : Window
         else
         {
             var (element, reason) = AdjustTarget();
-            stack = reason == null && LayerInfo(element) is { } info ? info.Stack : [];
+            stack = reason == null && LayerInfo(element) is { } info ? info.Stack : null;
         }
 
         if (state?.Host != null && AdjustList.IsAncestorOf(state.Host))
             return;
 
         AdjustList.Children.Clear();
-        if (stack.Length == 0)
+        AdjustBody.Children.Clear();
+        if (stack is null)
         {
             AdjustCard.Visibility = Visibility.Collapsed;
             PropertiesCard.Visibility = Visibility.Visible;

@@ -81,8 +81,9 @@ public static class ShotGeometry
         if (!e.Points.IsDefaultOrEmpty)
         {
             if (e.Points.Length == 1) return (e.Points[0] - at).Length <= reach;
-            for (var i = 1; i < e.Points.Length; i++)
-                if (Distance(at, e.Points[i - 1], e.Points[i]) <= reach) return true;
+            var points = ShotPick.Drawn(e);
+            for (var i = 1; i < points.Count; i++)
+                if (Distance(at, points[i - 1], points[i]) <= reach) return true;
             return selected && Bounds(e).Inflate(slack).Contains(at);
         }
         var box = Bounds(e);

@@ -51,6 +51,9 @@ public static class ShotPick
         return result;
     }
 
+    /// <summary>그려지는 선의 점 · 연필·그리기 선은 제 손떨림 보정만큼 당기고, 나머지는 그대로</summary>
+    public static IReadOnlyList<Vec2> Drawn(ShotElement e) => e.Kind is ShotKind.Pencil or ShotKind.Draw ? Smooth(e.Points, e.Style.Smoothing) : e.Points;
+
     /// <summary>굵기 단계의 화면 굵기 · 아주 굵게는 연필에만</summary>
     public static double LevelWidth(ShotStrokeLevel level) => level switch
     {

@@ -344,7 +344,7 @@ namespace EVRARO
             : ReferenceEquals(known, now);
 
         FrameworkElement BaseThumb(ShotScene scene) =>
-            ThumbTile(BaseThumbId, scene.Frame, Board.BaseImage, scene.BaseMask, 1);
+            ThumbTile(BaseThumbId, scene.Frame, Board.BaseImage, (scene.BaseMask, scene.BaseAdjustments), 1);
 
         FrameworkElement ThumbTile(string id, Box frame, object source, object extra, double opacity)
         {
@@ -481,7 +481,7 @@ namespace EVRARO
                     return; // 부를 때까지는 빈자리
                 }
 
-                entry = new ThumbEntry(image, scene.BaseMask, scene.Frame,
+                entry = new ThumbEntry(image, (scene.BaseMask, scene.BaseAdjustments), scene.Frame,
                     BakeThumbPicture(scene, scene.Frame,
                         (dc, _) => ShotPainter.DrawBase(dc, image, scene)));
             }
