@@ -325,9 +325,9 @@ public partial class ShotWindow
         var gone = sent.Where(g => !Directory.Exists(g)).ToList();
         // 여는 중인 시트가 보낸 폴더 안에 있으면 그 열기는 버린다
         if (_openingPath is { } opening && gone.Any(g => LibraryFiles.Inside(g, opening.Path))) _openGeneration++;
-        foreach (var f in _files!.Where(f => deleted.Any(g => LibraryFiles.Inside(g, f.FullName))).ToList())
+        foreach (var f in _files!.Where(f => gone.Any(g => LibraryFiles.Inside(g, f.FullName))).ToList())
         {
-            if (!ShotBoards.IsBoardFile(f.Name) && !deleted.Any(g => SamePath(g, f.FullName)))
+            if (!ShotBoards.IsBoardFile(f.Name) && !deleted.Any(g => LibraryFiles.Inside(g, f.FullName)))
             {
                 var loaded = ShotWorkspace.Find(f.FullName);
                 if (loaded is { Dirty: true }) KeepTrashedEdit(loaded);

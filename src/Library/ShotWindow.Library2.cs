@@ -54,7 +54,7 @@ public partial class ShotWindow
             _touchedWhileScanning.Clear();
             Refresh(touched.Where(IsListed).ToList());
         }
-        if (!Directory.Exists(root)) { if (!ShotHost.Shot.FirstRun) OfferMissingRoot(); } // 처음 켠 날은 아직 폴더가 없을 뿐이다
+        if (!Directory.Exists(root) && ShotHost.Common.Prefs.ShotDirectory is not null) OfferMissingRoot(); // 정해 둔 폴더는 정할 때 만들어졌다 · 기본 폴더는 첫 캡처 전엔 아직 없을 뿐이다
         else if (note is not null) StatusText.Text = note;
         ScanFinished();
     }

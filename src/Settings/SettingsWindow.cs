@@ -2,7 +2,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Media;
 
 namespace AX.Base.UI;
 
@@ -10,9 +9,9 @@ namespace AX.Base.UI;
 public sealed class SettingsWindow : Window
 {
     readonly CommonSettingsHost _host;
-    readonly ListBox _pages = new() { Width = 150, BorderThickness = new Thickness(0), Padding = new Thickness(0, 8, 0, 0) };
+    readonly ListBox _pages = new() { Width = 150, BorderThickness = new Thickness(0), Padding = new Thickness(0, 8, 0, 0), Background = AxMessage.Back, Foreground = AxMessage.Text };
     readonly ContentControl _body = new() { Margin = new Thickness(20, 16, 20, 16) };
-    readonly TextBlock _status = new() { Margin = new Thickness(20, 0, 20, 10), Foreground = Brushes.Gray, TextWrapping = TextWrapping.Wrap };
+    readonly TextBlock _status = new() { Margin = new Thickness(20, 0, 20, 10), Foreground = AxMessage.Muted, TextWrapping = TextWrapping.Wrap };
 
     public SettingsWindow(CommonSettingsHost host)
     {
@@ -21,6 +20,9 @@ public sealed class SettingsWindow : Window
         Width = 640;
         Height = 520;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        Background = AxMessage.Back;   // 알림·이름 창과 같은 어두운 색 — 체크 상자는 테마가 검은 글자를 박아 둔다
+        Foreground = AxMessage.Text;
+        Resources.Add(typeof(CheckBox), new Style(typeof(CheckBox)) { Setters = { new Setter(ForegroundProperty, AxMessage.Text) } });
         _pages.Items.Add(Page("일반", SettingsPage.General, BuildGeneral));
         if (host is ISettingsHost tool) _pages.Items.Add(Page(tool.ToolPageTitle, SettingsPage.Shot, tool.BuildToolPage));
         _pages.Items.Add(Page("정보", SettingsPage.About, BuildAbout));
@@ -65,7 +67,7 @@ public sealed class SettingsWindow : Window
         var panel = new StackPanel();
         panel.Children.Add(Heading("저장 폴더"));
         var folder = new TextBlock { Text = common.ShotDirectory, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
-        var change = new Button { Content = "바꾸기…", Padding = new Thickness(10, 2, 10, 2), Margin = new Thickness(8, 0, 0, 0) };
+        var change = AxMessage.Button("바꾸기…", AxMessage.Field);
         change.Click += (_, _) =>
         {
             var dialog = new Microsoft.Win32.OpenFolderDialog { Title = "저장 폴더", InitialDirectory = Directory.Exists(common.ShotDirectory) ? common.ShotDirectory : null };
@@ -89,7 +91,7 @@ public sealed class SettingsWindow : Window
         panel.Children.Add(Heading("단축키"));
         panel.Children.Add(new TextBlock
         {
-            Text = "칸을 누르고 새 키를 누릅니다 · Delete 는 기본 키로", Foreground = Brushes.Gray, FontSize = 11, Margin = new Thickness(0, 0, 0, 8),
+            Text = "칸을 누르고 새 키를 누릅니다 · Delete 는 기본 키로", Foreground = AxMessage.Muted, FontSize = 11, Margin = new Thickness(0, 0, 0, 8),
         });
         foreach (var group in _host.ShortcutRows.GroupBy(s => s.Group))
         {
@@ -121,7 +123,7 @@ public sealed class SettingsWindow : Window
     /// <summary>단축키 한 줄 — 칸에서 누른 키 조합이 곧 새 키입니다.</summary>
     FrameworkElement ShortcutRow(ShortcutDef def)
     {
-        var box = new TextBox { Width = 160, IsReadOnly = true, IsReadOnlyCaretVisible = false, Text = _host.Common.ShortcutFor(def.Id) };
+        var box = new TextBox { Width = 160, IsReadOnly = true, IsReadOnlyCaretVisible = false, Text = _host.Common.ShortcutFor(def.Id), Background = AxMessage.Field, Foreground = AxMessage.Text };
         box.PreviewKeyDown += (_, e) =>
         {
             e.Handled = true;

@@ -43,9 +43,10 @@ public partial class ShotWindow
         Loaded += (_, _) =>
         {
             AlignRightEdge();
+            UpdateThumbScale();   // 생성자에서는 배율이 아직 1 이고, 첫 표시에는 DpiChanged 가 오지 않는다
             if (_scan != null || _scanPending) return;
             _startView = true;   // 오늘 폴더는 훑은 목록에서 찾으므로 첫 훑기가 끝난 뒤 연다(Reload) · 보드는 기다리지 않는다
-            Reload();
+            Reload(status: StatusText.Text is { Length: > 0 } told ? told : null);   // 창이 뜨며 적힌 알림(설치·업데이트)은 첫 훑기가 끝에 적는다
             if (_startView && ShotHost.Shot.ShotStartBoard && _session == null) { _startView = false; OpenStartView(); }
             AskRecovery();   // 지난번 꺼질 때 남은 비상 저장본 · 훑기를 건 뒤에 적어야 훑기가 끝나도 알림이 남는다
         };

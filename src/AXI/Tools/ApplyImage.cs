@@ -93,7 +93,7 @@ public partial class ShotApp
         /* One message describes this launch: a send block, a taken shot, a file
            to open, or just activation; the frame goes with each. */
         ToolMessage msg = send is { Count: > 0 } words
-            ? ToolMessage.Send(words) with { Frame = frame }
+            ? ToolMessage.Send([.. words.Select(Path.GetFullPath)]) with { Frame = frame }
             : shot is null
                 ? file is null
                     ? ToolMessage.Activate with { Frame = frame }
