@@ -414,5 +414,18 @@ public partial class ShotWindow
         AddSendLine(menu, TreeSendPaths());
     }
 
+    // ---- 트리 메뉴의 파일 명령
+
+    private void DbxCopyPaths() => CopyPaths(FolderTree.SelectedItems.OfType<FolderRowItem>().Select(r => r.FullPath));
+
+    private void DbxNewFolderAt(string path) => NewFolder(_scan?.Find(_state?.RelativeOf(path)));
+
+    /// <summary>트리 줄에 붙이기 — 파일 줄이면 그 파일이 든 폴더로.</summary>
+    private Task DbxPasteInto(string path)
+    {
+        PasteInto(Directory.Exists(path) ? path : System.IO.Path.GetDirectoryName(path) ?? SaveFolder);
+        return Task.CompletedTask;
+    }
+
     #endregion
 }

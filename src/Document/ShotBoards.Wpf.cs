@@ -8,7 +8,6 @@ namespace EVRARO.Shot;
 public static partial class ShotBoards
 {
     const double ExportMargin = 32;
-    const double ExportMostPixels = 64_000_000;
     const double PreviewMostPixels = 2_000_000;
 
     /// <summary>캡처한 그림을 보드 보기의 가운데에 놓고 고릅니다. 놓은 요소 id, 못 놓으면 null 과 그 까닭.</summary>
@@ -41,7 +40,7 @@ public static partial class ShotBoards
     /// <summary>보드 전체(도형 + 여백, 아주 넓으면 6400만 픽셀 안으로) 또는 작도한 그림을 PNG·JPG 로 씁니다. 쓴 크기를 돌려줍니다.</summary>
     public static (int Width, int Height) Export(ShotScene scene, BitmapSource? baseImage, string target)
     {
-        var picture = scene.IsBoard ? RenderBoard(scene, ExportMostPixels) : ShotPainter.Render(scene, baseImage);
+        var picture = scene.IsBoard ? RenderBoard(scene, ShotPainter.MaxPixels) : ShotPainter.Render(scene, baseImage);
         var jpg = Path.GetExtension(target).ToLowerInvariant() is ".jpg" or ".jpeg";
         BitmapEncoder encoder = jpg ? new JpegBitmapEncoder { QualityLevel = 92 } : new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(jpg ? OnWhite(picture) : picture));

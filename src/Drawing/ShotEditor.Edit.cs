@@ -594,13 +594,6 @@ public partial class ShotEditor
         Add(new ShotElement { Id = "", Kind = ShotKind.Web, X = at.X, Y = at.Y, Width = 320 / Zoom, Height = 64 / Zoom, Text = url.ToString(), Style = Defaults }, true);
     }
 
-    void Nudge(double dx, double dy)
-    {
-        if (Session is not { } s) return;
-        var picked = Expanded(s).Where(e => !e.Locked).ToList();
-        s.Do(scene => ShotEdits.Replace(scene, picked.Select(e => Moved(e, dx, dy))));
-    }
-
     void Reorder(Func<ShotSession, string?> before)
     {
         if (Session is not { Selection.Count: > 0 } s) return;
@@ -637,12 +630,7 @@ public partial class ShotEditor
         data.SetImage(picture);
         data.SetData("PNG", new MemoryStream(ShotPainter.EncodePng(picture)));
         if (elements != null) data.SetData(ClipFormat, elements);
-        for (var attempt = 0; attempt < 5; attempt++)
-        {
-            try { Clipboard.SetDataObject(data, true); return true; }
-            catch (System.Runtime.InteropServices.COMException) { Thread.Sleep(40); }
-        }
-        return false;
+        return ShotTaker.TryCopy(data);
     }
 
     /// <summary>클립보드로 오가는 도형과 그 그림 파일</summary>

@@ -212,7 +212,7 @@ public partial class ShotEditor
         }
         // 한글 입력 상태면 글쇠가 ImeProcessed 로 온다 · 도구 키(R·O·T…)가 그대로 먹게 원래 키를 본다
         if (key == Key.ImeProcessed) key = e.ImeProcessedKey;
-        if (Session is not { } s) return false;
+        if (Session is null) return false;
         bool ctrl = mods == ModifierKeys.Control, shift = mods == ModifierKeys.Shift, ctrlShift = mods == (ModifierKeys.Control | ModifierKeys.Shift);
         if (mods == ModifierKeys.None)
         {
@@ -227,15 +227,8 @@ public partial class ShotEditor
                 case Key.Enter when _cropImage != null: ApplyImageCrop(); return true;
                 case Key.Enter when CanApplyCrop: CropApplyRequested?.Invoke(); return true;
                 case Key.Escape: Escape(); return true;
-                case Key.OemOpenBrackets or Key.OemCloseBrackets: BrushStep(key == Key.OemCloseBrackets ? 1 : -1); return true;
                 case Key.Space: _space = true; _canvas.Cursor = Cursors.Hand; return true;
             }
-        }
-        if (key is Key.Left or Key.Right or Key.Up or Key.Down && (mods == ModifierKeys.None || shift) && s.Selection.Count > 0)
-        {
-            var step = shift ? 10 : 1;
-            Nudge(key == Key.Left ? -step : key == Key.Right ? step : 0, key == Key.Up ? -step : key == Key.Down ? step : 0);
-            return true;
         }
         if (shift && ToolKey(key, true) is { } shifted) { PickTool(shifted); return true; }
         if (shift && key is Key.S or Key.G) { ColorPopupRequested?.Invoke(key == Key.S); return true; }
@@ -312,14 +305,6 @@ public partial class ShotEditor
         if (Tool == ShotTool.Crop) { EndImageCrop(); PickTool(ShotTool.Move); return; }
         if (Session is { Selection.Count: > 0 } s) { s.Select([]); SelectionChanged?.Invoke(); return; }
         CloseRequested?.Invoke();
-    }
-
-    void BrushStep(int sign)
-    {
-        if (Tool == ShotTool.Highlighter) HighlighterSize = Math.Clamp(HighlighterSize + sign * 2, 2, 60);
-        else if (Tool is ShotTool.Pencil or ShotTool.Brush or ShotTool.Draw) PencilSize = Math.Clamp(PencilSize + sign, 1, 40);
-        else { StrokeScreen = Math.Clamp(StrokeScreen + sign, 1, 20); SelectionChanged?.Invoke(); return; }
-        BrushSizeChanged?.Invoke();
     }
 
     void FontStep(int sign)

@@ -23,7 +23,7 @@ public sealed record PaintContext(BitmapSource? Base, ShotScene Scene)
 public static partial class ShotPainter
 {
     /// <summary>한 장에 뽑는 픽셀 상한</summary>
-    const double MaxPixels = 64_000_000;
+    internal const double MaxPixels = 64_000_000;
     static readonly Typeface Face = new(new FontFamily("Malgun Gothic, Segoe UI"), FontStyles.Normal, FontWeights.SemiBold, FontStretches.Normal);
 
     public static Color ToColor(ShotColor c) => Color.FromArgb((byte)(c.Argb >> 24), (byte)(c.Argb >> 16), (byte)(c.Argb >> 8), (byte)c.Argb);

@@ -43,10 +43,11 @@ public static partial class ShotTaker
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
             var image = new CroppedBitmap(screen, area);
             image.Freeze();
-            var png = EncodePng(image);
+            var png = ShotPainter.EncodePng(image);
             var now = DateTime.Now;
             var day = Path.Combine(folder, DayFolder(now));
-            var path = FreeName(day, $"캡처 {now:yyyy-MM-dd HHmmss}");
+            // 아직 저장하지 않은 캡처가 쥔 이름도 피합니다.
+            var path = LibraryFiles.FreePath(day, $"캡처 {now:yyyy-MM-dd HHmmss}.png", held: p => ShotWorkspace.Find(p) is not null);
             if (save)
             {
                 Directory.CreateDirectory(day);
@@ -66,35 +67,21 @@ public static partial class ShotTaker
     }
 
     /// <summary>그림을 클립보드에 넣습니다 — 다른 프로그램이 쥐고 있어 바쁘면 몇 번 다시 해 보고 false.</summary>
-    public static bool TryCopy(BitmapSource image)
+    public static bool TryCopy(BitmapSource image) => TryCopy(new DataObject(DataFormats.Bitmap, image));
+
+    /// <summary>여러 꼴을 담은 것을 클립보드에 넣습니다 — 바쁘면 몇 번 다시 해 보고 false.</summary>
+    public static bool TryCopy(DataObject data)
     {
         for (var tries = 0; tries < 5; tries++)
         {
             try
             {
-                Clipboard.SetImage(image);
+                Clipboard.SetDataObject(data, true);
                 return true;
             }
             catch (COMException) { Thread.Sleep(50); }
         }
         return false;
-    }
-
-    static byte[] EncodePng(BitmapSource image)
-    {
-        var encoder = new PngBitmapEncoder();
-        encoder.Frames.Add(BitmapFrame.Create(image));
-        using var stream = new MemoryStream();
-        encoder.Save(stream);
-        return stream.ToArray();
-    }
-
-    /// <summary>폴더 안에서 겹치지 않는 이름 — 아직 저장하지 않은 캡처가 쥔 이름도 피합니다.</summary>
-    static string FreeName(string folder, string stem)
-    {
-        var path = Path.Combine(folder, stem + ".png");
-        for (var n = 2; File.Exists(path) || ShotWorkspace.Find(path) is not null; n++) path = Path.Combine(folder, $"{stem} ({n}).png");
-        return path;
     }
 
     static Int32Rect? Clip(Int32Rect area, Int32Rect whole)
@@ -183,6 +170,6 @@ public static partial class ShotTaker
     [DllImport("gdi32.dll")] static extern IntPtr CreateCompatibleBitmap(IntPtr dc, int w, int h);
     [DllImport("gdi32.dll")] static extern IntPtr SelectObject(IntPtr dc, IntPtr obj);
     [DllImport("gdi32.dll")] static extern bool BitBlt(IntPtr dest, int x, int y, int w, int h, IntPtr src, int sx, int sy, int op);
-    [DllImport("gdi32.dll")] static extern bool DeleteObject(IntPtr obj);
+    [DllImport("gdi32.dll")] internal static extern bool DeleteObject(IntPtr obj);
     [DllImport("gdi32.dll")] static extern bool DeleteDC(IntPtr dc);
 }

@@ -241,9 +241,7 @@ public static class AxPackage
     public static bool IsMine(string? folder)
     {
         if (string.IsNullOrWhiteSpace(folder)) return false;
-        string Full(string path) => Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
-        string here = Full(AppContext.BaseDirectory);
-        return string.Equals(Full(folder), here, StringComparison.OrdinalIgnoreCase)
-            || string.Equals(Full(folder), Path.GetDirectoryName(here), StringComparison.OrdinalIgnoreCase);
+        var here = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
+        return LibraryFiles.Same(folder, here) || Path.GetDirectoryName(here) is { } root && LibraryFiles.Same(folder, root);
     }
 }

@@ -10,7 +10,7 @@ public sealed partial class ToolLauncher
     static partial void AllowForeground() => AllowSetForegroundWindow(-1);
 
     [System.Runtime.InteropServices.DllImport("user32.dll")]
-    static extern bool AllowSetForegroundWindow(int processId);
+    internal static extern bool AllowSetForegroundWindow(int processId);
 
     /// <summary>"보내기" 메뉴 — 실행 파일 옆에 있는 다른 AX 도구마다 한 줄. 보낼 도구가 없으면 흐리게.</summary>
     public MenuItem SendMenu(IReadOnlyList<string> paths)

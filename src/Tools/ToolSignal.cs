@@ -39,28 +39,16 @@ public static class SecondInstance
     {
         var others = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Environment.ProcessPath ?? "AXI"))
             .Where(p => p.Id != Environment.ProcessId).ToList();
-        foreach (var other in others) AllowSetForegroundWindow(other.Id);
+        foreach (var other in others) ToolLauncher.AllowSetForegroundWindow(other.Id);
         if (!await ToolLauncher.TrySendAsync(id, message, 5000))
         {
             foreach (var other in others)
             {
                 if (other.MainWindowHandle == 0) continue;
-                ShowWindow(other.MainWindowHandle, 9);
-                SetForegroundWindow(other.MainWindowHandle);
+                WindowHelpers.ShowWindow(other.MainWindowHandle, 9);
+                WindowHelpers.SetForegroundWindow(other.MainWindowHandle);
             }
         }
         foreach (var other in others) other.Dispose();
     }
-
-    [DllImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool AllowSetForegroundWindow(int processId);
-
-    [DllImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool SetForegroundWindow(nint hwnd);
-
-    [DllImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool ShowWindow(nint hwnd, int command);
 }

@@ -353,7 +353,7 @@ public partial class ShotWindow
 
     private ShotColor MeetHex() => ShotColor.TryParse("#" + _pickHex!.Text.Trim().TrimStart('#'), out var color) ? color : _picked;
 
-    // ---- 레이어와 조정 (issue 5)
+    // ---- 조정 레이어의 메뉴 줄과 이름
     private void AddAdjustMenuItem(ContextMenu? menu, string header, ShotAdjustKind kind, string? gesture)
         => menu!.Items.Add(AxToolbar.MenuLine(header, null, () => OpenAdjust(kind), null, gesture));
     private static string AdjustName(ShotAdjustKind kind) => kind switch
@@ -368,7 +368,7 @@ public partial class ShotWindow
         _ => "Desaturate",
     };
 
-    // ---- 라이브러리 (issue 6)
+    // ---- 지운 뒤 갤러리 칸 고르기
     private void ClearSelection() => Gallery.UnselectAll();
     private ShotItem? FileOn(string path) => _items.FirstOrDefault(i => SamePath(i.Path, path));
 

@@ -74,10 +74,8 @@ public static partial class ShotBoards
     /// <summary>폴더에 새 보드를 만듭니다(파일은 처음 저장할 때 씁니다).</summary>
     public static ShotSession Create(string folder)
     {
-        var name = Path.Combine(folder, $"보드 {DateTime.Now:yyyy-MM-dd HHmm}.axb");
-        var path = ShotFile.FreeName(name, "");
         // 아직 쓰지 않은 새 보드도 그 이름을 쥐고 있습니다.
-        for (var n = 2; Opened(path) is not null; n++) path = ShotFile.FreeName(name, $" ({n})");
+        var path = LibraryFiles.FreePath(folder, $"보드 {DateTime.Now:yyyy-MM-dd HHmm}.axb", held: p => Opened(p) is not null);
         var board = new ShotSession(ShotScene.Board(), null, path);
         Track(board);
         return board;
@@ -160,7 +158,7 @@ public static partial class ShotBoards
     /// <summary>이미 세션으로 열린 보드.</summary>
     public static ShotSession? Opened(string path)
     {
-        lock (_gate) return _boards.FirstOrDefault(b => b.Path is { } p && Same(p, path));
+        lock (_gate) return _boards.FirstOrDefault(b => b.Path is { } p && LibraryFiles.Same(p, path));
     }
 
     /// <summary>보드 파일이 사라졌을 때 — 세션과 자동 저장을 놓습니다.</summary>
@@ -168,7 +166,7 @@ public static partial class ShotBoards
     {
         lock (_gate)
         {
-            foreach (var board in _boards.Where(b => b.Path is { } p && Same(p, path)).ToList())
+            foreach (var board in _boards.Where(b => b.Path is { } p && LibraryFiles.Same(p, path)).ToList())
             {
                 _boards.Remove(board);
                 if (_timers.Remove(board, out var timer)) timer.Dispose();
@@ -362,6 +360,4 @@ public static partial class ShotBoards
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { }
         return _views ??= new(StringComparer.OrdinalIgnoreCase);
     }
-
-    static bool Same(string a, string b) => string.Equals(Path.GetFullPath(a), Path.GetFullPath(b), StringComparison.OrdinalIgnoreCase);
 }

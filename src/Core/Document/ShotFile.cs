@@ -204,15 +204,8 @@ public static class ShotFile
     public static string CropPath(string path) => FreeName(Path.ChangeExtension(path, ".png"), "_crop");
 
     /// <summary>path 옆에서 이름 뒤에 suffix 를 붙인, 아직 없는 파일 이름(있으면 (2), (3) …).</summary>
-    public static string FreeName(string path, string suffix)
-    {
-        var dir = Path.GetDirectoryName(path) ?? "";
-        var name = Path.GetFileNameWithoutExtension(path) + suffix;
-        var ext = Path.GetExtension(path);
-        var candidate = Path.Combine(dir, name + ext);
-        for (var n = 2; File.Exists(candidate) || Directory.Exists(candidate); n++) candidate = Path.Combine(dir, $"{name} ({n}){ext}");
-        return candidate;
-    }
+    public static string FreeName(string path, string suffix) =>
+        LibraryFiles.FreePath(Path.GetDirectoryName(path) ?? "", Path.GetFileNameWithoutExtension(path) + suffix + Path.GetExtension(path));
 
     /// <summary>임시 파일에 다 쓴 뒤 target 으로 바꿉니다. replace 가 아니면 target 이 있을 때 IOException.</summary>
     public static void WriteAtomic(string target, byte[] bytes, bool replace) => WriteAtomic(target, s => s.Write(bytes), replace);

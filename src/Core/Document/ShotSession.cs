@@ -6,7 +6,6 @@ namespace EVRARO.Shot;
 /// <summary>열린 작도 하나 — 장면, 되돌리기·다시 하기, 고른 것, 저장 상태.</summary>
 public sealed class ShotSession(ShotScene scene, byte[]? basePng, string? path)
 {
-    const int UndoLimit = 200;
     readonly Stack<(ShotScene Scene, ImmutableHashSet<string> Selection)> _undo = new(), _redo = new();
     (ShotScene Scene, ImmutableHashSet<string> Selection)? _pending;
     ShotScene _saved = scene;
@@ -47,7 +46,7 @@ public sealed class ShotSession(ShotScene scene, byte[]? basePng, string? path)
         {
             Commit();
             if (ReferenceEquals(next, before)) return;
-            Push(_undo, (before, Selection));
+            _undo.Push((before, Selection));
             _redo.Clear();
         }
         else
@@ -66,7 +65,7 @@ public sealed class ShotSession(ShotScene scene, byte[]? basePng, string? path)
         if (_pending is not { } p) return;
         _pending = null;
         if (ReferenceEquals(p.Scene, Scene)) return;
-        Push(_undo, p);
+        _undo.Push(p);
         _redo.Clear();
         Changed?.Invoke(new(Scene, Scene));
     }
@@ -169,14 +168,5 @@ public sealed class ShotSession(ShotScene scene, byte[]? basePng, string? path)
     {
         var all = Scene.Elements.Select(e => e.Id).ToHashSet();
         return [.. ids.Where(all.Contains)];
-    }
-
-    static void Push(Stack<(ShotScene, ImmutableHashSet<string>)> stack, (ShotScene, ImmutableHashSet<string>) step)
-    {
-        stack.Push(step);
-        if (stack.Count <= UndoLimit) return;
-        var kept = stack.Take(UndoLimit).Reverse().ToList();
-        stack.Clear();
-        foreach (var s in kept) stack.Push(s);
     }
 }

@@ -22,13 +22,16 @@ public static class LibraryFiles
                 && (Path.EndsInDirectorySeparator(f) || p[f.Length] == Path.DirectorySeparatorChar || p[f.Length] == Path.AltDirectorySeparatorChar);
     }
 
-    /// <summary>folder 안에서 name 이 비어 있으면 그대로, 아니면 "이름 (2).확장자", "이름 (3).확장자" …</summary>
-    public static string FreePath(string folder, string name, bool isFolder = false)
+    /// <summary>두 경로가 같은 곳인지 — 대소문자와 끝의 구분자는 보지 않는다.</summary>
+    public static bool Same(string a, string b) => string.Equals(Full(a), Full(b), StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>folder 안에서 name 이 비어 있으면 그대로, 아니면 "이름 (2).확장자", "이름 (3).확장자" … · held 가 쥐었다는 이름도 피한다.</summary>
+    public static string FreePath(string folder, string name, bool isFolder = false, Func<string, bool>? held = null)
     {
         var stem = isFolder ? name : Path.GetFileNameWithoutExtension(name);
         var ext = isFolder ? "" : Path.GetExtension(name);
         var path = Path.Combine(folder, name);
-        for (var n = 2; File.Exists(path) || Directory.Exists(path); n++)
+        for (var n = 2; File.Exists(path) || Directory.Exists(path) || held?.Invoke(path) == true; n++)
             path = Path.Combine(folder, $"{stem} ({n}){ext}");
         return path;
     }

@@ -46,9 +46,8 @@ public sealed class LibraryState(string root)
     {
         try
         {
-            var temp = StatePath + ".tmp";
-            File.WriteAllText(temp, JsonSerializer.Serialize(new Saved([.. _open], _ratings, _order, _removed), Json));
-            File.Move(temp, StatePath, true);
+            if (!Directory.Exists(Root)) return; // 없어진 뿌리를 다시 만들지 않는다
+            ShotFile.WriteAtomic(StatePath, JsonSerializer.SerializeToUtf8Bytes(new Saved([.. _open], _ratings, _order, _removed), Json), replace: true);
             Dirty = false;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }

@@ -9,7 +9,7 @@ public sealed class ShotLook : INotifyPropertyChanged
     /// <summary>목록 줄 높이.</summary>
     public double RowHeight { get; private set; } = 64;
     /// <summary>목록 줄의 썸네일 폭 — 3:2.</summary>
-    public double ListThumbWidth => RowHeight * 1.5;
+    public double ListThumbWidth => TreeRowLook.ThumbWidth(RowHeight);
     /// <summary>칸 아래 설명 줄을 보인다 — 썸네일만이면 거짓.</summary>
     public bool ShowsInfo { get; private set; } = true;
     /// <summary>칼럼 보기의 열 폭 — 숨긴 열은 0.</summary>
@@ -39,7 +39,9 @@ public sealed class ShotLook : INotifyPropertyChanged
 public sealed record TreeRowLook(ShotViewMode Mode, double CardWidth, double RowHeight, bool ThumbsOnly)
 {
     /// <summary>목록 줄의 썸네일 폭.</summary>
-    public double ListThumbWidth => RowHeight * 1.5;
+    public double ListThumbWidth => ThumbWidth(RowHeight);
+    /// <summary>줄 높이에 맞춘 목록 썸네일 폭 — 3:2.</summary>
+    public static double ThumbWidth(double rowHeight) => rowHeight * 1.5;
     /// <summary>카드의 높이 — 썸네일(4:3)과 이름 줄.</summary>
     public double CardHeight => CardWidth * 0.75 + (ThumbsOnly ? 0 : 22);
     /// <summary>파일 줄이 카드로 나란히 흐른다.</summary>

@@ -21,13 +21,7 @@ public sealed class SettingsBook<T>(string path) where T : new()
     }
 
     /// <summary>임시 파일에 쓴 뒤 바꿔 넣습니다 — 실패하면 IOException 이나 UnauthorizedAccessException 을 던집니다.</summary>
-    public void Write(T value)
-    {
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path)!);
-        var temp = Path + ".tmp";
-        File.WriteAllText(temp, JsonSerializer.Serialize(value, Options));
-        File.Move(temp, Path, true);
-    }
+    public void Write(T value) => ShotFile.WriteAtomic(Path, JsonSerializer.SerializeToUtf8Bytes(value, Options), replace: true);
 
     /// <summary>"x,y,w,h" 꼴의 창 자리를 읽습니다 — 틀렸거나 크기가 없으면 null.</summary>
     public static (double X, double Y, double W, double H)? ParseFrame(string? text)
