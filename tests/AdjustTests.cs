@@ -130,27 +130,4 @@ public sealed class AdjustTests
         Assert.Equal(1, bins[0][76]);
         Assert.Equal(1, bins[3].Sum());
     }
-
-    [Fact]
-    public void MergeDownSkipsLockedOrHiddenLayers()
-    {
-        var scene = ShotScene.Empty(10, 10) with { Elements = [new ShotElement { Id = "a", Kind = ShotKind.Rectangle }, new ShotElement { Id = "b", Kind = ShotKind.Rectangle }] };
-        Assert.Equal(("b", "a"), ShotLayers.MergeDownPair(scene, new HashSet<string> { "b" }));
-        Assert.Null(ShotLayers.MergeDownPair(scene, new HashSet<string> { "a" }));
-        var locked = scene with { Elements = [scene.Elements[0] with { Locked = true }, scene.Elements[1]] };
-        Assert.Null(ShotLayers.MergeDownPair(locked, new HashSet<string> { "b" }));
-        var hidden = scene with { Elements = [scene.Elements[0], scene.Elements[1] with { Hidden = true }] };
-        Assert.Null(ShotLayers.MergeDownPair(hidden, new HashSet<string> { "b" }));
-    }
-
-    [Fact]
-    public void AdjustmentsAreSavedWithTheScene()
-    {
-        var curve = new ShotAdjustment(ShotAdjustKind.Curves) { Amount = 40, Curves = [[(0, 0), (90, 140), (255, 255)], [(0, 0), (255, 255)], [(0, 0), (255, 255)], [(0, 0), (255, 255)]] };
-        var scene = ShotScene.Empty(4, 4) with { BaseAdjustments = [new ShotAdjustLayer(curve, Hidden: true)] };
-        var back = ShotJson.Read(ShotJson.Scene(scene), []).BaseAdjustments.Single();
-        Assert.True(back.Hidden);
-        Assert.Equal(40, back.Amount);
-        Assert.Equal([(0, 0), (90, 140), (255, 255)], back.Value.Curves[0]);
-    }
 }

@@ -63,6 +63,20 @@ public sealed class DocumentTests : IDisposable
     }
 
     [Fact]
+    public void RemovingAGroupTakesEveryLayerInItInOneStep()
+    {
+        var session = new ShotSession(WithRect(WithRect(WithRect(WithRect(ShotScene.Empty(10, 10)), layer: "e1"))), null, null);
+        session.Select(["e1", "e3"]);
+        session.GroupLayers();
+        var grouped = session.Scene;
+
+        session.RemoveLayer();
+        Assert.Equal(["e4"], session.Scene.Elements.Select(e => e.Id));
+        session.Undo();
+        Assert.Same(grouped, session.Scene);
+    }
+
+    [Fact]
     public void MergeDownJoinsTheLayerBelowAndKeepsPaintOrder()
     {
         var scene = WithRect(WithRect(WithRect(ShotScene.Empty(10, 10)), layer: "e1"));
@@ -71,6 +85,32 @@ public sealed class DocumentTests : IDisposable
         var merged = ShotLayers.Merge(scene, ["e3"], "e1");
         Assert.Equal(["e1"], ShotLayers.List(merged).Select(l => l.Name));
         Assert.Equal(["e1", "e2", "e3"], merged.Elements.Select(e => e.Id));
+    }
+
+    [Fact]
+    public void MergeDownSkipsLockedOrHiddenLayers()
+    {
+        var scene = ShotScene.Empty(10, 10) with { Elements = [new ShotElement { Id = "a", Kind = ShotKind.Rectangle }, new ShotElement { Id = "b", Kind = ShotKind.Rectangle }] };
+        Assert.Equal(("b", "a"), ShotLayers.MergeDownPair(scene, new HashSet<string> { "b" }));
+        Assert.Null(ShotLayers.MergeDownPair(scene, new HashSet<string> { "a" }));
+        var locked = scene with { Elements = [scene.Elements[0] with { Locked = true }, scene.Elements[1]] };
+        Assert.Null(ShotLayers.MergeDownPair(locked, new HashSet<string> { "b" }));
+        var hidden = scene with { Elements = [scene.Elements[0], scene.Elements[1] with { Hidden = true }] };
+        Assert.Null(ShotLayers.MergeDownPair(hidden, new HashSet<string> { "b" }));
+    }
+
+    [Fact]
+    public void LayerTogglesHideOrLockTheWholeLayer()
+    {
+        var scene = WithRect(WithRect(WithRect(ShotScene.Empty(10, 10)), layer: "e1"));
+        var partly = ShotEdits.Replace(scene, [scene.Elements[0] with { Hidden = true, Locked = true }]);
+        string[] layer = ["e1", "e2"];
+
+        var hidden = ShotEdits.ToggleHidden(partly, layer);
+        Assert.Equal([true, true, false], hidden.Elements.Select(e => e.Hidden));
+        Assert.All(ShotEdits.ToggleHidden(hidden, layer).Elements, e => Assert.False(e.Hidden));
+        Assert.All(ShotEdits.ToggleLock(partly, layer).Elements, e => Assert.False(e.Locked));
+        Assert.Equal([true, true, false], ShotEdits.ToggleLock(scene, layer).Elements.Select(e => e.Locked));
     }
 
     [Fact]
@@ -98,6 +138,17 @@ public sealed class DocumentTests : IDisposable
         Assert.Equal(basePng, back.BasePng);
         Assert.Equal(Json(scene), Json(back.Scene!));
         Assert.Equal(scene.Files.Keys, back.Scene!.Files.Keys);
+    }
+
+    [Fact]
+    public void AdjustmentsAreSavedWithTheScene()
+    {
+        var curve = new ShotAdjustment(ShotAdjustKind.Curves) { Amount = 40, Curves = [[(0, 0), (90, 140), (255, 255)], [(0, 0), (255, 255)], [(0, 0), (255, 255)], [(0, 0), (255, 255)]] };
+        var scene = ShotScene.Empty(4, 4) with { BaseAdjustments = [new ShotAdjustLayer(curve, Hidden: true)] };
+        var back = ShotJson.Read(ShotJson.Scene(scene), []).BaseAdjustments.Single();
+        Assert.True(back.Hidden);
+        Assert.Equal(40, back.Amount);
+        Assert.Equal([(0, 0), (90, 140), (255, 255)], back.Value.Curves[0]);
     }
 
     [Fact]
@@ -163,6 +214,21 @@ public sealed class DocumentTests : IDisposable
     }
 
     [Fact]
+    public void LegacyBoardPngIsTakenUpAsAnAxbBesideIt()
+    {
+        var png = Path.Combine(_dir, "보드 2024-01-02 0304.png");
+        using (var stream = File.Create(png)) ShotFile.EmbedTo(stream, PngChunks.Blank(2, 2), WithRect(ShotScene.Board()), null);
+
+        var (read, error) = ShotBoards.Load(png);
+        Assert.Null(error);
+        var board = ShotBoards.Adopt(read!, null);
+        Assert.Equal(Path.ChangeExtension(png, ".axb"), board.Path);
+        Assert.Single(ShotBoards.Load(board.Path!).Item1!.Scene.Elements);
+        Assert.Same(board, ShotBoards.Adopt(read!, null));
+        ShotBoards.Forget(board.Path!);
+    }
+
+    [Fact]
     public void WriteAtomicWithoutReplaceRefusesAnExistingFile()
     {
         var target = Path.Combine(_dir, "a.png");
@@ -216,6 +282,17 @@ public sealed class DocumentTests : IDisposable
     }
 
     [Fact]
+    public void JpgIsSavedToThePngBesideItUnlessThatPngIsAnotherPicture()
+    {
+        var jpg = Path.Combine(_dir, "shot.jpg");
+        var png = Path.Combine(_dir, "shot.png");
+        File.WriteAllBytes(png, PngChunks.Blank(2, 2));
+        Assert.Equal(Path.Combine(_dir, "shot (2).png"), ShotFile.SavePath(jpg));
+        using (var stream = File.Create(png)) ShotFile.EmbedTo(stream, PngChunks.Blank(2, 2), ShotScene.Empty(2, 2), null);
+        Assert.Equal(png, ShotFile.SavePath(jpg));
+    }
+
+    [Fact]
     public void SessionsFollowAMovedFolder()
     {
         var from = Path.Combine(_dir, "old");
@@ -227,5 +304,22 @@ public sealed class DocumentTests : IDisposable
         Assert.Same(session, ShotWorkspace.Find(session.Path));
         Assert.Null(ShotWorkspace.Find(Path.Combine(from, "a.png")));
         ShotWorkspace.Forget(session.Path!);
+    }
+
+    [Fact]
+    public void QuitListsUnsavedPicturesButNotBoardsAndDiscardsThem()
+    {
+        var picture = new ShotSession(ShotScene.Empty(4, 3), PngChunks.Blank(4, 3), Path.Combine(_dir, "shot.png"));
+        picture.Do(s => WithRect(s));
+        ShotWorkspace.Keep(picture);
+        var board = ShotBoards.Create(_dir);
+        board.Do(s => WithRect(s));
+
+        Assert.Contains(picture, ShotWorkspace.Unsaved);
+        Assert.DoesNotContain(board, ShotWorkspace.Unsaved);
+        ShotWorkspace.DiscardUnsaved();
+        Assert.False(picture.Dirty);
+        Assert.Null(ShotWorkspace.Find(picture.Path));
+        ShotBoards.Forget(board.Path!);
     }
 }

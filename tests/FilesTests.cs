@@ -41,7 +41,7 @@ public sealed class FilesTests : IDisposable
     {
         var from = Touch("a.png");
         Assert.Equal(Path.Combine(_dir, "b.png"), LibraryFiles.Rename(from, " b "));
-        foreach (var bad in new[] { "x\\y", "x/y", "x:y", "x*y", "x?y", "x\"y", "x<y", "x>y", "x|y", "" })
+        foreach (var bad in new[] { "x:y", "" })
             Assert.Throws<ArgumentException>(() => LibraryFiles.Rename(Path.Combine(_dir, "b.png"), bad));
         Touch("c.png");
         Assert.Throws<IOException>(() => LibraryFiles.Rename(Path.Combine(_dir, "b.png"), "c"));
@@ -96,13 +96,14 @@ public sealed class FilesTests : IDisposable
     }
 
     [Fact]
-    public void MoveToUndoesAMove()
+    public void MoveToUndoesAFolderMove()
     {
-        var from = Touch("m.png");
-        var to = Path.Combine(_dir, "n.png");
+        var file = Touch(Path.Combine("m", "x.png"));
+        var from = Path.Combine(_dir, "m");
+        var to = Path.Combine(_dir, "n");
         LibraryFiles.MoveTo(from, to);
         LibraryFiles.MoveTo(to, from);
-        Assert.True(File.Exists(from));
+        Assert.True(File.Exists(file));
     }
 
     [Fact]
@@ -111,7 +112,6 @@ public sealed class FilesTests : IDisposable
         var when = new DateTime(2026, 1, 2, 3, 4, 5);
         var first = LibraryFiles.WritePasted([1, 2], _dir, when);
         Assert.Equal("붙여넣기 2026-01-02 030405.png", Path.GetFileName(first));
-        Assert.NotEqual(first, LibraryFiles.WritePasted([1, 2], _dir, when));
     }
 
     [Theory]

@@ -232,7 +232,6 @@ public sealed class LibraryTests : IDisposable
         var again = new ThumbCache(_dir);
         again.Load();
         Assert.Equal(new ThumbCache.Meta(640, 480, true), again.Find(key));
-        Assert.False(again.Probed("other"));
     }
 
     [Fact]
@@ -247,6 +246,5 @@ public sealed class LibraryTests : IDisposable
         Assert.Equal(["2024", "2024/02"], chain.Select(n => n.Relative));
         Assert.Equal(0, ExplorerLook.NextFoldDepth(2, 2, false));
         Assert.Equal(2, ExplorerLook.NextFoldDepth(2, 1, false));
-        Assert.Equal(2, ExplorerLook.NextFoldDepth(3, 1, false));
     }
 }

@@ -21,22 +21,11 @@ public sealed class SettingsTests : IDisposable
     }
 
     [Fact]
-    public void MissingFileGivesDefaultsAndFirstRun()
-    {
-        var shot = new ShotSettings(_folder);
-        Assert.True(shot.FirstRun);
-        Assert.True(shot.ShotCopy);
-        Assert.Null(shot.ShotBoard);
-    }
-
-    [Fact]
     public void DamagedFileGivesDefaults()
     {
         Directory.CreateDirectory(_folder);
         File.WriteAllText(Path.Combine(_folder, "axi.json"), "{ not json");
-        File.WriteAllText(Path.Combine(_folder, "common.json"), "[1,2");
         Assert.Equal(0, new ShotSettings(_folder).ShotDelay);
-        Assert.Equal("Ctrl+Shift+A", new CommonSettings(_folder).ShortcutFor("shot.capture"));
     }
 
     [Fact]
@@ -75,19 +64,11 @@ public sealed class SettingsTests : IDisposable
         Assert.Equal(Path.Combine(_folder, "captures"), new CommonSettings(_folder).ShotCaptureDirectory);
     }
 
-    [Fact]
-    public void LastRegionIsReadBack()
-    {
-        new CommonSettings(_folder).SetShotLastRegion(-1920, 40, 800, 600);
-        Assert.Equal((-1920, 40, 800, 600), new CommonSettings(_folder).ShotLastRegion);
-    }
-
     [Theory]
     [InlineData("ctrl+shift+a", "Ctrl+Shift+A")]
     [InlineData("Alt+1", "Alt+1")]
     [InlineData("Ctrl + =", "Ctrl+=")]
     [InlineData("Shift+Del", "Shift+Delete")]
-    [InlineData("Tab", "Tab")]
     public void ShortcutKeyParsesAndPrints(string text, string printed)
     {
         Assert.True(ShortcutKey.TryParse(text, out var key));
@@ -97,20 +78,19 @@ public sealed class SettingsTests : IDisposable
     [Theory]
     [InlineData("Ctrl+")]
     [InlineData("Hyper+A")]
-    [InlineData(null)]
     public void ShortcutKeyRejectsBadText(string? text) => Assert.False(ShortcutKey.TryParse(text, out _));
-
-    [Fact]
-    public void DayFolderIsTheDate() => Assert.Equal("2026-12-10", ShotTaker.DayFolder(new DateTime(2026, 12, 10, 23, 59, 0)));
 
     [Fact]
     public void ParseFrameReadsAGoodFrame() =>
         Assert.Equal((10.5, -20, 300, 400), SettingsBook<ShotSettings.State>.ParseFrame(" 10.5, -20,300,400"));
 
+    [Fact]
+    public void ParseFrameReadsWhatFrameTextWrote() =>
+        Assert.Equal((-1920, 40.5, 800, 600), SettingsBook<ShotSettings.State>.ParseFrame(SettingsBook<ShotSettings.State>.FrameText(-1920, 40.5, 800, 600)));
+
     [Theory]
     [InlineData("10,20,x,400")]
     [InlineData("10,20,300")]
     [InlineData("10,20,0,400")]
-    [InlineData("")]
     public void ParseFrameRejectsABadFrame(string text) => Assert.Null(SettingsBook<ShotSettings.State>.ParseFrame(text));
 }

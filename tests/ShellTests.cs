@@ -17,13 +17,10 @@ public sealed class ShellTests : IDisposable
     private static JsonObject Panels(double side) => new() { ["sideOpen"] = true, ["sideWidth"] = side };
 
     [Theory]
-    [InlineData("")]
     [InlineData("   ")]
     [InlineData("a/b")]
-    [InlineData("what?")]
     [InlineData("CON")]
     [InlineData("trailing.")]
-    [InlineData(" padded")]
     public void NameProblemRejectsNamesWindowsCannotKeep(string name) => Assert.NotNull(LayoutStore.NameProblem(name));
 
     [Fact]

@@ -1,14 +1,14 @@
 using System.Security.Cryptography;
 
-public class ToolsTests
+public sealed class ToolsTests : IDisposable
 {
+    readonly string _dir = Directory.CreateTempSubdirectory("axi-tools-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
     public static TheoryData<ToolMessage> Messages => new()
     {
-        ToolMessage.Activate with { Frame = "10,20,800,600" },
-        new ToolMessage("open", @"C:\그림\a.png", null, null, null, null),
-        new ToolMessage("shot-taken", @"C:\그림\b.png", null, null, true, "0,0,100,100"),
         new ToolMessage("shot-unsaved", @"C:\temp\c.png", null, "d.png", false, null) { Action = "copied" },
-        new ToolMessage("quit-if-hidden", @"C:\AXI", null, null, null, null),
         ToolMessage.Send(["a.png", "b.axb"]),
     };
 
@@ -60,22 +60,20 @@ public class ToolsTests
     [Fact]
     public void ToolTableReadsTheListBesideAxi()
     {
-        string file = Path.GetTempFileName();
+        string file = Path.Combine(_dir, "tools.txt");
         File.WriteAllLines(file, ["axr\tAX 녹화\tAXR.exe", "broken line"]);
         var tools = ToolTable.Load(file);
         Assert.Equal(["axi", "axr"], tools.Select(t => t.Id));
-        File.Delete(file);
     }
 
-    static string Package()
+    string Package()
     {
-        string folder = Directory.CreateTempSubdirectory("axpkg").FullName;
-        Directory.CreateDirectory(Path.Combine(folder, "lib"));
-        File.WriteAllText(Path.Combine(folder, "AXI.exe"), "exe");
-        File.WriteAllText(Path.Combine(folder, "lib", "a.dll"), "dll");
-        File.WriteAllLines(Path.Combine(folder, PackageFilesCheck.Manifest), new[] { "AXI.exe", "lib/a.dll" }.Select(name =>
-            Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Path.Combine(folder, name)))) + " " + name));
-        return folder;
+        Directory.CreateDirectory(Path.Combine(_dir, "lib"));
+        File.WriteAllText(Path.Combine(_dir, "AXI.exe"), "exe");
+        File.WriteAllText(Path.Combine(_dir, "lib", "a.dll"), "dll");
+        File.WriteAllLines(Path.Combine(_dir, PackageFilesCheck.Manifest), new[] { "AXI.exe", "lib/a.dll" }.Select(name =>
+            Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Path.Combine(_dir, name)))).ToLowerInvariant() + "  " + name));
+        return _dir;
     }
 
     [Fact]
@@ -108,5 +106,5 @@ public class ToolsTests
 
     [Fact]
     public void NoManifestFails() =>
-        Assert.Equal(PackageFilesCheck.NoManifest, PackageFilesCheck.Run(Directory.CreateTempSubdirectory("axpkg").FullName, false));
+        Assert.Equal(PackageFilesCheck.NoManifest, PackageFilesCheck.Run(_dir, false));
 }

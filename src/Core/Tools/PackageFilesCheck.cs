@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 
 namespace AX.Opt;
 
-/// <summary>풀린 꾸러미의 파일 검사 — 꾸러미에 든 files.sha256(한 줄에 <c>해시 상대경로</c>)와 실제 파일을 맞춰 본다.</summary>
+/// <summary>풀린 꾸러미의 파일 검사 — 꾸러미에 든 files.sha256(sha256sum 의 꼴, 한 줄에 <c>해시  상대경로</c> 나 <c>해시 *상대경로</c>)와 실제 파일을 맞춰 본다.</summary>
 public static class PackageFilesCheck
 {
     public const string Manifest = "files.sha256";
@@ -14,8 +14,8 @@ public static class PackageFilesCheck
     {
         string list = Path.Combine(folder, Manifest);
         if (!File.Exists(list)) { Console.Error.WriteLine($"{Manifest} 이(가) 없습니다 · {folder}"); return NoManifest; }
-        var expected = File.ReadAllLines(list).Where(l => l.Length > 65)
-            .ToDictionary(l => l[65..].Replace('\\', '/'), l => l[..64], StringComparer.OrdinalIgnoreCase);
+        var expected = File.ReadAllLines(list).Where(l => l.Length > 66)
+            .ToDictionary(l => l[66..].Replace('\\', '/'), l => l[..64], StringComparer.OrdinalIgnoreCase);
         foreach (var (name, hash) in expected)
         {
             string file = Path.Combine(folder, name);
