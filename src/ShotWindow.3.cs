@@ -197,7 +197,7 @@ public partial class ShotWindow : Window
         double last = slider.Value;
         slider.PreviewMouseLeftButtonUp += (_, _) =>
         {
-            if (slider.Value != last) { ShotHost.Shot.SetShotStepSize(slider.Value); last = slider.Value; }
+            if (slider.Value != last) { try { ShotHost.Shot.SetShotStepSize(slider.Value); } catch (IOException) { } catch (UnauthorizedAccessException) { } last = slider.Value; }
             RefreshProperties();
         };
         slider.LostMouseCapture += (_, _) => { Show(""); RefreshProperties(); };

@@ -316,7 +316,11 @@ public partial class ShotWindow
         foreach (var f in _files!.Where(f => folders.Any(d => LibraryFiles.Inside(d, f.FullName))).ToList())
         {
             var loaded = ShotWorkspace.Find(f.FullName);
-            if (loaded is { Dirty: true }) ShotBoards.Save(loaded, out _);
+            if (loaded is { Dirty: true, Scene.IsBoard: true } && !ShotBoards.Save(loaded, out var problem))
+            {
+                StatusText.Text = "보드를 저장하지 못해 휴지통으로 보내지 않았습니다 · " + problem;
+                return [];
+            }
             ShotBoards.WaitWrites(f.FullName);
         }
         WaitCaptureSave();
@@ -338,8 +342,8 @@ public partial class ShotWindow
             ForgetDeleted(f.FullName);
         }
         foreach (var g in gone) _state?.Removed(g);
-        // 캡처 폴더를 보냈으면 저장 폴더로 되돌린다
-        if (gone.Any(g => SamePath(g, ShotHost.Common.ShotCaptureDirectory))) SetCaptureFolder(null);
+        // 캡처 폴더나 그것을 담은 폴더를 보냈으면 저장 폴더로 되돌린다
+        if (gone.Any(g => LibraryFiles.Inside(g, ShotHost.Common.ShotCaptureDirectory))) SetCaptureFolder(null);
         _state?.Save();
         Reload();
         StatusText.Text = failed.Count == 0 ? $"폴더 {gone.Count}개를 휴지통으로" : $"폴더 {gone.Count}개를 휴지통으로 · {failed.Count}개 못 함 · {failed[0].Item2}";

@@ -152,6 +152,15 @@ public sealed class DocumentTests : IDisposable
     }
 
     [Fact]
+    public void UnknownElementValuesAreKeptThroughASave()
+    {
+        var json = """{"BaseWidth":4,"BaseHeight":4,"Elements":[{"Id":"e1","Kind":"Rectangle","layerName":"하늘","future":3}]}"""u8;
+        var back = ShotJson.Read(ShotJson.Scene(ShotJson.Read(json, [])), []).Elements.Single();
+        Assert.Equal("하늘", back.Extra!["layerName"].GetString());
+        Assert.Equal(3, back.Extra["future"].GetInt32());
+    }
+
+    [Fact]
     public void DamagedChunkIsReportedAndStillOurs()
     {
         using var stream = new MemoryStream();

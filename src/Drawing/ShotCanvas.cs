@@ -26,7 +26,7 @@ public partial class ShotCanvas : FrameworkElement
         SizeChanged += (_, e) =>
         {
             if (_fitPending && ActualWidth > 0) { _fitPending = false; FitToView(); return; }
-            if (Session != null && e.PreviousSize.Width > 0)
+            if (Session != null)
             {
                 _offset += new Vector((e.NewSize.Width - e.PreviousSize.Width) / 2, (e.NewSize.Height - e.PreviousSize.Height) / 2);
                 ViewChanged?.Invoke();

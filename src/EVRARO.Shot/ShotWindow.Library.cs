@@ -232,6 +232,7 @@ public partial class ShotWindow
             return;
         }
         var written = new List<string>();
+        string? problem = null;
         try
         {
             var when = DateTime.Now;
@@ -239,12 +240,14 @@ public partial class ShotWindow
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            StatusText.Text = "붙이지 못했습니다 · " + FileErrors.Describe(ex);
+            problem = FileErrors.Describe(ex);
+            StatusText.Text = "붙이지 못했습니다 · " + problem;
         }
         if (written.Count == 0) return;
         RecordCreated("붙여넣기", written, null); // 붙인 것은 Ctrl+Z 로 거둘 수 있어야 한다
         Refresh(written, written[written.Count - 1]);
         StatusText.Text = "붙였습니다 · " + Path.GetFileName(written[written.Count - 1]) + (written.Count > 1 ? $" 외 {written.Count - 1}장" : "");
+        if (problem is not null) StatusText.Text += " · 나머지는 붙이지 못했습니다 · " + problem;
     }
 
     /// <summary>파일을 폴더로 복사하거나 옮긴다 — 붙이기와 끌어다 놓기가 함께 쓴다.</summary>

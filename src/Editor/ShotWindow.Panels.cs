@@ -178,7 +178,7 @@ public partial class ShotWindow
         {
             if (_dockDragging) { set(ev.GetPosition(surface), surface.RenderSize); }
         };
-        surface.MouseLeftButtonUp += (_, _) => { if (_dockDragging) { DockKeep(); } };
+        surface.MouseLeftButtonUp += (_, _) => { if (_dockDragging) { DockKeep(); } surface.ReleaseMouseCapture(); };
         surface.LostMouseCapture += (_, _) => { if (_dockDragging) { DockKeep(); } };
     }
 

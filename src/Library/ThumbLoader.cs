@@ -104,7 +104,12 @@ public sealed class ThumbLoader : IDisposable
         {
             var picture = Peek(key, width);
             var disk = _cache.PicturePath(key, width);
-            if (picture is null && File.Exists(disk)) picture = Decode(disk, 0, out _);
+            if (picture is null && File.Exists(disk))
+            {
+                // 깨진 캐시(쓰다 멈춘 파일 따위)는 건너뛰고 원본에서 다시 만든다 · 아래 Store 가 덮어쓴다
+                try { picture = Decode(disk, 0, out _); }
+                catch (Exception ex) when (ex is NotSupportedException or FileFormatException or ArgumentException or InvalidOperationException or COMException or OverflowException) { }
+            }
             if (picture is null)
             {
                 (int Width, int Height) size;

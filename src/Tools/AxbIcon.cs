@@ -18,7 +18,8 @@ public static class AxbIcon
         {
             using var classes = Registry.CurrentUser.CreateSubKey(@"Software\Classes");
             using (var open = classes.OpenSubKey($@"{ProgId}\shell\open\command"))
-                if (open?.GetValue(null) as string == command && classes.OpenSubKey(".axb")?.GetValue(null) as string == ProgId) return;
+            using (var known = classes.OpenSubKey(".axb"))
+                if (open?.GetValue(null) as string == command && known?.GetValue(null) as string == ProgId) return;
             using (var ext = classes.CreateSubKey(".axb")) ext.SetValue(null, ProgId);
             using (var prog = classes.CreateSubKey(ProgId)) prog.SetValue(null, "AXI 보드");
             using (var icon = classes.CreateSubKey($@"{ProgId}\DefaultIcon")) icon.SetValue(null, $"\"{exe}\",0");
@@ -38,7 +39,9 @@ public static class AxbIcon
         {
             using var classes = Registry.CurrentUser.CreateSubKey(@"Software\Classes");
             classes.DeleteSubKeyTree(ProgId, false);
-            if (classes.OpenSubKey(".axb")?.GetValue(null) as string == ProgId) classes.DeleteSubKeyTree(".axb", false);
+            bool ours;
+            using (var known = classes.OpenSubKey(".axb")) ours = known?.GetValue(null) as string == ProgId;
+            if (ours) classes.DeleteSubKeyTree(".axb", false);
             SHChangeNotify(0x08000000, 0, 0, 0);
         }
         catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException or IOException)

@@ -267,6 +267,7 @@ public partial class ShotWindow : Window
                     AutoReverse = true,
                     RepeatBehavior = RepeatBehavior.Forever,
                 });
+                card.Unloaded += (_, _) => edge.BeginAnimation(SolidColorBrush.ColorProperty, null);   // 버린 카드의 시계를 멈춘다
             }
 
             AdjustState? state = _adjust;

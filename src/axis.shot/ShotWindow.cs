@@ -136,7 +136,11 @@ namespace EVRARO
                 if (ShotBoards.IsBoardFile(path))
                 {
                     var session = ShotWorkspace.Find(path);
-                    if (session != null && session.Dirty) ShotBoards.Save(session, out _);
+                    if (session != null && session.Dirty && !ShotBoards.Save(session, out var problem))
+                    {
+                        StatusText.Text = "보드를 저장하지 못해 휴지통으로 보내지 않았습니다 · " + problem;
+                        return new();
+                    }
                     ShotBoards.WaitWrites(path);
                 }
                 WaitCaptureSave();
@@ -341,7 +345,7 @@ namespace EVRARO
         {
             var png = taken.Png;
             if (png == null) { StatusText.Text = taken.Note; return; }
-            var image = taken.Image;
+            var image = taken.Image ?? ShotPainter.DecodePng(png);
             if (image != null && !image.IsFrozen && image.CanFreeze) image.Freeze();
             var session = new ShotSession(ShotScene.Empty(image.PixelWidth, image.PixelHeight), png, taken.Path);
             ShotWorkspace.Keep(session);

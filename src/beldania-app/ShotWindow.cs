@@ -232,7 +232,6 @@ public partial class ShotWindow : System.Windows.Window
             var w = e.GetPosition(canvas);
             var input = System.Math.Clamp((int)System.Math.Round(w.X * 255.0 / plot), 0, 255);
             var output = System.Math.Clamp((int)System.Math.Round((plot - w.Y) * 255.0 / plot), 0, 255);
-            points[dragging] = (input, output);
             // 끝점은 가로를 두고 세로만 옮긴다. 가운데는 양옆 사이에
             if (ShotAdjust.IsEdge(points[dragging].X)) points[dragging] = (points[dragging].X, output);
             else

@@ -58,8 +58,8 @@ public partial class ShotWindow
         _backChip = backChip;
         var backButton = Flat(back, "배경색", "배경색 · 눌러서 고르기 · Ctrl+Delete 로 채우기", () => { });
         var foreButton = Flat(fore, "전경색", "전경색 · 눌러서 고르기 · Alt+Delete 로 채우기 · 페인트 버킷 · 다음에 그릴 선 색", () => { });
-        backButton.Click += (_, _) => _editor?.DoBackFill();
-        foreButton.Click += (_, _) => _editor?.DoForeFill();
+        backButton.Click += (_, _) => OpenColorChip(false, backButton);
+        foreButton.Click += (_, _) => OpenColorChip(true, foreButton);
         Place(backButton, BaseLockSize, TabTearDistance);
         Place(foreButton, 3, BaseLockSize);
         var resetGlyph = new Canvas { Width = 9, Height = 9 };
