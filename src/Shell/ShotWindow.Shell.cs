@@ -6,7 +6,7 @@ using System.Windows.Media.Imaging;
 
 namespace EVRARO;
 
-/// <summary>ShotWindow 조각 · 창 틀 — 메뉴 줄 도우미, 패널 단추, 창 잠금 키, 작은 도우미.</summary>
+/// <summary>창 틀 — 메뉴 줄 도우미, 패널 단추, 창 잠금 키, 작은 도우미.</summary>
 public partial class ShotWindow
 {
     /// <summary>닫힌 창에는 늦게 끝난 불러오기가 손대지 않는다.</summary>
