@@ -343,7 +343,7 @@ namespace EVRARO
         {
             _editor?.CommitText();
             if (_session is not { Path: { } origin } session) return;
-            var isBoard = session.Scene!.IsBoard;
+            var isBoard = session.Scene.IsBoard;
             if (!isBoard && Board.BaseImage is null) return; // 보여 줄 그림이 없는 작도는 빈 그림이 됩니다.
             var shown = Path.GetFileNameWithoutExtension(origin);
             var dialog = new Microsoft.Win32.SaveFileDialog
@@ -401,7 +401,7 @@ namespace EVRARO
             }
             if (_session is not { Path: { } opened } session || Board.BaseImage is not { } baseImage) return false;
             var path = ShotFile.SavePath(opened);
-            var scene = session.Scene!;
+            var scene = session.Scene;
             var basePng = scene.BaseOverride?.Bytes ?? session.BasePng;
             BitmapSource rendered;
             try
