@@ -7,7 +7,7 @@ using System.Windows.Media.Imaging;
 
 namespace AX.Shot;
 
-/// <summary>ShotEditor 조각 · 고른 것과 영역의 편집, 클립보드, 자르기, 틀</summary>
+/// <summary>ShotEditor · 고른 것과 영역의 편집, 클립보드, 자르기, 틀</summary>
 public partial class ShotEditor
 {
     const string ClipFormat = "AXI.Shot.Elements";

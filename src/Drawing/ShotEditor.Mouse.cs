@@ -5,7 +5,7 @@ using System.Windows.Media;
 
 namespace AX.Shot;
 
-/// <summary>ShotEditor 조각 · 캔버스 위의 마우스 일과 표시, 글자 입력</summary>
+/// <summary>ShotEditor · 캔버스 위의 마우스 일과 표시, 글자 입력</summary>
 public partial class ShotEditor
 {
     enum Drag { None, Draw, Ink, Move, Resize, Band, Area, Crop, Frame, Pan, Erase, Sample }

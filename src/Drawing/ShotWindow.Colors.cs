@@ -14,7 +14,7 @@ using WpfPoint = System.Windows.Point;
 namespace EVRARO;
 #pragma warning disable CA1416
 
-/// <summary>ShotWindow 조각 · 거드는 파일</summary>
+/// <summary>ShotWindow · 색 팝업의 칸 추가·스포이드 단추, 고른 색 보이기와 굳히기, 편집기 만들기</summary>
 public partial class ShotWindow
 {
     private Button AddSwatchButton()

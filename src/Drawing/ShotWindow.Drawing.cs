@@ -7,7 +7,7 @@ using EVRARO.Shot;
 
 namespace EVRARO;
 
-/// <summary>ShotWindow 조각 · 색 칸과 색 판, 틀 메뉴, 보기 옮기기</summary>
+/// <summary>ShotWindow · 색 칸과 색 판, 틀 메뉴, 보기 옮기기</summary>
 public partial class ShotWindow
 {
     DispatcherTimer? _frameAnimation;

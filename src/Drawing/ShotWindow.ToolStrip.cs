@@ -12,7 +12,7 @@ using WpfPath = System.Windows.Shapes.Path;
 namespace EVRARO;
 #pragma warning disable CA1416
 
-/// <summary>ShotWindow 조각 · 거드는 파일</summary>
+/// <summary>ShotWindow · 도구 줄과 전경·배경 색 칸</summary>
 public partial class ShotWindow
 {
     private void BuildToolStrip()

@@ -2,7 +2,7 @@ using EVRARO.Shot;
 
 namespace EVRARO;
 
-/// <summary>ShotWindow 조각 · 도구 표</summary>
+/// <summary>ShotWindow · 도구 표</summary>
 public partial class ShotWindow
 {
     /// <summary>도구 칸의 차례 · (도구, 그림 자원, 이름 · 설명, 키)</summary>
