@@ -351,8 +351,8 @@ public partial class ShotWindow
 
     private static ShotColor FromHsv(double h, double s, double v)
     {
-        var producer = Palette.FromHsv(h, s, v);
-        return new ShotColor(0xFF000000u | ((uint)producer.R << 16) | ((uint)producer.G << 8) | producer.B);
+        var rgb = Palette.FromHsv(h, s, v);
+        return new ShotColor(0xFF000000u | ((uint)rgb.R << 16) | ((uint)rgb.G << 8) | rgb.B);
     }
 
     private bool ShowingBoard => _session != null && ReferenceEquals(_session, _board);
@@ -417,9 +417,9 @@ public partial class ShotWindow
             if (Board.Zoom != _propertiesZoom)
             {
                 _propertiesZoom = Board.Zoom;
-                var atZoom = _editor?.SelectedElements;
-                if (atZoom is { Count: > 0 }
-                    && !atZoom.All(e => e.Kind is ShotKind.SpeechBubble or ShotKind.RoundRect))
+                var selected = _editor?.SelectedElements;
+                if (selected is { Count: > 0 }
+                    && !selected.All(e => e.Kind is ShotKind.SpeechBubble or ShotKind.RoundRect))
                 {
                     RefreshProperties();
                 }
