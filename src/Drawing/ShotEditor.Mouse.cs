@@ -488,7 +488,6 @@ public partial class ShotEditor
 
     double? Nearest(List<double> lines, double v)
     {
-        var best = lines.Select(l => l - v).Where(d => Math.Abs(d) * Zoom <= 6).OrderBy(Math.Abs).Cast<double?>().FirstOrDefault();
-        return best;
+        return lines.Select(l => l - v).Where(d => Math.Abs(d) * Zoom <= 6).OrderBy(Math.Abs).Cast<double?>().FirstOrDefault();
     }
 }

@@ -118,7 +118,7 @@ public static partial class ShotPainter
         var r = ToRect(new Box(e.X, e.Y, e.Width, e.Height));
         r = new Rect(r.X + inset, r.Y + inset, Math.Max(0, r.Width - inset * 2), Math.Max(0, r.Height - inset * 2));
         var round = e.Style.Edges == ShotEdges.Round;
-        Geometry g = e.Kind switch
+        return e.Kind switch
         {
             ShotKind.Ellipse => new EllipseGeometry(r),
             ShotKind.Diamond => Polyline(true, new(r.X + r.Width / 2, r.Y), new(r.Right, r.Y + r.Height / 2), new(r.X + r.Width / 2, r.Bottom), new(r.X, r.Y + r.Height / 2)),
@@ -127,7 +127,6 @@ public static partial class ShotPainter
             ShotKind.Speech or ShotKind.SpeechBubble => Bubble(r),
             _ => round ? new RectangleGeometry(r, Math.Min(12, Math.Min(r.Width, r.Height) / 6), Math.Min(12, Math.Min(r.Width, r.Height) / 6)) : new RectangleGeometry(r),
         };
-        return g;
     }
 
     static void DrawShape(DrawingContext dc, ShotElement e)

@@ -284,7 +284,6 @@ public partial class ShotWindow : Window
         var lastPick = LastPick(target);
         var picked = lastPick ?? current;
         Button more = null;
-        var offer = picked;
         bool applyFront = lastPick is { } last && last == current && !filled.Contains(current);
         Action openCustom = () =>
         {
@@ -299,7 +298,7 @@ public partial class ShotWindow : Window
             ColorTarget.StepRing => "테두리 색 고르기",
             _ => "숫자 색 고르기"
         };
-        more = SwatchButton(offer, applyFront, openCustom, $"{what}\n{picked}", HueWidth);
+        more = SwatchButton(picked, applyFront, openCustom, $"{what}\n{picked}", HueWidth);
         row.Children.Add(more);
         return row;
     }
