@@ -20,7 +20,7 @@ public partial class ShotWindow
     private Button AddSwatchButton()
     {
         var idleEdge = Frozen(Color.FromRgb(0x3C, 0x3C, 0x44));
-        var hoverEdge = Frozen(Color.FromRgb(0x6E, 0x8F, (byte)RefreshMany));
+        var hoverEdge = Frozen(Color.FromRgb(0x6E, 0x8F, 0xC8));
         var idleBack = Frozen(Color.FromRgb(0x26, 0x26, 0x2B));
         var hoverBack = Frozen(Color.FromRgb(0x2E, 0x33, 0x3D));
         var idleText = Frozen(Color.FromRgb(0xB8, 0xB8, 0xC0));
@@ -45,7 +45,7 @@ public partial class ShotWindow
         {
             Height = 20,
             Padding = new Thickness(8, 0, 9, 0),
-            CornerRadius = new CornerRadius(DockDot),
+            CornerRadius = new CornerRadius(10),
             BorderThickness = new Thickness(1),
             BorderBrush = idleEdge,
             Background = idleBack,
@@ -85,7 +85,7 @@ public partial class ShotWindow
     private Button DropperButton()
     {
         var idleEdge = Frozen(Color.FromRgb(0x3C, 0x3C, 0x44));
-        var hotEdge = Frozen(Color.FromRgb(0x6E, 0x8F, (byte)RefreshMany));
+        var hotEdge = Frozen(Color.FromRgb(0x6E, 0x8F, 0xC8));
         var idleBack = Frozen(Color.FromRgb(0x26, 0x26, 0x2B));
         var hotBack = Frozen(Color.FromRgb(0x2E, 0x33, 0x3D));
         var idleIcon = Frozen(Color.FromRgb(0xB8, 0xB8, 0xC0));
@@ -113,7 +113,7 @@ public partial class ShotWindow
         var back = new Border { CornerRadius = new CornerRadius(4), Background = idleBack };
         var container = new Grid
         {
-            Width = FloatTitleHeight, Height = 20,
+            Width = 24, Height = 20,
             Background = Brushes.Transparent,   // 투명하게라도 칠해야 칸 전체에서 클릭이 잡힌다
             Children = { back, edge, icon },
         };

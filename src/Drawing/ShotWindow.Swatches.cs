@@ -184,8 +184,8 @@ public partial class ShotWindow : Window
     Slider StepSizeSlider(double value)
     {
         var editor = _editor;
-        var slider = new Slider { Minimum = HueWidth, Maximum = DockPadHeight,
-            Value = Math.Clamp(value, HueWidth, DockPadHeight), Margin = new Thickness(0, 0, 4, 0),
+        var slider = new Slider { Minimum = 14, Maximum = 120,
+            Value = Math.Clamp(value, 14, 120), Margin = new Thickness(0, 0, 4, 0),
             Focusable = false, TickFrequency = 1, IsSnapToTickEnabled = true };
         JumpToPress(slider, () => Show($"{slider.Value:0}px"));
         slider.ValueChanged += (_, e) =>
@@ -254,13 +254,13 @@ public partial class ShotWindow : Window
             Button swatch;
             if (custom[i] is not { } color)
             {
-                swatch = EmptySwatch(() => OpenColorPopup(target, AnchorOffset(row)), HueWidth);
+                swatch = EmptySwatch(() => OpenColorPopup(target, AnchorOffset(row)), 14);
                 swatch.ToolTip = "빈 칸 · 색 고르기 창의 [칸에 추가] 로 채운다 · 오른쪽 클릭으로 색 정하기";
             }
             else
             {
                 swatch = SwatchButton(color, current == color, () => ApplyColor(target, color),
-                    color.IsTransparent ? TransparentTip(target) : $"{color} · 오른쪽 클릭으로 색 바꾸기", HueWidth);
+                    color.IsTransparent ? TransparentTip(target) : $"{color} · 오른쪽 클릭으로 색 바꾸기", 14);
                 if (color.IsTransparent) { row.Children.Add(swatch); continue; }
             }
 
@@ -278,7 +278,7 @@ public partial class ShotWindow : Window
             swatch.ContextMenu = menu;
             row.Children.Add(swatch);
         }
-        row.Children.Add(new Border { Width = 1, Height = HueWidth, Margin = new Thickness(3, 0, 5, 0),
+        row.Children.Add(new Border { Width = 1, Height = 14, Margin = new Thickness(3, 0, 5, 0),
             Background = SegmentEdge });
         var filled = custom.OfType<ShotColor>().ToArray();
         var lastPick = LastPick(target);
@@ -298,7 +298,7 @@ public partial class ShotWindow : Window
             ColorTarget.StepRing => "테두리 색 고르기",
             _ => "숫자 색 고르기"
         };
-        more = SwatchButton(picked, applyFront, openCustom, $"{what}\n{picked}", HueWidth);
+        more = SwatchButton(picked, applyFront, openCustom, $"{what}\n{picked}", 14);
         row.Children.Add(more);
         return row;
     }

@@ -52,16 +52,16 @@ public partial class ShotWindow
     private UIElement BuildColorChips()
     {
         var box = new Canvas { Width = RowHeight, Height = 37, Margin = new Thickness(0, 8, 0, 0) };
-        var back = Chip(out var backChip, TabTearDistance);
-        var fore = Chip(out var foreChip, TabTearDistance);
+        var back = Chip(out var backChip, 24);
+        var fore = Chip(out var foreChip, 24);
         _foreChip = foreChip;
         _backChip = backChip;
         var backButton = Flat(back, "배경색", "배경색 · 눌러서 고르기 · Ctrl+Delete 로 채우기", () => { });
         var foreButton = Flat(fore, "전경색", "전경색 · 눌러서 고르기 · Alt+Delete 로 채우기 · 페인트 버킷 · 다음에 그릴 선 색", () => { });
         backButton.Click += (_, _) => OpenColorChip(false, backButton);
         foreButton.Click += (_, _) => OpenColorChip(true, foreButton);
-        Place(backButton, BaseLockSize, TabTearDistance);
-        Place(foreButton, 3, BaseLockSize);
+        Place(backButton, 11, 24);
+        Place(foreButton, 3, 11);
         var resetGlyph = new Canvas { Width = 9, Height = 9 };
         resetGlyph.Children.Add(new Border { Width = 6, Height = 6, Background = Brushes.Black, BorderBrush = Brushes.White, BorderThickness = new Thickness(1) });
         resetGlyph.Children.Add(new Border { Width = 6, Height = 6, Background = Brushes.White });
