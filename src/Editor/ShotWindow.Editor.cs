@@ -201,7 +201,7 @@ public partial class ShotWindow : Window
 			job.ContinueWith(done => Dispatcher.BeginInvoke(() =>
 			{
 				if (--_opensWaiting == 0 && StatusText.Text == Opening) StatusText.Text = "";
-				if (_openingPath is { } p && p.Item2 == generation) _openingPath = null;
+				if (_openingPath is { } p && p.Generation == generation) _openingPath = null;
 				var after = _openingAfter;
 				_openingAfter = null;
 				if (generation != _openGeneration || _closed) return;
@@ -241,7 +241,7 @@ public partial class ShotWindow : Window
 		private void OpenEditorThen(string path, System.Windows.Media.Imaging.BitmapSource? captured, Action? after, byte[]? png = null)
 		{
 			_editor?.CommitText();
-			if (_openingPath is { } open && open.Item2 == _openGeneration && SamePath(open.Item1, path))
+			if (_openingPath is { } open && open.Generation == _openGeneration && SamePath(open.Path, path))
 			{ _openKeepTree &= _keepTreeFocus; _openingAfter += after; return; } // 같은 파일은 한 번만 · 느린 드라이브에서 열기 단추를 두 번 누른 것
 			var gen = ++_openGeneration;
 			// 보드 파일은 종류를 내용으로 가려낸다(EVRARO.Shot.ShotBoards.IsBoardFile).
@@ -255,7 +255,7 @@ public partial class ShotWindow : Window
 			}
 			var session = EVRARO.Shot.ShotWorkspace.Find(path);
 			// 이미 열어 둔 작도는 기억한 바탕 그림을 그대로 쓴다.
-			if (session is not null && Bases.FirstOrDefault(b => ReferenceEquals(b.Item1, session)).Item2 is { } kept)
+			if (session is not null && Bases.FirstOrDefault(b => ReferenceEquals(b.Session, session)).Image is { } kept)
 			{ ShowDoc(session, new DocLoad(kept, null, null, null, null, false, false, null), after); return; }
 			if (captured is { IsFrozen: false }) { if (captured.CanFreeze) captured.Freeze(); else captured = null; }
 			if (session is null) LoadThen(gen, path, () => LoadDoc(path, captured, png), load => ShowDoc(path, load, after));
@@ -370,7 +370,7 @@ public partial class ShotWindow : Window
 		// 세션의 바탕 그림을 최근 8개까지 기억한다.
 		private static void Remember(EVRARO.Shot.ShotSession session, System.Windows.Media.Imaging.BitmapSource image)
 		{
-			Bases.RemoveAll(b => ReferenceEquals(b.Item1, session));
+			Bases.RemoveAll(b => ReferenceEquals(b.Session, session));
 			Bases.Insert(0, (session, image));
 			if (Bases.Count > 8) Bases.RemoveRange(8, Bases.Count - 8);
 		}

@@ -199,7 +199,7 @@ namespace EVRARO
             }
 
             _layerDragId = null;
-            var order = LayerRows(session.Scene).Select(r => r.Item2.Id).ToList();
+            var order = LayerRows(session.Scene).Select(r => r.Head.Id).ToList();
             var mods = Keyboard.Modifiers;
             var picked = PickedRows(session);
             if (mods.HasFlag(ModifierKeys.Shift) &&
@@ -328,14 +328,14 @@ namespace EVRARO
         /// <summary>한 줄에 든 요소들 — 장면마다 한 번만 묶어 둔다.</summary>
         ShotElement[] ThumbParts(ShotScene scene, string headId)
         {
-            if (!ReferenceEquals(_thumbLayers.Item1, scene))
+            if (!ReferenceEquals(_thumbLayers.Scene, scene))
             {
                 var groups = ShotLayers.Keys(scene);
                 _thumbLayers = (scene, groups, scene.Elements.ToLookup(e => groups[e.Id]));
             }
 
-            return _thumbLayers.Item2.TryGetValue(headId, out var key)
-                ? [.. _thumbLayers.Item3[key]]
+            return _thumbLayers.Groups.TryGetValue(headId, out var key)
+                ? [.. _thumbLayers.Members[key]]
                 : [];
         }
 
