@@ -94,7 +94,7 @@ public partial class ShotWindow
         var rows = 0;
         if (_session is { } captured)
         {
-            var groups = LayerRows(captured.Scene);
+            var layerRows = LayerRows(captured.Scene);
             BeginLayerThumbs(captured.Scene);
             var chosen = PickedLayers(captured);
             // With nothing selected and no area open, the active layers are what's lit
@@ -104,13 +104,13 @@ public partial class ShotWindow
             var keys = ShotLayers.Keys(captured.Scene);
             var parts = captured.Scene.Elements.ToLookup(e => keys[e.Id]);
             var chunks = new Dictionary<string, (int Number, List<string> Ids)>();
-            foreach (var row in groups)
+            foreach (var row in layerRows)
                 if (OuterGroup(row.Head) is { } outer)
                     (chunks.TryGetValue(outer, out var c) ? c : chunks[outer] = (chunks.Count + 1, [])).Ids.Add(row.Head.Id);
             var creating = captured.NewLayer;
-            var holder = creating?.Above is { } under ? groups.FindIndex(r => r.Name == under) : 0;
+            var holder = creating?.Above is { } under ? layerRows.FindIndex(r => r.Name == under) : 0;
             if (creating is not null && holder < 0) holder = 0;
-            for (var i = 0; i < groups.Count; i++)
+            for (var i = 0; i < layerRows.Count; i++)
             {
                 // The slot for the next drawn element sits above the layer it lands over
                 if (creating is not null && i == holder)
@@ -118,17 +118,17 @@ public partial class ShotWindow
                     LayersBody.Children.Add(NewLayerRow(numbers.Count + 1));
                     rows++;
                 }
-                var o = OuterGroup(groups[i].Head);
+                var o = OuterGroup(layerRows[i].Head);
                 if (o is not null
-                    && (i == 0 || OuterGroup(groups[i - 1].Head) != o))
+                    && (i == 0 || OuterGroup(layerRows[i - 1].Head) != o))
                     LayersBody.Children.Add(GroupRow(chunks[o].Number, chunks[o].Ids, chunks[o].Ids.All(chosen.Contains)));
-                var members = parts[groups[i].Name].ToList();
-                LayersBody.Children.Add(LayerRow(groups[i].Head, groups[i].Members, members,
-                    creating is null && groups[i].Members.Any(m => lit.Contains(m.Id)), numbers, o is not null));
+                var members = parts[layerRows[i].Name].ToList();
+                LayersBody.Children.Add(LayerRow(layerRows[i].Head, layerRows[i].Members, members,
+                    creating is null && layerRows[i].Members.Any(m => lit.Contains(m.Id)), numbers, o is not null));
                 rows++;
             }
             // With no layers yet, the slot is the only row
-            if (creating is not null && groups.Count == 0)
+            if (creating is not null && layerRows.Count == 0)
             {
                 LayersBody.Children.Add(NewLayerRow(1));
                 rows++;

@@ -28,8 +28,8 @@ public partial class ShotWindow : Window
         {
             if (d is Border { Tag: string row } && VisualTreeHelper.GetParent(d) == LayersBody)
             {
-                var areaPick = RowMembers(session.Scene, [row]);
-                if (!areaPick.IsSubsetOf(PickedLayers(session)))
+                var members = RowMembers(session.Scene, [row]);
+                if (!members.IsSubsetOf(PickedLayers(session)))
                 {
                     PickLayers(session, [row]);
                 }
@@ -232,15 +232,15 @@ public partial class ShotWindow : Window
             return;
         }
 
-        var visible = s.Scene.Elements.Where(e => e.ContainerId == null).Select(e => e.Id).ToList();
+        var roots = s.Scene.Elements.Where(e => e.ContainerId == null).Select(e => e.Id).ToList();
         var shown = s.Scene.Elements.Where(e => e.ContainerId == null && !e.Hidden).Select(e => e.Id).ToList();
         if (shown.Count == 0)
         {
-            s.Do(scene => ShotEdits.Remove(scene, visible));
+            s.Do(scene => ShotEdits.Remove(scene, roots));
             return;
         }
 
-        Merge(s, shown, null, s.Scene.IsBoard ? null : Board.BaseImage, visible);
+        Merge(s, shown, null, s.Scene.IsBoard ? null : Board.BaseImage, roots);
     }
 
     async void Merge(ShotSession s, IReadOnlyList<string> ids, string? nameFrom,
@@ -355,14 +355,14 @@ public partial class ShotWindow : Window
             var l = Math.Max(0, x0);
             var t = Math.Max(0, y0);
             var r = Math.Min(scene.BaseWidth, x1);
-            var allBelow = Math.Min(scene.BaseHeight, y1);
-            if (r <= l || allBelow <= t)
+            var bottom = Math.Min(scene.BaseHeight, y1);
+            if (r <= l || bottom <= t)
             {
                 // 바탕 안에 보일 것이 없으니 합치지 않는다.
                 return null;
             }
 
-            var bb = new Box(l, t, r - l, allBelow - t);
+            var bb = new Box(l, t, r - l, bottom - t);
             return new MergeShot(bb,
                 ShotPainter.Render(scene with { Crop = bb }, withBase), 1);
         }
