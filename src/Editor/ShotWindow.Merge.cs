@@ -24,7 +24,7 @@ public partial class ShotWindow : Window
             return;
         }
 
-        for (var d = src as DependencyObject; d != null && d != LayersBody; d = VisualTreeHelper.GetParent(d))
+        for (var d = src; d != null && d != LayersBody; d = VisualTreeHelper.GetParent(d))
         {
             if (d is Border { Tag: string row } && VisualTreeHelper.GetParent(d) == LayersBody)
             {
