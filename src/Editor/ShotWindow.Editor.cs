@@ -81,7 +81,7 @@ public partial class ShotWindow : Window
 			button.PreviewMouseLeftButtonDown += (_, e) =>
 			{
 				var p = e.GetPosition(button);
-				if (p.X >= button.ActualWidth - BaseLockSize && p.Y >= button.ActualHeight - BaseLockSize)
+				if (p.X >= button.ActualWidth - 11 && p.Y >= button.ActualHeight - 11)
 				{ e.Handled = true; OpenGroupMenu(button, group); return; }
 				hold.Start();
 			};
@@ -116,7 +116,7 @@ public partial class ShotWindow : Window
 					InputGestureText = tip.Split(" · ", StringSplitOptions.None)[0],
 					IsCheckable = true,
 					IsChecked = tool == _groupTool[group],
-					Icon = IconPath(key, DockHueWidth),
+					Icon = IconPath(key, 16),
 					ToolTip = name
 				};
 				item.Click += (_, _) =>

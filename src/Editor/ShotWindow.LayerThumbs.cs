@@ -39,7 +39,7 @@ namespace EVRARO
             DockPanel.SetDock(lockBtn, Dock.Right);
             top.Children.Add(lockBtn);
             var thumb = BaseThumb(_session.Scene);
-            thumb.Margin = new Thickness(FloatTitleHeight, 0, 4, 0);
+            thumb.Margin = new Thickness(24, 0, 4, 0);
             DockPanel.SetDock(thumb, Dock.Left);
             top.Children.Add(thumb);
             top.Children.Add(new TextBlock

@@ -195,9 +195,9 @@ public partial class ShotWindow
             Stretch = Stretch.Uniform, Data = (Geometry)FindResource("Icon.Folder"),
             Margin = new(5, 0, 6, 0), Opacity = 0.8 };
         dock.Children.Add(icon);
-        dock.Children.Add(new TextBlock { Text = $"그룹 {number}", FontSize = BaseLockSize, Foreground = RowText,
+        dock.Children.Add(new TextBlock { Text = $"그룹 {number}", FontSize = 11, Foreground = RowText,
             VerticalAlignment = VerticalAlignment.Center });
-        var row = new Border { Child = dock, Height = FloatTitleHeight,
+        var row = new Border { Child = dock, Height = 24,
             Margin = new(-4, 0, -4, 1), Padding = new(2, 0, 2, 0), CornerRadius = new(4),
             Background = picked ? RowPicked : RowBack,
             ToolTip = "누르면 그룹을 다 고르기 · Ctrl 더하기 · 풀기 Ctrl+Shift+G" };
@@ -239,7 +239,7 @@ public partial class ShotWindow
         FrameworkElement name = element.Id == _layerRenamingId ? RenameBox()
             : new TextBlock
             {
-                Text = RowName(element, members, numbers), FontSize = BaseLockSize,
+                Text = RowName(element, members, numbers), FontSize = 11,
                 VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis,
                 Foreground = allHidden ? RowMuted : RowText, Margin = new(4, 0, 0, 0)
             };
@@ -287,7 +287,7 @@ public partial class ShotWindow
             Margin = new(24, 0, 4, 0), VerticalAlignment = VerticalAlignment.Center };
         DockPanel.SetDock(checker, Dock.Left);
         slot.Children.Add(checker);
-        slot.Children.Add(new TextBlock { Text = "Layer " + number, FontSize = BaseLockSize, Foreground = RowText,
+        slot.Children.Add(new TextBlock { Text = "Layer " + number, FontSize = 11, Foreground = RowText,
             VerticalAlignment = VerticalAlignment.Center, Margin = new(4, 0, 0, 0) });
 
         var row = new Border { Child = slot, Height = LayerRowHeight,

@@ -124,7 +124,7 @@ public partial class ShotWindow
         hueGrid.Children.Add(hueLayer);
         Border mark = new()
         {
-            Width = TabTearDistance, Height = 5,
+            Width = 24, Height = 5,
             BorderBrush = Brushes.White, BorderThickness = new Thickness(1.5), CornerRadius = new(2),
             IsHitTestVisible = false
         };
@@ -328,7 +328,7 @@ public partial class ShotWindow
         DockPanel top = new() { Margin = new Thickness(0, 0, 0, 8) };   // 견본 · 스포이드 · [추가]
         _pickPreview = new Border
         {
-            Width = ThumbBoxWidth, Height = HueWidth, CornerRadius = new(3),
+            Width = 40, Height = 14, CornerRadius = new(3),
             BorderBrush = Frozen(Color.FromArgb(0x80, 0, 0, 0)), BorderThickness = new(1)
         };
         DockPanel.SetDock(_pickPreview, Dock.Right);
@@ -353,7 +353,7 @@ public partial class ShotWindow
             };
         top.Children.Add(new TextBlock
         {
-            Text = what, FontSize = BaseLockSize, Foreground = muted, VerticalAlignment = VerticalAlignment.Center
+            Text = what, FontSize = 11, Foreground = muted, VerticalAlignment = VerticalAlignment.Center
         });
         ColorPopupBody.Children.Add(top);
 
@@ -396,7 +396,7 @@ public partial class ShotWindow
         DockPanel bottom = new() { Margin = new Thickness(0, 8, 0, 0) };   // #rrggbb
         TextBlock hash = new()
         {
-            Text = "#", FontSize = BaseLockSize, Foreground = muted,
+            Text = "#", FontSize = 11, Foreground = muted,
             VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0)
         };
         DockPanel.SetDock(hash, Dock.Left);
