@@ -404,13 +404,13 @@ public partial class ShotWindow
             menu.Items.Add(AxToolbar.MenuLine(row.IsBoard ? "캔버스 열기" : IsVideoPath(row.FullPath) ? "재생" : "작도에서 열기", row.IsBoard ? "Icon.Edit" : IsVideoPath(row.FullPath) ? "Icon.Play" : "Icon.Arrow", () => row.Activate(), null, "Enter"));
         if (single && !row.IsFile)
         {
-            menu.Items.Add(AxToolbar.MenuLine("새 폴더", "Icon.Plus", () => DbxNewFolderAt(row.FullPath), null, "Ctrl+Shift+N"));
+            menu.Items.Add(AxToolbar.MenuLine("새 폴더", "Icon.Plus", () => NewFolderAt(row.FullPath), null, "Ctrl+Shift+N"));
             menu.Items.Add(AxToolbar.MenuLine("새 캔버스 만들기", "Icon.Pen", () => NewCanvas(row.Node!)));
         }
         if (single)
-            menu.Items.Add(AxToolbar.MenuLine("붙여넣기", "Icon.Plus", () => _ = DbxPasteInto(row.FullPath), null, "Ctrl+V"));
+            menu.Items.Add(AxToolbar.MenuLine("붙여넣기", "Icon.Plus", () => _ = PasteIntoRow(row.FullPath), null, "Ctrl+V"));
         if (single) menu.Items.Add(AxToolbar.MenuLine(row.IsRoot ? "볼트 이름 변경" : "이름 변경", "Icon.Edit", () => StartRename(row), null, "F2"));
-        menu.Items.Add(AxToolbar.MenuLine("경로 복사" + PickedSuffix(rows.Count), "Icon.Link", () => DbxCopyPaths()));
+        menu.Items.Add(AxToolbar.MenuLine("경로 복사" + PickedSuffix(rows.Count), "Icon.Link", () => CopyTreePaths()));
         if (plan.Files.Count > 0 || plan.Folders.Count > 0) menu.Items.Add(new Separator());
         if (plan.Files.Count > 0 || plan.Folders.Count > 0)
             menu.Items.Add(Danger(AxToolbar.MenuLine("휴지통으로 보내기" + PickedSuffix(plan.Files.Count + plan.Folders.Count)
@@ -420,12 +420,12 @@ public partial class ShotWindow
 
     // ---- 트리 메뉴의 파일 명령
 
-    private void DbxCopyPaths() => CopyPaths(FolderTree.SelectedItems.OfType<FolderRowItem>().Select(r => r.FullPath));
+    private void CopyTreePaths() => CopyPaths(FolderTree.SelectedItems.OfType<FolderRowItem>().Select(r => r.FullPath));
 
-    private void DbxNewFolderAt(string path) => NewFolder(_scan?.Find(_state?.RelativeOf(path)));
+    private void NewFolderAt(string path) => NewFolder(_scan?.Find(_state?.RelativeOf(path)));
 
     /// <summary>트리 줄에 붙이기 — 파일 줄이면 그 파일이 든 폴더로.</summary>
-    private Task DbxPasteInto(string path)
+    private Task PasteIntoRow(string path)
     {
         PasteInto(Directory.Exists(path) ? path : System.IO.Path.GetDirectoryName(path) ?? SaveFolder);
         return Task.CompletedTask;
