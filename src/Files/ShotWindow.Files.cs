@@ -177,14 +177,14 @@ public partial class ShotWindow
                 ? string.Join("\n", clash.Select(Path.GetFileName)) : null);
         if (ans != AxAnswer.First) return ans == AxAnswer.Second ? ClashChoice.KeepBoth : ClashChoice.Skip;
         var files = clash.Where(File.Exists).ToList();            // 디렉터리가 남은 것은 MoveInto가 실패로 잡는다
-        var sent = new Recycler(this);
+        var recycler = new Recycler(this);
         foreach (var c in files)
         {
             try
             {
                 if (ShotBoards.IsBoardFile(c)) ShotBoards.WaitWrites(c);   // 막 쓰는 중인 것은 기다린 뒤 치운다
                 var fits = RecycleBin.Fits(c);
-                sent.Send(c);
+                recycler.Send(c);
                 if (fits) replaced.Add(Path.GetFullPath(c));
                 if (ShotBoards.IsBoardFile(c)) ForgetBoard(c);
                 else CloseIfShowing(c);
@@ -411,7 +411,7 @@ public partial class ShotWindow
         ShowCollapseToggle(files);
         var view = TreeLook;
         var rows = (_treeView.Deep ? DeepRows(scan, files)
-            : FolderRows.Flatten(scan.Tree, state, _ => files.TryGetValue(_.FullPath, out var list) ? list : [],
+            : FolderRows.Flatten(scan.Tree, state, node => files.TryGetValue(node.FullPath, out var list) ? list : [],
                 view, view.KeepsHandOrder ? null : TreeFileOrder())).Select(row =>
             known.TryGetValue(FolderRowItem.KeyOf(row), out var item) ? item.Update(row) : new FolderRowItem(row))
             .ToList();

@@ -254,11 +254,11 @@ namespace EVRARO
                 }
             }
             ShotWorkspace.Moved(from, to);
-            var flow = ShotHost.Shot.ShotBoard;
-            if (flow != null && LibraryFiles.Inside(from, flow))
+            var boardPath = ShotHost.Shot.ShotBoard;
+            if (boardPath != null && LibraryFiles.Inside(from, boardPath))
             {
-                var here = Path.Combine(to, Path.GetRelativePath(from, flow));
-                try { ShotHost.Shot.SetShotBoard(string.Equals(Path.GetFullPath(flow), Path.GetFullPath(from), StringComparison.OrdinalIgnoreCase) ? to : here); }
+                var here = Path.Combine(to, Path.GetRelativePath(from, boardPath));
+                try { ShotHost.Shot.SetShotBoard(string.Equals(Path.GetFullPath(boardPath), Path.GetFullPath(from), StringComparison.OrdinalIgnoreCase) ? to : here); }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
             }
             FollowCaptureFolder(from, to);
@@ -416,10 +416,10 @@ namespace EVRARO
             {
                 ShotWorkspace.Moved(from, dialog.FolderName);
                 RefreshTabNames();
-                var flow = ShotHost.Shot.ShotBoard;
-                if (flow != null && LibraryFiles.Inside(from, flow))
+                var boardPath = ShotHost.Shot.ShotBoard;
+                if (boardPath != null && LibraryFiles.Inside(from, boardPath))
                 {
-                    try { ShotHost.Shot.SetShotBoard(Path.Combine(dialog.FolderName, Path.GetRelativePath(from, flow))); }
+                    try { ShotHost.Shot.SetShotBoard(Path.Combine(dialog.FolderName, Path.GetRelativePath(from, boardPath))); }
                     catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
                 }
                 FollowCaptureFolder(from, dialog.FolderName);

@@ -271,10 +271,10 @@ public partial class ShotWindow
     /// <summary>고른 줄에서 지울 파일과 폴더를 가른다. 저장 폴더 머리 줄은 빠진다.</summary>
     static TreeDeletePlan DeletePlan(IEnumerable<FolderRowItem> rows)
     {
-        var folders = rows.Where(r => !r.IsRoot).ToList();
+        var targets = rows.Where(r => !r.IsRoot).ToList();
         return new TreeDeletePlan(
-            folders.Where(r => r.IsFile).Select(r => r.FullPath).ToList(),
-            folders.Where(r => !r.IsFile).Select(r => r.FullPath).ToList());
+            targets.Where(r => r.IsFile).Select(r => r.FullPath).ToList(),
+            targets.Where(r => !r.IsFile).Select(r => r.FullPath).ToList());
     }
 
     /// <summary>고른 줄을 휴지통으로 보낸다. `ask` 가 false 면 확인을 생략한다.</summary>
