@@ -152,7 +152,7 @@ namespace EVRARO
 
             var (sent, failed, deleted) = await RecycleBin.SendManyAsync(targets, this);
             var gone = new HashSet<string>(sent, StringComparer.OrdinalIgnoreCase);
-            if (_openingPath is var opening && opening.HasValue && gone.Contains(Path.GetFullPath(opening.Value.Item1))) _openGeneration++;
+            if (_openingPath is var opening && opening.HasValue && gone.Contains(Path.GetFullPath(opening.Value.Path))) _openGeneration++;
             int done = 0;
             foreach (var path in paths.Where(p => gone.Contains(Path.GetFullPath(p))))
             {
@@ -169,7 +169,7 @@ namespace EVRARO
             }
             _state?.Save();
             Refresh(paths);
-            StatusText.Text = failed.Count == 0 ? $"휴지통으로 {done}장" : $"휴지통으로 {done}장 · {failed.Count}개 못 함 · {failed[0].Item2}";
+            StatusText.Text = failed.Count == 0 ? $"휴지통으로 {done}장" : $"휴지통으로 {done}장 · {failed.Count}개 못 함 · {failed[0].Error}";
             return sent.Where(p => !deleted.Contains(p, StringComparer.OrdinalIgnoreCase)).ToList();
         }
 

@@ -346,7 +346,7 @@ public partial class ShotWindow
         if (gone.Any(g => LibraryFiles.Inside(g, ShotHost.Common.ShotCaptureDirectory))) SetCaptureFolder(null);
         _state?.Save();
         Reload();
-        StatusText.Text = failed.Count == 0 ? $"폴더 {gone.Count}개를 휴지통으로" : $"폴더 {gone.Count}개를 휴지통으로 · {failed.Count}개 못 함 · {failed[0].Item2}";
+        StatusText.Text = failed.Count == 0 ? $"폴더 {gone.Count}개를 휴지통으로" : $"폴더 {gone.Count}개를 휴지통으로 · {failed.Count}개 못 함 · {failed[0].Error}";
         return sent.Where(g => !deleted.Contains(g)).ToList();
     }
 
