@@ -28,7 +28,7 @@ public partial class ShotWindow
         WaitCaptureSave();
         var failed = new List<string>();
         var moves = op.Moves.AsEnumerable().Reverse().ToList();
-        var done = await OffUi(() =>
+        var (movedBack, problems) = await OffUi(() =>
         {
             var outcome = new List<(string Was, string Now)>();
             var problems = new List<string>();
@@ -47,7 +47,6 @@ public partial class ShotWindow
             }
             return (outcome, problems);
         });
-        var (movedBack, problems) = done;
         failed.AddRange(problems);
         Moved(movedBack, false);
         var trashed = new List<string>();
