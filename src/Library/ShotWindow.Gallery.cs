@@ -127,7 +127,7 @@ public partial class ShotWindow
     {
         _galleryPress = null;
         _deferSelect = false;
-        if (e.ClickCount > 1 || e.OriginalSource is DependencyObject press0 && FindAncestor<StarRating>(press0) is not null) return; // 둘째 클릭과 별점 칸 위의 클릭은 여기서 다루지 않는다
+        if (e.ClickCount > 1 || e.OriginalSource is DependencyObject source && FindAncestor<StarRating>(source) is not null) return; // 둘째 클릭과 별점 칸 위의 클릭은 여기서 다루지 않는다
         var pressed = ItemAt(e.OriginalSource);
         if (pressed is null) return;
         _galleryPress = e.GetPosition(Gallery);

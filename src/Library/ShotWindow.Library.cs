@@ -226,8 +226,8 @@ public partial class ShotWindow
    private ShotItem NewItem(FileInfo file)
    {
       var key = KeyOf(file);
-      var plan = _state?.RelativeOf(file.DirectoryName ?? "") ?? "";
-      var item = new ShotItem(file, key, _loader, _cache?.Find(key), plan, _state?.Rating(file.FullName) ?? 0, OnRated);
+      var folder = _state?.RelativeOf(file.DirectoryName ?? "") ?? "";
+      var item = new ShotItem(file, key, _loader, _cache?.Find(key), folder, _state?.Rating(file.FullName) ?? 0, OnRated);
       item.RatioKnown += _ =>
       {
          RelayoutSoon();
@@ -315,8 +315,8 @@ public partial class ShotWindow
                {
                   continue;
                }
-               var twin = ShotFile.ProbePng(path);
-               cache.Note(key, new ThumbCache.Meta(twin.Width, twin.Height, twin.Edited));
+               var probe = ShotFile.ProbePng(path);
+               cache.Note(key, new ThumbCache.Meta(probe.Width, probe.Height, probe.Edited));
                probed++;
             }
             if (cancel.IsCancellationRequested)

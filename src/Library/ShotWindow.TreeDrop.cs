@@ -57,8 +57,8 @@ public partial class ShotWindow : Window {
 		var after = y > container.ActualHeight - edge;
 		// In a flowing layout files sit side by side, so the split runs across instead.
 		if (row.IsFile && FolderRowItem.Look.Flows) {
-			var re = TreeFlowPanel.GetFollower(container) ? container.ActualWidth : container.ActualWidth - row.Indent.Left;
-			before = e.GetPosition(container).X < container.ActualWidth - re / 2;
+			var cellWidth = TreeFlowPanel.GetFollower(container) ? container.ActualWidth : container.ActualWidth - row.Indent.Left;
+			before = e.GetPosition(container).X < container.ActualWidth - cellWidth / 2;
 			after = !before;
 		}
 		if (!row.IsFile && !before && !after) return new TreeDrop(row, DropKind.Into, row.Node, "");
@@ -115,9 +115,9 @@ public partial class ShotWindow : Window {
 		// Files dragged in from outside are copied in, or moved when the drag asks to move them,
 		// and land beside the row they were dropped above or below.
 		if (files is { Length: > 0 } transferred) {
-			var bytes = (string[])transferred.Clone();
+			var copied = (string[])transferred.Clone();
 			var move = FileDrag.FromOutside(e) == DragDropEffects.Move;
-			Dispatcher.BeginInvoke(() => CopyIn(bytes, to.Dir.FullPath, to.Kind == DropKind.Into ? null : (to.Dir, to.Anchor, to.Kind == DropKind.Below), move));
+			Dispatcher.BeginInvoke(() => CopyIn(copied, to.Dir.FullPath, to.Kind == DropKind.Into ? null : (to.Dir, to.Anchor, to.Kind == DropKind.Below), move));
 			return;
 		}
 		// A web page dragged out of a browser is received into the destination folder.

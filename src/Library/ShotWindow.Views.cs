@@ -24,9 +24,9 @@ public partial class ShotWindow
         SyncTreeBar();
         SaveTreeViewSoon();
 
-        int look = TreeThumbPixels(FolderRowItem.Look);
-        if (look == FolderRowItem.ThumbPixels) return;
-        FolderRowItem.ThumbPixels = look;
+        int pixels = TreeThumbPixels(FolderRowItem.Look);
+        if (pixels == FolderRowItem.ThumbPixels) return;
+        FolderRowItem.ThumbPixels = pixels;
         foreach (var row in _treeRows) row.RestageThumb();
     }
 
@@ -132,9 +132,9 @@ public partial class ShotWindow
             SideViewBar.Size.Minimum = min;
             SideViewBar.Size.Maximum = max;
             SideViewBar.Size.Value = value;
-            var can = SideViewBar.Down.IsEnabled = SideViewBar.Up.IsEnabled
+            var sizable = SideViewBar.Down.IsEnabled = SideViewBar.Up.IsEnabled
                 = _treeView.Sizable;
-            SideViewBar.Size.IsEnabled = can;
+            SideViewBar.Size.IsEnabled = sizable;
 
             TreeSortChoice.SelectedItem = TreeSortChoice.Items.OfType<ComboBoxItem>()
                 .FirstOrDefault(i => (string)i.Tag == _treeView.Sort.ToString());
