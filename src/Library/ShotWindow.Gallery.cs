@@ -56,7 +56,7 @@ public partial class ShotWindow
         // Alt+휠만 — 그냥 돌리는 것은 목록을 내리는 일이다
         if (!_view.Sizable || Keyboard.Modifiers != ModifierKeys.Alt) return;
         e.Handled = true;
-        WheelResize(e.Delta, ((MouseEventArgs)e).GetPosition(Gallery).Y);
+        WheelResize(e.Delta, e.GetPosition(Gallery).Y);
     }
 
     /// <summary>휠 한 칸만큼 그림 크기를 바꾸고, 마우스 아래 자리를 지킨다.</summary>
