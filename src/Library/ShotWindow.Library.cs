@@ -351,12 +351,10 @@ public partial class ShotWindow
       }
       foreach (var item in _items)
       {
-         ThumbCache.Meta meta;
          var found = cache.Find(item.Key);
          if (found.HasValue)
          {
-            meta = found.GetValueOrDefault();
-            item.Apply(meta);
+            item.Apply(found.Value);
          }
       }
       if (_view.Sort is ShotSortKey.Ratio or ShotSortKey.AspectGroup)

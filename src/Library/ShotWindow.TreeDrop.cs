@@ -157,13 +157,12 @@ public partial class ShotWindow : Window {
 		var progress = UiProgress(n => StatusText.Text = $"옮기는 중 · {n}/{total}");
 		var work = StartWork();
 		List<LibraryFiles.Outcome> done;
-		bool cancelled;
 		try {
 			done = await OffUi(() => LibraryFiles.MoveInto(paths, folder.FullPath, clash == ClashChoice.KeepBoth, progress, work.Token));
 		} catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) {
 			EndWork(work); StatusText.Text = "옮기지 못했습니다 · " + FileErrors.Describe(ex); return;
 		}
-		cancelled = EndWork(work);
+		var cancelled = EndWork(work);
 		var moves = done.Where(r => r.To is not null).Select(r => (r.From, To: r.To!)).ToList();
 		Moved(moves); RecordMoves("옮기기", moves, replaced);
 		// 받는 폴더를 펼쳐 두어, 다른 곳에서 건너온 항목이 닫힌 목록에 가려지지 않게 한다.
