@@ -4,7 +4,7 @@ using System.Windows.Controls;
 
 namespace EVRARO;
 
-/// <summary>ShotWindow 조각 · 라이브러리 — 저장 폴더 훑기, 보여 줄 자리(place), 갤러리 칸 채우기.</summary>
+/// <summary>라이브러리 — 저장 폴더 훑기, 보여 줄 자리(place), 갤러리 칸 채우기.</summary>
 public partial class ShotWindow
 {
     /// <summary>지금 갤러리가 보이는 자리 — 여럿 고른 줄, 고른 자리, 보던 폴더, 아니면 저장 폴더 전체.</summary>
