@@ -137,9 +137,9 @@ public sealed class ShotItem : INotifyPropertyChanged, IThumbTarget, IMasonryIte
             if (await Thumbnails.InfoAsync(Path, token) is var info && info is not null
                 && !token.IsCancellationRequested)
             {
-                DurationText = Clock(info.Value.Item1);
-                if (info.Value.Item2 > 0 && info.Value.Item3 > 0)
-                    Apply(new ThumbCache.Meta(info.Value.Item2, info.Value.Item3, false));
+                DurationText = Clock(info.Value.Seconds);
+                if (info.Value.Width > 0 && info.Value.Height > 0)
+                    Apply(new ThumbCache.Meta(info.Value.Width, info.Value.Height, false));
             }
             var width = ThumbPixels;
             BitmapSource? picture = _loader?.Peek(Key, width);
