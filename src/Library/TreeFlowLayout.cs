@@ -7,7 +7,7 @@ namespace EVRARO;
 /// <param name="Flow">흐름 칸 — false 이면 한 줄을 통째로 차지한다.</param>
 /// <param name="Fill">한 줄에 칸이 하나뿐일 때 들여쓰기 뒤 남은 폭을 채운다.</param>
 /// <param name="Gap">같은 줄 칸 사이 간격.</param>
-public readonly record struct TreeFlowCell(bool Flow, double Indent, double Width, double Height, bool Fill = false, double Gap = 6);
+public readonly record struct TreeFlowCell(bool Flow, double Indent, double Width, double Height, bool Fill = false, double Gap = TreeFlowLayout.Gap);
 
 /// <summary>
 /// 흐름 칸은 같은 들여쓰기끼리 여러 열로 나란히, 나머지 칸은 한 줄씩 쌓는 배치.
