@@ -6,7 +6,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
-// 창을 닫아도 AXI 가 도는 방식 — 트레이에 상주한다 (`plan.axi.006.md`).
+// 창을 닫아도 AXI 가 도는 방식 — 트레이에 상주한다.
 // 단축키는 창이 닫혀 있어도 살아 있다 — 도는 표시가 없으면 기능이 사라진 것으로 보인다.
 
 public static class ShotTray
@@ -32,7 +32,7 @@ public static class ShotTray
 
         var menu = new ContextMenuStrip
         {
-            Renderer = new ToolStripProfessionalRenderer(new DarkColors()),   // 흰 바탕 메뉴는 어두운 앱과 따로 논다 — `plan.axi.012.md`
+            Renderer = new ToolStripProfessionalRenderer(new DarkColors()),   // 흰 바탕 메뉴는 어두운 앱과 따로 논다
             ShowImageMargin = false,
         };
         menu.Items.Add(Line("AXI 열기", Open, bold: true));
@@ -81,7 +81,7 @@ public static class ShotTray
     }
     static void Quit() => System.Windows.Application.Current?.Dispatcher.BeginInvoke(() => ShotHost.QuitAsync());
 
-    // 어두운 메뉴의 글자·간격 — 기본값은 흰 바탕에 검은 글자라 앱과 따로 논다/너무 빽빽하다 (`plan.axi.012.md`).
+    // 어두운 메뉴의 글자·간격 — 기본값은 흰 바탕에 검은 글자라 앱과 따로 논다/너무 빽빽하다.
     static ToolStripMenuItem Line(string text, Action act, bool bold = false)
     {
         var item = new ToolStripMenuItem(text)
@@ -94,8 +94,8 @@ public static class ShotTray
         return item;
     }
 
-    // 껍질에 박힌 창 아이콘을 그 자리에서 가져온다 — 창 OS 아이콘과 같은 그림이다 (`plan.ax.002.md`).
-    //   개발은 아이콘만 파랑으로 갈아엎는다 (`plan.ax.010.md`).
+    // 껍질에 박힌 창 아이콘을 그 자리에서 가져온다 — 창 OS 아이콘과 같은 그림이다.
+    //   개발은 아이콘만 파랑으로 갈아엎는다.
     static Icon AppIcon()
     {
         try

@@ -2,7 +2,7 @@ using System.Windows.Interop;
 
 namespace EVRARO;
 
-/// <summary>ShotWindow 조각 · 창을 만들고 각 부분을 창에 잇는다</summary>
+/// <summary>창을 만들고 각 부분을 창에 잇는다</summary>
 public partial class ShotWindow
 {
     /// <summary>켤 때의 첫 자리(보드나 오늘 폴더)를 아직 열지 않았다.</summary>
