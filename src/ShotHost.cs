@@ -377,7 +377,7 @@ public static partial class ShotHost
 	}
 	static IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
 	{
-		if (msg == ToolSignal.Message && wParam.ToInt32() == 3
+		if (msg == ToolSignal.Message && wParam.ToInt32() == (int)ToolSignalKind.SettingsChanged
 			&& lParam.ToInt32() != Environment.ProcessId)
 			_signalWindow!.Dispatcher.BeginInvoke(() =>
 			{
