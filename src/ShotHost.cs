@@ -273,10 +273,7 @@ public static partial class ShotHost
 				break;
 			case "shot-taken":
 				if (message.Path is { } path && HotkeyActions.Load(path) is { } taken)
-				{
-					var showEdit = message.Edit is not false;
-					Taken(taken, showEdit);
-				}
+					Taken(taken, message.Edit is not false);
 				break;
 			case "shot-unsaved":
 				// The picture has no file of its own: it arrives as a hand-off capture.

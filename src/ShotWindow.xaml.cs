@@ -252,10 +252,8 @@ public partial class ShotWindow : Window
         if (!open)
         {
             // 펼쳐진 폭과 최소 폭을 보관했다가, 펼치면 그대로 돌려놓는다
-            var width = SideColumn.Width;
-            var min = SideColumn.MinWidth;
-            _sideWidth = width;
-            _sideMin = min;
+            _sideWidth = SideColumn.Width;
+            _sideMin = SideColumn.MinWidth;
             SideColumn.MinWidth = 0;
             SideColumn.Width = new GridLength(40);
         }

@@ -148,8 +148,7 @@ public partial class ShotWindow
 		}
 		if (paths != null && paths.Count == 1)
 		{
-			string path = paths[0];
-			OpenFromTool(path);
+			OpenFromTool(paths[0]);
 			return;
 		}
 		CloseEditor();
