@@ -10,7 +10,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using EVRARO;
 using AX.Shot;
-using AxPath = System.IO.Path;
 
 namespace EVRARO;
 
