@@ -163,10 +163,10 @@ public static partial class ShotHost
 				? new Rect(x, y, w, h) as Rect? : null;
 			// The saved frame wins over the sender's frame. The sender's frame is used when
 			// nothing usable is saved.
-			if (Shot.ShotBounds is { } frameCheck && SessionFrame.IsUsable(frameCheck))
-				SessionFrame.Apply(Window, frameCheck);
-			else if (open is { } openCheck && SessionFrame.IsUsable(openCheck))
-				SessionFrame.Apply(Window, openCheck);
+			if (Shot.ShotBounds is { } savedFrame && SessionFrame.IsUsable(savedFrame))
+				SessionFrame.Apply(Window, savedFrame);
+			else if (open is { } sentFrame && SessionFrame.IsUsable(sentFrame))
+				SessionFrame.Apply(Window, sentFrame);
 			// A saved frame that was maximized opens maximized.
 			if (Shot.ShotBounds is not null && Shot.ShotMaximized) Window.WindowState = WindowState.Maximized;
 			Application.Current.MainWindow = Window;

@@ -175,17 +175,17 @@ public partial class ShotWindow
         tab.Float = window;
         _tabs.RemoveAt(index);
         _floats.Add(tab);
-        var left = new Vector(60, 12);
+        var grab = new Vector(60, 12);
         FloatLayer.Children.Add(window.Root);
-        Canvas.SetLeft(window.Root, Math.Max(0, at.X - left.X));
-        Canvas.SetTop(window.Root, Math.Max(0, at.Y - left.Y));
+        Canvas.SetLeft(window.Root, Math.Max(0, at.X - grab.X));
+        Canvas.SetTop(window.Root, Math.Max(0, at.Y - grab.Y));
         // 뗀 탭에 Live 가 물려 있으면 창으로 따라간다.
         // 떼어 내는 탭이 도킹 자리였으면 다음 탭이 그 자리를 물려받는다.
         if (ReferenceEquals(tab, _dockedTab)) _dockedTab = NextDocked(index);
         ShowLive(tab);
         RenderTabs();
         ShowOriginalSize(tab);
-        if (Mouse.LeftButton == MouseButtonState.Pressed) BeginFloatDrag(tab, left);
+        if (Mouse.LeftButton == MouseButtonState.Pressed) BeginFloatDrag(tab, grab);
     }
 
     // 탭바에 놓으면 뗀 창은 탭으로 돌아간다
@@ -222,7 +222,7 @@ public partial class ShotWindow
             Math.Clamp(frame.Height + FloatTitleHeight + 2d, FloatMinHeight, max.Height));
     }
 
-    private DocFloat NewFloat(DocTab tab, Size side)
+    private DocFloat NewFloat(DocTab tab, Size size)
     {
         var title = new TextBlock
         {
@@ -243,17 +243,17 @@ public partial class ShotWindow
         var body = new Grid { Background = Frozen(18, 18, 18), ClipToBounds = true };
         body.Children.Add(picture);
         // 뗀 창은 오른쪽 아래 모서리로 크기를 바꾼다
-        var hue = new Thumb { Width = DockHueWidth, Height = DockHueWidth, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, Cursor = Cursors.SizeNWSE, Opacity = 0 };
+        var grip = new Thumb { Width = DockHueWidth, Height = DockHueWidth, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, Cursor = Cursors.SizeNWSE, Opacity = 0 };
         var grid = new Grid { RowDefinitions = { new RowDefinition { Height = GridLength.Auto }, new RowDefinition() } };
         Grid.SetRow(body, 1);
-        Grid.SetRow(hue, 1);
-        Panel.SetZIndex(hue, 2);
+        Grid.SetRow(grip, 1);
+        Panel.SetZIndex(grip, 2);
         // 창 틀 — 0행 = 제목줄, 1행 = 본문과 그 위의 모서리 손잡이
-        var root = new Border { Width = side.Width, Height = side.Height, BorderThickness = new Thickness(1), BorderBrush = FloatLine, Child = grid };
+        var root = new Border { Width = size.Width, Height = size.Height, BorderThickness = new Thickness(1), BorderBrush = FloatLine, Child = grid };
         grid.Children.Add(head);
         grid.Children.Add(body);
-        grid.Children.Add(hue);
-        hue.DragDelta += (_, e) =>
+        grid.Children.Add(grip);
+        grip.DragDelta += (_, e) =>
         {
             root.Width = Math.Max(220, root.Width + e.HorizontalChange);
             root.Height = Math.Max(FloatMinHeight, root.Height + e.VerticalChange);

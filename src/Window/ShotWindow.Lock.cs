@@ -170,16 +170,16 @@ public partial class ShotWindow
 	{
 		var image = ShotEditor.PrepareImage(png, out problem);
 		if (image == null) return null;
-		var scene0 = session.Scene;
+		var current = session.Scene;
 		Box box;
 		// 프레임과 같은 크기면 프레임에 맞추고, 아니면 보기(또는 프레임) 가운데에 놓는다.
-		if (image.Width == (int)Math.Round(scene0.Frame.Width) && image.Height == (int)Math.Round(scene0.Frame.Height))
-			box = new Box(scene0.Frame.X, scene0.Frame.Y, image.Width, image.Height);
+		if (image.Width == (int)Math.Round(current.Frame.Width) && image.Height == (int)Math.Round(current.Frame.Height))
+			box = new Box(current.Frame.X, current.Frame.Y, image.Width, image.Height);
 		else
 		{
 			var center = ReferenceEquals(_session, session) && Board.ActualWidth > 0
 				? Board.ToScene(new WinPoint(Board.ActualWidth / 2, Board.ActualHeight / 2))
-				: new Vec2(scene0.Frame.X + scene0.Frame.Width / 2, scene0.Frame.Y + scene0.Frame.Height / 2);
+				: new Vec2(current.Frame.X + current.Frame.Width / 2, current.Frame.Y + current.Frame.Height / 2);
 			box = new Box(Math.Round(center.X - image.Width / 2.0), Math.Round(center.Y - image.Height / 2.0),
 				image.Width, image.Height);
 		}
