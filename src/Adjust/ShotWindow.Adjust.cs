@@ -40,8 +40,8 @@ public partial class ShotWindow
         public byte[] Source { get; set; } = [];
         /// <summary>지금 값과 위의 조정까지 적용한 BGRA 화소.</summary>
         public byte[] Work { get; set; } = [];
-        public double Output0(int channel) => Value.Levels[channel].OutBlack;
-        public double Output1(int channel) => Value.Levels[channel].OutWhite;
+        public double OutBlack(int channel) => Value.Levels[channel].OutBlack;
+        public double OutWhite(int channel) => Value.Levels[channel].OutWhite;
     }
 
     private bool _adjustQueued;
@@ -281,7 +281,7 @@ public partial class ShotWindow
         if (_adjust is not { } st) return;
         var ch = Math.Clamp(st.Channel, 0, 3);
         foreach (var text in AdjustBody.Children.OfType<DockPanel>().SelectMany(d => d.Children.OfType<TextBlock>()).Where(t => ReferenceEquals(t.FontFamily, ValueFont)))
-            text.Text = $"{st.Output0(ch)} – {st.Output1(ch)}";
+            text.Text = $"{st.OutBlack(ch)} – {st.OutWhite(ch)}";
     }, DispatcherPriority.Loaded);
 
     // ---- 레이어 메뉴

@@ -383,8 +383,8 @@ public partial class ShotWindow
       AdjustBody.Children.Add(output);
       st.Syncs.Add(() =>
       {
-         output.Handles[0].Value = st.Output0(ch);
-         output.Handles[1].Value = st.Output1(ch);
+         output.Handles[0].Value = st.OutBlack(ch);
+         output.Handles[1].Value = st.OutWhite(ch);
       });
    }
 
