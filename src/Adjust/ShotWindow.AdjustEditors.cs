@@ -70,7 +70,7 @@ public partial class ShotWindow : System.Windows.Window
             row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(DockDot) });
             var minus = new System.Windows.Shapes.Ellipse { Width = 7, Height = 7, Fill = Frozen(axis.MinusColor), VerticalAlignment = System.Windows.VerticalAlignment.Top, Margin = new Thickness(0, 4, 0, 0), ToolTip = axis.Minus };
             var plus = new System.Windows.Shapes.Ellipse { Width = 7, Height = 7, Fill = Frozen(axis.PlusColor), VerticalAlignment = System.Windows.VerticalAlignment.Top, Margin = new Thickness(0, 4, 0, 0), ToolTip = axis.Plus };
-            var bar = new AdjustBar(-100, 100, Ramp3(axis.MinusColor, System.Windows.Media.Color.FromRgb(122, 122, 122), axis.PlusColor), [new AdjustBar.Handle(axis.Read(st.Value.Balance[tone]), HandleWhite)])
+            var bar = new AdjustBar(-100, 100, Ramp(axis.MinusColor, System.Windows.Media.Color.FromRgb(122, 122, 122), axis.PlusColor), [new AdjustBar.Handle(axis.Read(st.Value.Balance[tone]), HandleWhite)])
             {
                 Reset = _ => 0, Zero = 0,
             };

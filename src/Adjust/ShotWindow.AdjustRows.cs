@@ -231,7 +231,7 @@ public partial class ShotWindow
       return brush;
    }
 
-   static LinearGradientBrush Ramp3(Color from, Color middle, Color to)
+   static LinearGradientBrush Ramp(Color from, Color middle, Color to)
    {
       var brush = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(1, 0) };
       brush.GradientStops.Add(new GradientStop(from, 0));
