@@ -227,7 +227,7 @@ public partial class ShotWindow
     }
 
     /// <summary>채널을 바꾸고 카드를 다시 짠다.</summary>
-    private void RestyleCurve(AdjustState st, int channel)
+    private void SwitchChannel(AdjustState st, int channel)
     {
         st.LastToneCh = st.Channel;
         st.Channel = channel;

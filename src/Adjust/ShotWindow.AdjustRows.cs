@@ -45,7 +45,7 @@ public partial class ShotWindow
             AdjLevels(st);
             break;
          case ShotAdjustKind.Curves:
-            AdjChoice("Channel", ["RGB", "Red", "Green", "Blue"], st.Channel, c => RestyleCurve(st, c),
+            AdjChoice("Channel", ["RGB", "Red", "Green", "Blue"], st.Channel, c => SwitchChannel(st, c),
                   "Auto", () => _window.AutoCurve(st));
             AdjCurveEditor(st);
             break;
@@ -288,7 +288,7 @@ public partial class ShotWindow
    // (Shadows/Midtones/Highlights on one row), then Output ramp + two pins.
    void AdjLevels(AdjustState st)
    {
-      AdjChoice("Channel", ["RGB", "Red", "Green", "Blue"], st.Channel, c => RestyleCurve(st, c),
+      AdjChoice("Channel", ["RGB", "Red", "Green", "Blue"], st.Channel, c => SwitchChannel(st, c),
             "Auto", () => _window.AutoLevels(st));
       var ch = st.Channel;
       var plot = new Grid { Height = 78, Margin = new Thickness(7, 8, 7, 0), ClipToBounds = true, Background = AdjPlot };
