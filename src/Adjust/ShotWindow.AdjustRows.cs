@@ -46,7 +46,7 @@ public partial class ShotWindow
             break;
          case ShotAdjustKind.Curves:
             AdjChoice("Channel", ["RGB", "Red", "Green", "Blue"], st.Channel, c => SwitchChannel(st, c),
-                  "Auto", () => _window.AutoCurve(st));
+                  "Auto", () => AutoCurve(st));
             AdjCurveEditor(st);
             break;
       }
@@ -289,7 +289,7 @@ public partial class ShotWindow
    void AdjLevels(AdjustState st)
    {
       AdjChoice("Channel", ["RGB", "Red", "Green", "Blue"], st.Channel, c => SwitchChannel(st, c),
-            "Auto", () => _window.AutoLevels(st));
+            "Auto", () => AutoLevels(st));
       var ch = st.Channel;
       var plot = new Grid { Height = 78, Margin = new Thickness(7, 8, 7, 0), ClipToBounds = true, Background = AdjPlot };
       for (int i = 1; i < 4; i++)
