@@ -75,10 +75,8 @@ public partial class ShotWindow : System.Windows.Window
                 Reset = _ => 0, Zero = 0,
             };
             AutomationProperties.SetName(bar, name);
-            var write = axis.Write;
-            bar.Moved += (_, v) => SetAdjust(WithBalance(st.Value, tone, b => write(b, (int)System.Math.Round(v))));
-            var read = axis.Read;
-            st.Syncs.Add(() => bar.Show(0, read(st.Value.Balance[tone])));
+            bar.Moved += (_, v) => SetAdjust(WithBalance(st.Value, tone, b => axis.Write(b, (int)System.Math.Round(v))));
+            st.Syncs.Add(() => bar.Show(0, axis.Read(st.Value.Balance[tone])));
             System.Windows.Controls.Grid.SetColumn(bar, 1);
             System.Windows.Controls.Grid.SetColumn(plus, 2);
             row.Children.Add(minus);
