@@ -24,7 +24,7 @@ public partial class ShotWindow : System.Windows.Window
     {
         var tone = System.Math.Clamp(st.Channel, 0, 2);
         var tabs = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 2) };
-        tabs.Children.Add(new System.Windows.Controls.TextBlock { Text = "Tone", FontSize = BaseLockSize, Foreground = AdjLabel, VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(0, 0, DockDot, 0) });
+        tabs.Children.Add(new System.Windows.Controls.TextBlock { Text = "Tone", FontSize = BaseLockSize, Foreground = AdjLabel, VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 0) });
         (System.Windows.Media.Color Color, string Name)[] tones =
         [
             (System.Windows.Media.Color.FromRgb(29, 29, 29), "Shadows"),
@@ -36,10 +36,10 @@ public partial class ShotWindow : System.Windows.Window
             var index = i;
             var tab = new System.Windows.Controls.Border
             {
-                Width = ToggleWidth, Height = ToggleWidth, CornerRadius = new CornerRadius(BaseLockSize), Margin = new Thickness(0, 0, 6, 0),
+                Width = ToggleWidth, Height = ToggleWidth, CornerRadius = new CornerRadius(11), Margin = new Thickness(0, 0, 6, 0),
                 Cursor = Cursors.Hand, ToolTip = tones[i].Name, BorderThickness = new Thickness(1.5),
                 BorderBrush = i == tone ? Frozen(System.Windows.Media.Color.FromRgb(0x4F, 0xA3, 0xFF)) : System.Windows.Media.Brushes.Transparent,
-                Child = new System.Windows.Shapes.Ellipse { Width = DockHueWidth, Height = DockHueWidth, Fill = Frozen(tones[i].Color), Stroke = Frozen(System.Windows.Media.Color.FromRgb(58, 58, 62)), StrokeThickness = 1 },
+                Child = new System.Windows.Shapes.Ellipse { Width = 16, Height = 16, Fill = Frozen(tones[i].Color), Stroke = Frozen(System.Windows.Media.Color.FromRgb(58, 58, 62)), StrokeThickness = 1 },
             };
             AutomationProperties.SetName(tab, tones[i].Name);
             tab.MouseLeftButtonUp += (_, _) => { st.Channel = index; BuildAdjustBody(); };
@@ -58,16 +58,16 @@ public partial class ShotWindow : System.Windows.Window
         foreach (var axis in axes)
         {
             var name = axis.Minus + " · " + axis.Plus;
-            var header = new System.Windows.Controls.DockPanel { Margin = new Thickness(0, DockDot, 0, 1) };
+            var header = new System.Windows.Controls.DockPanel { Margin = new Thickness(0, 10, 0, 1) };
             var box = AdjBox(name, -100, 100, "0", a => axis.Read(a.Balance[tone]), (a, v) => WithBalance(a, tone, b => axis.Write(b, (int)System.Math.Round(v))), 58, true);
             System.Windows.Controls.DockPanel.SetDock(box, System.Windows.Controls.Dock.Right);
             header.Children.Add(box);
             header.Children.Add(new System.Windows.Controls.TextBlock { Text = name, FontSize = BaseLockSize, Foreground = AdjLabel, VerticalAlignment = System.Windows.VerticalAlignment.Center });
 
             var row = new System.Windows.Controls.Grid();
-            row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(DockDot) });
+            row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(10) });
             row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(DockDot) });
+            row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(10) });
             var minus = new System.Windows.Shapes.Ellipse { Width = 7, Height = 7, Fill = Frozen(axis.MinusColor), VerticalAlignment = System.Windows.VerticalAlignment.Top, Margin = new Thickness(0, 4, 0, 0), ToolTip = axis.Minus };
             var plus = new System.Windows.Shapes.Ellipse { Width = 7, Height = 7, Fill = Frozen(axis.PlusColor), VerticalAlignment = System.Windows.VerticalAlignment.Top, Margin = new Thickness(0, 4, 0, 0), ToolTip = axis.Plus };
             var bar = new AdjustBar(-100, 100, Ramp(axis.MinusColor, System.Windows.Media.Color.FromRgb(122, 122, 122), axis.PlusColor), [new AdjustBar.Handle(axis.Read(st.Value.Balance[tone]), HandleWhite)])

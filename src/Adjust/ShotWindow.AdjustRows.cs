@@ -100,7 +100,7 @@ public partial class ShotWindow
    {
       var st = _adjust;
       if (st == null) return;
-      var row = new DockPanel { Margin = new Thickness(0, DockDot, 0, 1) };
+      var row = new DockPanel { Margin = new Thickness(0, 10, 0, 1) };
       var box = AdjBox(label, min, max, format, read, write);
       DockPanel.SetDock(box, Dock.Right);
       row.Children.Add(box);
@@ -126,7 +126,7 @@ public partial class ShotWindow
       AdjustBody.Children.Add(new Border
       {
          Height = 1, Background = AdjGrid,
-         Margin = new Thickness(-10, DockHueWidth, -10, 0),
+         Margin = new Thickness(-10, 16, -10, 0),
       }); // continuous under the 14px inline gap
       var row = new DockPanel { Margin = new Thickness(0, 8, 0, 1) };
       var box = new TextBox
@@ -244,7 +244,7 @@ public partial class ShotWindow
    static LinearGradientBrush Rainbow(double start)
    {
       var brush = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(1, 0) };
-      for (int i = 0; i <= MaxLive; i++) brush.GradientStops.Add(new GradientStop(FromHue((start + i * 30.0 + 720) % 360), i / 12.0));
+      for (int i = 0; i <= 12; i++) brush.GradientStops.Add(new GradientStop(FromHue((start + i * 30.0 + 720) % 360), i / 12.0));
       brush.Freeze();
       return brush;
    }
@@ -262,7 +262,7 @@ public partial class ShotWindow
       var top = new Border
       {
          Height = 4, CornerRadius = new CornerRadius(2),
-         Margin = new Thickness(7, HueWidth, 7, 3),
+         Margin = new Thickness(7, 14, 7, 3),
          Background = Rainbow(180),
       };                                                      // original hue, fixed
       var bottom = new Border

@@ -153,7 +153,7 @@ public partial class ShotWindow : Window
         int amount = open && _adjust != null ? _adjust.Amount : entry.Amount;
 
         var row = new Grid();
-        row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(HueWidth) });
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(14) });
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         if (!(first && last))
         {
@@ -164,7 +164,7 @@ public partial class ShotWindow : Window
                 HorizontalAlignment = HorizontalAlignment.Left,
                 Margin = new Thickness(6, first ? 14 : 0, 0, 0),
                 VerticalAlignment = last ? VerticalAlignment.Top : VerticalAlignment.Stretch,
-                Height = last ? DockHueWidth : double.NaN,
+                Height = last ? 16 : double.NaN,
             });
         }
 
@@ -173,7 +173,7 @@ public partial class ShotWindow : Window
         {
             Width = 9,
             Height = 9,
-            Margin = new Thickness(2, DockDot, 0, 0),
+            Margin = new Thickness(2, 10, 0, 0),
             HorizontalAlignment = HorizontalAlignment.Left,
             VerticalAlignment = VerticalAlignment.Top,
             Fill = entry.Hidden ? PanelBack : dot,
@@ -249,7 +249,7 @@ public partial class ShotWindow : Window
         var card = new Border
         {
             CornerRadius = new CornerRadius(6),
-            Padding = open ? new Thickness(DockDot, 6, DockDot, 12) : new Thickness(8, 4, 8, 6),
+            Padding = open ? new Thickness(10, 6, 10, 12) : new Thickness(8, 4, 8, 6),
             Margin = new Thickness(0, 0, 0, 3),
             Child = body,
             Background = open ? EntryOpen : Brushes.Transparent,
