@@ -99,8 +99,8 @@ public partial class ShotWindow : Window
         return mask;
     }
 
-    /// <summary>배치 칩의 그림 · 13×13 회색 칸</summary>
-    static Border Swatchy()
+    /// <summary>단색 칩의 그림 · 13×13 회색 칸</summary>
+    static Border SolidSwatch()
         => new() { Width = 13, Height = 13, Background = Brushes.Gainsboro, CornerRadius = new CornerRadius(2) };
 
     /// <summary>슬라이더 하나의 독 행 · step 만큼씩 움직이는 눈금 · done 은 손을 뗐을 때</summary>

@@ -273,7 +273,7 @@ public partial class ShotWindow
         {
             ColorTarget.Stroke => style.Stroke, ColorTarget.Fill => style.Fill,
             ColorTarget.StepRing => style.StepRing, _ => style.StepInk
-        }) is var c && c.IsTransparent ? LastPick(target) ?? C(0xE03131) : c;
+        }) is var c && c.IsTransparent ? LastPick(target) ?? Opaque(0xE03131) : c;
         ShowColorPopup(target, top, current);
     }
 
@@ -283,7 +283,7 @@ public partial class ShotWindow
         _swatchEdit = (row, index);
         _chipEdit = null;
         ShotColor color = Swatches(row)[index] is { } saved && !saved.IsTransparent
-            ? saved : LastPick(target) ?? C(0xE03131);
+            ? saved : LastPick(target) ?? Opaque(0xE03131);
         ShowColorPopup(target, top, color);
     }
 
@@ -402,7 +402,7 @@ public partial class ShotWindow
         DockPanel.SetDock(hash, Dock.Left);
         bottom.Children.Add(hash);
         _pickHex = new TextBox { FontFamily = (FontFamily)FindResource("MonoFont"), ToolTip = "Hex 코드 · Enter 로 입히기" };
-        _pickHex.KeyDown += (_, ev) => { if (ev.Key == Key.Enter) { _picked = MeetHex(); PickNow(false); } };
+        _pickHex.KeyDown += (_, ev) => { if (ev.Key == Key.Enter) { _picked = HexBoxColor(); PickNow(false); } };
         bottom.Children.Add(_pickHex);
         ColorPopupBody.Children.Add(bottom);
         ColorPopupBody.Children.Add(new TextBlock

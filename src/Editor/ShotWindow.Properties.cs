@@ -64,7 +64,7 @@ public partial class ShotWindow : Window
 			Section("채우기");
 			Row(Choice(style.FillStyle, ShotFillStyle.Hatch, Hatch(1), "빗금", v => editor.ApplyStyle(s => s with { FillStyle = v })),
 				Choice(style.FillStyle, ShotFillStyle.CrossHatch, Hatch(2), "교차 빗금", v => editor.ApplyStyle(s => s with { FillStyle = v })),
-				Choice(style.FillStyle, ShotFillStyle.Solid, Swatchy(), "단색", v => editor.ApplyStyle(s => s with { FillStyle = v })));
+				Choice(style.FillStyle, ShotFillStyle.Solid, SolidSwatch(), "단색", v => editor.ApplyStyle(s => s with { FillStyle = v })));
 		}
 
 		if (shapes || lines || Has(ShotKind.Pencil, ShotKind.Highlighter))

@@ -441,7 +441,7 @@ public partial class ShotWindow : Window
 
     // ---- properties --------------------------------------------------------------------------------------------------
 
-    private static ShotColor C(uint rgb) => new(0xFF000000u | rgb);
+    private static ShotColor Opaque(uint rgb) => new(0xFF000000u | rgb);
 
     /// <summary>Hooks the color popup: its keys, and the cleanup once it closes.</summary>
     private void BuildProperties()

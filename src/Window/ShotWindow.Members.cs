@@ -213,7 +213,6 @@ public partial class ShotWindow
     private byte[]? _compareOriginal;
     private bool _comparing;
     private bool _merging;
-    private ShotWindow _window => this;
     private readonly Dictionary<string, string?> _imageSources = [];
 
     // ---- 크기와 시간
@@ -351,7 +350,7 @@ public partial class ShotWindow
     private static bool Always() => true;
     private bool CanCropImage() => Editing() && !ShowingBoard;
 
-    private ShotColor MeetHex() => ShotColor.TryParse("#" + _pickHex!.Text.Trim().TrimStart('#'), out var color) ? color : _picked;
+    private ShotColor HexBoxColor() => ShotColor.TryParse("#" + _pickHex!.Text.Trim().TrimStart('#'), out var color) ? color : _picked;
 
     // ---- 조정 레이어의 메뉴 줄과 이름
     private void AddAdjustMenuItem(ContextMenu? menu, string header, ShotAdjustKind kind, string? gesture)
