@@ -117,9 +117,9 @@ public sealed class AdjustTests
     public void NewCurveHandleNeedsRoomAndStaysInside()
     {
         (int X, int Y)[] points = [(0, 0), (128, 128), (255, 255)];
-        Assert.True(ShotAdjust.Useful(points, 0, 255, 60, 0, 14));
-        Assert.False(ShotAdjust.Useful(points, 0, 255, 120, 0, 14));
-        Assert.False(ShotAdjust.Useful(points, 0, 255, 255, 0, 14));
+        Assert.True(ShotAdjust.CanAddHandle(points, 0, 255, 60, 0, 14));
+        Assert.False(ShotAdjust.CanAddHandle(points, 0, 255, 120, 0, 14));
+        Assert.False(ShotAdjust.CanAddHandle(points, 0, 255, 255, 0, 14));
     }
 
     [Fact]

@@ -209,7 +209,7 @@ public partial class ShotWindow : System.Windows.Window
                 return;
             }
             // 핸들을 둘 수 없는 자리면 알리고 그만둔다
-            if (!ShotAdjust.Useful([.. points], 0, 255, w.X * 255.0 / plot, st.LastToneCh, TouchSlop))
+            if (!ShotAdjust.CanAddHandle([.. points], 0, 255, w.X * 255.0 / plot, st.LastToneCh, TouchSlop))
             {
                 StatusText.Text = "Adjust · 여기엔 핸들을 둘 수 없습니다 · 모든 채널에서 합쳐진 색의 명암입니다";
                 return;

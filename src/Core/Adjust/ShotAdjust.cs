@@ -22,7 +22,7 @@ public static partial class ShotAdjust
     }
 
     /// <summary>이 입력 자리(x)에 새 곡선 핸들을 둘 만한지 — 양 끝 안쪽이고 다른 핸들과 slop 이상 떨어져야 한다.</summary>
-    public static bool Useful((int X, int Y)[] points, int min, int max, double x, int channel, int slop)
+    public static bool CanAddHandle((int X, int Y)[] points, int min, int max, double x, int channel, int slop)
     {
         var at = (int)Math.Round(x);
         return channel is >= 0 and <= 3 && at > min && at < max && points.All(p => Math.Abs(p.X - at) >= slop);
