@@ -197,12 +197,12 @@ public partial class ShotEditor
     });
 
     /// <summary>고른 것을 뒤집는다 · 고른 것들의 테두리 가운데를 축으로</summary>
-    public void FlipSelection(KeyMemory.Flip flip)
+    public void FlipSelection(Flip flip)
     {
         if (Session is not { Selection.Count: > 0 } s) return;
         var picked = Expanded(s);
         var c = ShotPick.BoundsOf(picked)!.Value.Center;
-        var h = flip == KeyMemory.Flip.Horizontal;
+        var h = flip == Flip.Horizontal;
         Vec2 Mirror(Vec2 p) => h ? new(2 * c.X - p.X, p.Y) : new(p.X, 2 * c.Y - p.Y);
         var files = new List<ShotImageFile>();
         var flipped = picked.Where(e => !e.Locked).Select(e =>

@@ -233,8 +233,8 @@ public partial class ShotEditor
         if (shift && ToolKey(key, true) is { } shifted) { PickTool(shifted); return true; }
         if (shift && key is Key.S or Key.G) { ColorPopupRequested?.Invoke(key == Key.S); return true; }
         if (shift && key == Key.D1) { _canvas.FitLayer(); return true; }
-        if (shift && key == Key.H) { FlipSelection(KeyMemory.Flip.Horizontal); return true; }
-        if (shift && key == Key.V) { FlipSelection(KeyMemory.Flip.Vertical); return true; }
+        if (shift && key == Key.H) { FlipSelection(Flip.Horizontal); return true; }
+        if (shift && key == Key.V) { FlipSelection(Flip.Vertical); return true; }
         if (mods == (ModifierKeys.Shift | ModifierKeys.Alt) && key == Key.C) { CopyImage(); return true; }
         if (mods == ModifierKeys.Alt && key == Key.S) { SnapEnabled = !SnapEnabled; Notice?.Invoke(SnapEnabled ? "스냅 켬" : "스냅 끔"); SelectionChanged?.Invoke(); return true; }
         if (mods == ModifierKeys.Alt && key is Key.Delete or Key.Back) { DoForeFill(); return true; }

@@ -338,8 +338,8 @@ public partial class ShotWindow
 		_menu.Add(edit, "Reselect", () => _editor?.Reselect(), Editing, key: "Ctrl+Shift+D");
 		_menu.Add(edit, "Inverse", () => _editor?.InverseSelection(), () => _session?.Selection != null, key: "Ctrl+Shift+I");
 		edit.Items.Add(new Separator());
-		_menu.Add(edit, "Flip Horizontal", () => _editor?.FlipSelection(KeyMemory.Flip.Horizontal), () => ElementSelected, key: "Shift+H");
-		_menu.Add(edit, "Flip Vertical", () => _editor?.FlipSelection(KeyMemory.Flip.Vertical), () => ElementSelected, key: "Shift+V");
+		_menu.Add(edit, "Flip Horizontal", () => _editor?.FlipSelection(Flip.Horizontal), () => ElementSelected, key: "Shift+H");
+		_menu.Add(edit, "Flip Vertical", () => _editor?.FlipSelection(Flip.Vertical), () => ElementSelected, key: "Shift+V");
 
 		var image = ToolMenuBar.Top("Image", accessKeys);
 		var adjust = _menu.Group(image, "Adjustments", Editing);

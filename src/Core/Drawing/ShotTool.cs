@@ -13,9 +13,5 @@ public enum AreaMode { New, Add, Subtract, Intersect }
 /// <summary>캡처 틀(프레임) 메뉴의 동작</summary>
 public enum CaptureFrameAction { Auto, Fit, Reset }
 
-/// <summary>편집기가 기억하는 키 동작의 값들</summary>
-public static class KeyMemory
-{
-    /// <summary>뒤집는 방향</summary>
-    public enum Flip { Horizontal, Vertical }
-}
+/// <summary>뒤집는 방향</summary>
+public enum Flip { Horizontal, Vertical }
