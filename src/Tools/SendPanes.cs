@@ -28,7 +28,7 @@ public sealed partial class ToolLauncher
 }
 
 /// <summary>고른 파일을 다른 도구로 보내는 창의 칸들 — 칸 안에서 Ctrl+Shift+Enter 를 누르면 그 칸의 고른 것을 보낼 곳 메뉴가 뜬다.</summary>
-public sealed class SendPanes(ToolLauncher sessions)
+public sealed class SendPanes(ToolLauncher launcher)
 {
     readonly List<(FrameworkElement Pane, Func<List<string>> Paths)> _panes = [];
 
@@ -51,6 +51,6 @@ public sealed class SendPanes(ToolLauncher sessions)
         var paths = found.Paths();
         if (paths.Count == 0) return;
         e.Handled = true;
-        new ContextMenu { Items = { sessions.SendMenu(paths) }, PlacementTarget = pane, Placement = PlacementMode.Center, IsOpen = true };
+        new ContextMenu { Items = { launcher.SendMenu(paths) }, PlacementTarget = pane, Placement = PlacementMode.Center, IsOpen = true };
     }
 }

@@ -108,11 +108,11 @@ public partial class ShotWindow
 
 	void HookSend()
 	{
-		_send = new SendPanes(Sessions)
+		_send = new SendPanes(Launcher)
 			.Watch(this)
 			.Add(FolderTree, TreeSendPaths)
 			.Add(Gallery, GallerySendPaths);
-		Sessions.Notice += (_, text) => StatusText.Text = text;
+		Launcher.Notice += (_, text) => StatusText.Text = text;
 	}
 
 	List<string> TreeSendPaths()
@@ -129,7 +129,7 @@ public partial class ShotWindow
 	{
 		if (paths.Count == 0) return;
 		menu.Items.Add(new Separator());
-		menu.Items.Add(Sessions.SendMenu(paths));
+		menu.Items.Add(Launcher.SendMenu(paths));
 	}
 
 	// 이웃 앱이 보낸 그림을 받아 연다.
