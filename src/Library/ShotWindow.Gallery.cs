@@ -266,7 +266,7 @@ public partial class ShotWindow
         var progress = UiProgress(n => StatusText.Text = $"{where} 폴더로 {doing} 중 · {n}/{total}");
         var work = StartWork();
         List<LibraryFiles.Outcome> outcomes;
-        try { outcomes = await OffUi(() => { Directory.CreateDirectory(folder); return move ? LibraryFiles.MoveInto(wanted, folder, keepResults: true, progress, work.Token) : LibraryFiles.CopyInto(wanted, folder, progress, work.Token); }); }
+        try { outcomes = await OffUi(() => { Directory.CreateDirectory(folder); return move ? LibraryFiles.MoveInto(wanted, folder, keepBoth: true, progress, work.Token) : LibraryFiles.CopyInto(wanted, folder, progress, work.Token); }); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { EndWork(work); StatusText.Text = "복사하지 못했습니다 · " + FileErrors.Describe(ex); return; }
         var aborted = EndWork(work);
         var copied = outcomes.Where(r => r.To is not null).Select(r => r.To!).ToList();

@@ -50,16 +50,16 @@ public static class LibraryFiles
         Directory.Delete(from, true);
     }
 
-    /// <summary>폴더 안으로 옮긴다. keepResults 면 겹치는 이름을 비켜 가고, 아니면 그 건은 실패로 남긴다.
+    /// <summary>폴더 안으로 옮긴다. keepBoth 면 겹치는 이름을 비켜 가고, 아니면 그 건은 실패로 남긴다.
     /// 이미 그 폴더에 있는 것은 건너뛰고, 그만두면 거기까지의 결과를 돌려준다.</summary>
-    public static List<Outcome> MoveInto(IEnumerable<string> paths, string folder, bool keepResults, IProgress<int>? progress, CancellationToken token) =>
+    public static List<Outcome> MoveInto(IEnumerable<string> paths, string folder, bool keepBoth, IProgress<int>? progress, CancellationToken token) =>
         Each(paths, folder, progress, token, (from, name, isFolder) =>
         {
             if (string.Equals(Path.GetDirectoryName(Full(from)), Full(folder), StringComparison.OrdinalIgnoreCase)) return null;
             var to = Path.Combine(folder, name);
             if (File.Exists(to) || Directory.Exists(to))
             {
-                if (!keepResults) throw new IOException("같은 이름이 이미 있습니다"); // 이름은 Each 가 앞에 붙인다
+                if (!keepBoth) throw new IOException("같은 이름이 이미 있습니다"); // 이름은 Each 가 앞에 붙인다
                 to = FreePath(folder, name, isFolder);
             }
             MoveTo(from, to);
