@@ -24,7 +24,7 @@ public partial class ShotWindow : System.Windows.Window
     {
         var tone = System.Math.Clamp(st.Channel, 0, 2);
         var tabs = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 2) };
-        tabs.Children.Add(new System.Windows.Controls.TextBlock { Text = "Tone", FontSize = BaseLockSize, Foreground = AdjLabel, VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 0) });
+        tabs.Children.Add(new System.Windows.Controls.TextBlock { Text = "Tone", FontSize = 11, Foreground = AdjLabel, VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 0) });
         (System.Windows.Media.Color Color, string Name)[] tones =
         [
             (System.Windows.Media.Color.FromRgb(29, 29, 29), "Shadows"),
@@ -45,7 +45,7 @@ public partial class ShotWindow : System.Windows.Window
             tab.MouseLeftButtonUp += (_, _) => { st.Channel = index; BuildAdjustBody(); };
             tabs.Children.Add(tab);
         }
-        tabs.Children.Add(new System.Windows.Controls.TextBlock { Text = tones[tone].Name, FontSize = BaseLockSize, Foreground = AdjDim, VerticalAlignment = System.Windows.VerticalAlignment.Center });
+        tabs.Children.Add(new System.Windows.Controls.TextBlock { Text = tones[tone].Name, FontSize = 11, Foreground = AdjDim, VerticalAlignment = System.Windows.VerticalAlignment.Center });
         AdjustBody.Children.Add(tabs);
 
         // 밀어낼 색을 왼쪽에, 당길 색을 오른쪽에 둔다
@@ -62,7 +62,7 @@ public partial class ShotWindow : System.Windows.Window
             var box = AdjBox(name, -100, 100, "0", a => axis.Read(a.Balance[tone]), (a, v) => WithBalance(a, tone, b => axis.Write(b, (int)System.Math.Round(v))), 58, true);
             System.Windows.Controls.DockPanel.SetDock(box, System.Windows.Controls.Dock.Right);
             header.Children.Add(box);
-            header.Children.Add(new System.Windows.Controls.TextBlock { Text = name, FontSize = BaseLockSize, Foreground = AdjLabel, VerticalAlignment = System.Windows.VerticalAlignment.Center });
+            header.Children.Add(new System.Windows.Controls.TextBlock { Text = name, FontSize = 11, Foreground = AdjLabel, VerticalAlignment = System.Windows.VerticalAlignment.Center });
 
             var row = new System.Windows.Controls.Grid();
             row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(10) });
@@ -179,7 +179,7 @@ public partial class ShotWindow : System.Windows.Window
         var curve = new System.Windows.Shapes.Polyline { Stroke = AdjCurve, StrokeThickness = 1.5 };
         canvas.Children.Add(curve);
         var handles = new List<System.Windows.Shapes.Rectangle>();
-        var readout = new System.Windows.Controls.TextBlock { FontSize = BaseLockSize, Foreground = AdjLabel, Margin = new Thickness(0, 4, 0, 4) };
+        var readout = new System.Windows.Controls.TextBlock { FontSize = 11, Foreground = AdjLabel, Margin = new Thickness(0, 4, 0, 4) };
 
         void UpdateCurve(int selected = -1)
         {

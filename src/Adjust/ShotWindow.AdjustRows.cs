@@ -65,7 +65,7 @@ public partial class ShotWindow
       var box = new TextBox
       {
          Width = width,
-         FontSize = BaseLockSize, FontFamily = ValueFont,
+         FontSize = 11, FontFamily = ValueFont,
          Padding = new Thickness(3, 1, 3, 1),
          TextAlignment = TextAlignment.Right,
          Background = Brushes.Transparent,
@@ -106,7 +106,7 @@ public partial class ShotWindow
       row.Children.Add(box);
       row.Children.Add(new TextBlock
       {
-         Text = label, FontSize = BaseLockSize, Foreground = AdjLabel,
+         Text = label, FontSize = 11, Foreground = AdjLabel,
          VerticalAlignment = VerticalAlignment.Center,
       });
       var bar = new AdjustBar(min, max, track, [new AdjustBar.Handle(read(st.Value), HandleWhite)])
@@ -132,7 +132,7 @@ public partial class ShotWindow
       var box = new TextBox
       {
          Width = 58,
-         FontSize = BaseLockSize, FontFamily = ValueFont,
+         FontSize = 11, FontFamily = ValueFont,
          Padding = new Thickness(3, 1, 3, 1),
          TextAlignment = TextAlignment.Right,
          Background = Brushes.Transparent,
@@ -160,7 +160,7 @@ public partial class ShotWindow
       row.Children.Add(box);
       row.Children.Add(new TextBlock
       {
-         Text = "Amount", FontSize = BaseLockSize, Foreground = AdjLabel,
+         Text = "Amount", FontSize = 11, Foreground = AdjLabel,
          VerticalAlignment = VerticalAlignment.Center,
          ToolTip = "이 조정을 앞 그림과 섞는 정도 · 100% 면 다",
       });
@@ -199,7 +199,7 @@ public partial class ShotWindow
          var b = new Button
          {
             Content = action, MinWidth = 44, Margin = new Thickness(6, 0, 0, 0),
-            FontSize = BaseLockSize,
+            FontSize = 11,
          };
          b.Click += (_, _) => run();
          DockPanel.SetDock(b, Dock.Right);
@@ -208,7 +208,7 @@ public partial class ShotWindow
       var combo = new ComboBox
       {
          Width = 70,
-         FontSize = BaseLockSize,
+         FontSize = 11,
       };
       foreach (var item in items) combo.Items.Add(item);
       combo.SelectedIndex = Math.Clamp(selected, 0, items.Length - 1);
@@ -217,7 +217,7 @@ public partial class ShotWindow
       row.Children.Add(combo);
       row.Children.Add(new TextBlock
       {
-         Text = label, FontSize = BaseLockSize, Foreground = AdjLabel,
+         Text = label, FontSize = 11, Foreground = AdjLabel,
          VerticalAlignment = VerticalAlignment.Center,
       });
       AdjustBody.Children.Add(row);
@@ -350,7 +350,7 @@ public partial class ShotWindow
       var outer = new DockPanel { Margin = new Thickness(0, 12, 0, 1) };
       var range = new TextBlock
       {
-         FontFamily = ValueFont, FontSize = BaseLockSize, Foreground = AdjText,
+         FontFamily = ValueFont, FontSize = 11, Foreground = AdjText,
          VerticalAlignment = VerticalAlignment.Center,
       };
       RefreshOutputRange();
@@ -358,7 +358,7 @@ public partial class ShotWindow
       outer.Children.Add(range);
       outer.Children.Add(new TextBlock
       {
-         Text = "Output", FontSize = BaseLockSize, Foreground = AdjLabel,
+         Text = "Output", FontSize = 11, Foreground = AdjLabel,
          VerticalAlignment = VerticalAlignment.Center,
       });
       AdjustBody.Children.Add(outer);

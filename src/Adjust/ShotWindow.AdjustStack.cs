@@ -184,7 +184,7 @@ public partial class ShotWindow : Window
         var body = new StackPanel();
         var head = new DockPanel
         {
-            Height = FloatTitleHeight,
+            Height = 24,
             LastChildFill = true,
             Background = Brushes.Transparent,
             Cursor = open ? Cursors.Arrow : Cursors.Hand,

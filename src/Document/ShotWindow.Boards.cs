@@ -319,7 +319,7 @@ namespace EVRARO
         private void OnZoomInClick(object sender, RoutedEventArgs e) => _editor?.ZoomBy(1.25);
         private void OnZoomOutClick(object sender, RoutedEventArgs e) => _editor?.ZoomBy(1 / 1.25);
         private void OnZoomResetClick(object sender, RoutedEventArgs e) => Board.ZoomAt(new Point(Board.ActualWidth / 2, Board.ActualHeight / 2), 1);
-        private void OnZoomFitClick(object sender, RoutedEventArgs e) => Board.FitToView(RowHeight);
+        private void OnZoomFitClick(object sender, RoutedEventArgs e) => Board.FitToView(32);
 
         private bool EditorKeyDown(KeyEventArgs e)
         {

@@ -33,7 +33,7 @@ public partial class ShotWindow
     private void FitScene()
     {
         CancelFrameAnimation();
-        Board.FitToView(RowHeight);
+        Board.FitToView(32);
     }
 
     /// <summary>center 가 가운데 오도록 0.25초 동안 부드럽게 옮긴다</summary>

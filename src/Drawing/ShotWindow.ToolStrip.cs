@@ -51,7 +51,7 @@ public partial class ShotWindow
     /// <summary>색 줄 왼쪽 끝의 전경·배경 칸과 기본 색·바꾸기 단추를 한 덩어리로 만든다</summary>
     private UIElement BuildColorChips()
     {
-        var box = new Canvas { Width = RowHeight, Height = 37, Margin = new Thickness(0, 8, 0, 0) };
+        var box = new Canvas { Width = 32, Height = 37, Margin = new Thickness(0, 8, 0, 0) };
         var back = Chip(out var backChip, 24);
         var fore = Chip(out var foreChip, 24);
         _foreChip = foreChip;

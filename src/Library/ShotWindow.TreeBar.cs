@@ -23,7 +23,7 @@ public partial class ShotWindow : Window
     {
         var text = ShotHost.Shot.ShotTreeView;
         var saved = text != null && text.Contains("mode=", StringComparison.Ordinal);
-        if (saved) _treeView = ShotViewOptions.Parse(text, LayerRowHeight);
+        if (saved) _treeView = ShotViewOptions.Parse(text, 36);
         else if (ShotHost.Shot.FirstRun) _treeView = TreeDefaults;
         else _treeView = TreeDefaults with { Mode = ShotViewMode.Tiles };
         ReadTreeScrub(text);

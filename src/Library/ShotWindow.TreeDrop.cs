@@ -238,7 +238,7 @@ public partial class ShotWindow : Window {
 	private TextBox RenameBox() {
 		var box = new TextBox {
 			Text = _layerRenameText,
-			FontSize = BaseLockSize,
+			FontSize = 11,
 			Padding = new Thickness(3, 0, 3, 0),
 			Margin = new Thickness(4, 2, 2, 2),
 			VerticalContentAlignment = VerticalAlignment.Center,

@@ -278,7 +278,7 @@ public partial class ShotWindow
                 ShotViewMode.Columns => "ColumnsTemplate",
                 _ => "TileTemplate"
             });
-            Gallery.Padding = tiles ? new Thickness(12, DockDot, 12, DockDot) : new Thickness(12, 4, 12, 8);
+            Gallery.Padding = tiles ? new Thickness(12, 10, 12, 10) : new Thickness(12, 4, 12, 8);
             ColumnsHeader.Visibility = _view.Mode == ShotViewMode.Columns ? Visibility.Visible : Visibility.Collapsed;
             _panel = null;
         }

@@ -243,7 +243,7 @@ public partial class ShotWindow
         var body = new Grid { Background = Frozen(18, 18, 18), ClipToBounds = true };
         body.Children.Add(picture);
         // 뗀 창은 오른쪽 아래 모서리로 크기를 바꾼다
-        var grip = new Thumb { Width = DockHueWidth, Height = DockHueWidth, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, Cursor = Cursors.SizeNWSE, Opacity = 0 };
+        var grip = new Thumb { Width = 16, Height = 16, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, Cursor = Cursors.SizeNWSE, Opacity = 0 };
         var grid = new Grid { RowDefinitions = { new RowDefinition { Height = GridLength.Auto }, new RowDefinition() } };
         Grid.SetRow(body, 1);
         Grid.SetRow(grip, 1);

@@ -344,7 +344,7 @@ public partial class ShotWindow
     private bool CanMergeVisible => _session is { } s && VisibleMergeable(s.Scene) is { Count: >= 2 };
     /// <summary>창 잠금 키 · Ctrl+Shift+L 은 레이어 잠금이 쓴다</summary>
     private const string LockKeyText = "Ctrl+Alt+L";
-    private static readonly ShotViewOptions TreeDefaults = ShotViewOptions.Defaults with { Mode = ShotViewMode.List, RowSize = LayerRowHeight };
+    private static readonly ShotViewOptions TreeDefaults = ShotViewOptions.Defaults with { Mode = ShotViewMode.List, RowSize = 36 };
     /// <summary>그림으로 여는 파일의 확장자.</summary>
     private static readonly HashSet<string> Extensions = [".png", ".jpg", ".jpeg", ".bmp", ".gif", ".webp", ".tif", ".tiff"];
     private static bool Always() => true;

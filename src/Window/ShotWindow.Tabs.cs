@@ -366,7 +366,7 @@ public partial class ShotWindow
 		row.Children.Add(label);
 		var chip = new Border
 		{
-			Child = row, Padding = new Thickness(DockDot, 0, 4, 0), Background = active ? TabOn : Brushes.Transparent,
+			Child = row, Padding = new Thickness(10, 0, 4, 0), Background = active ? TabOn : Brushes.Transparent,
 			BorderBrush = TabLine, BorderThickness = new Thickness(0, 0, 1, 0), ToolTip = tab.Session.Path, Tag = tab,
 		};
 		chip.MouseLeftButtonDown += (_, e) =>
