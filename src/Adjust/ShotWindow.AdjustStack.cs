@@ -322,7 +322,7 @@ public partial class ShotWindow : Window
         if (_adjust is { Preview: { } preview } state)
         {
             if (on && _compareOriginal == null)
-                _compareOriginal = Bgra(LayerInfo(element)!.Original).Item1;
+                _compareOriginal = Bgra(LayerInfo(element)!.Original).Pixels;
             preview.WritePixels(new Int32Rect(0, 0, state.Width, state.Height), on ? _compareOriginal! : state.Work, state.Width * 4, 0);
             if (!on)
                 _compareOriginal = null;

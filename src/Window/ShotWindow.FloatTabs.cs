@@ -68,7 +68,7 @@ public partial class ShotWindow
             session.Path is {} path)
         {
             ShotWorkspace.Release(path);
-            Bases.RemoveAll(b => ReferenceEquals(b.Item1, session));
+            Bases.RemoveAll(b => ReferenceEquals(b.Session, session));
         }
     }
 
@@ -106,7 +106,7 @@ public partial class ShotWindow
         OpenEditorThen(path, null, next);
     }
 
-    // ── 탭 뗴어 내기 (탭 하나 = 창 하나) ──
+    // ── 탭 떼어 내기 (탭 하나 = 창 하나) ──
     // 탭바 드래그로 벗어나 놓으면 그 자리에 작은 창이 생긴다.
     // 창은 탭 위에 뜨고 그릴 자리(Live)를 가진다. 탭바에 다시 놓으면 탭으로 돌아간다.
 
@@ -125,7 +125,7 @@ public partial class ShotWindow
         TabDropBand.Background = on ? TabBarHint : TabBarBack; // 펼쳐진 밴드는 탭바와 한 면 — 놓을 수 있으면 같이 깊어진다
     }
 
-    // 탭 누름 — 움직임이 드래그 임계를 넘으면 뗴어 낸다
+    // 탭 누름 — 움직임이 드래그 임계를 넘으면 떼어 낸다
     private (DocTab tab, Point at)? _tabPress;
 
     private void OnTabBarMouseMove(object sender, MouseEventArgs e)

@@ -288,7 +288,7 @@ public partial class ShotWindow
 	private LayoutStore Layouts => _layouts ??= new LayoutStore("peltavia", IOPath.Combine(ShotHost.SettingsFolderOverride ?? SettingsFolder.Default, "layouts", "peltavia"));
 
 
-	// ----------------------------------------------------------- 메뷰 이벤트
+	// ----------------------------------------------------------- 메뉴 이벤트
 	private void OnMenuBarLoaded(object sender, RoutedEventArgs e)
 	{
 		// 다시 로드될 때는 메뉴를 새로 만들지 않고 폭만 다시 맞춘다.
