@@ -13,7 +13,7 @@ using Image = System.Windows.Controls.Image;
 
 namespace EVRARO;
 
-/// <summary>ShotWindow 의 필드·속성·작은 메서드 — 자리를 잡아 둔 곳.</summary>
+/// <summary>ShotWindow 의 필드·속성·작은 메서드.</summary>
 public partial class ShotWindow
 {
     // ---- 문서와 편집기
